@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Xml;
 
 using TalviMex.Manager;
+using SolidBrush = TalviMex.Manager.SolidBrush;
 using TalviMex.Math;
 
 

@@ -737,7 +737,7 @@ namespace TalviMex.Control
 		private void OnFocusChanged(RegionBase sender)
 		{
 			// Leaving an evaluable region while editing requests its evaluation.
-			if(sheet.Status == WorksheetEditStatus.Edit && !sender.Focused && sender is RegionEvaluable && !((RegionEvaluable) sender).InDate)
+			if(sheet.Status == WorksheetEditStatus.Editable && !sender.Focused && sender is RegionEvaluable && !((RegionEvaluable) sender).InDate)
 				if (((RegionEvaluable) sender).CheckEvaluability())
 					ScheduleUpdate((RegionEvaluable) sender, sender.Location, true, false);
 		}

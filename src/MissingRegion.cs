@@ -1,6 +1,9 @@
 using System;
 using System.Drawing;
 using TalviMex.Manager;
+using Brush = TalviMex.Manager.Brush;
+using Pen = TalviMex.Manager.Pen;
+using SolidBrush = TalviMex.Manager.SolidBrush;
 using TalviMex.Math;
 
 namespace TalviMex.Control

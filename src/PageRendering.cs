@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Drawing;
 using Android.Views;
 using TalviMex.Manager;
+using Brush = TalviMex.Manager.Brush;
+using Graphics = TalviMex.Manager.Graphics;
+using Pen = TalviMex.Manager.Pen;
+using SolidBrush = TalviMex.Manager.SolidBrush;
 
 namespace TalviMex.Control
 {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using Android.Views;
 using TalviMex.Manager;
+using Graphics = TalviMex.Manager.Graphics;
 
 namespace TalviMex.Control
 {

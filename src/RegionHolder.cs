@@ -455,7 +455,7 @@ namespace TalviMex.Control
             Invalidate();
         }
 
-        public override TalviMex.Manager.CursorType GetCursorType(TalviMex.Manager.MouseEventArgs e)
+        public override CursorType GetCursorType(TalviMex.Manager.MouseEventArgs e)
         {
 
             // The canvas is tested first, so it wins where the two areas overlap; all bounds
@@ -482,7 +482,7 @@ namespace TalviMex.Control
                             );
                                 if (r.Contains(e.Location))
                                 {
-                                    return TalviMex.Manager.CursorType.SizeNWSE;
+                                    return CursorType .SizeNWSE;
                                 }
                             }
 
@@ -497,7 +497,7 @@ namespace TalviMex.Control
                             );
                                 if (r.Contains(e.Location))
                                 {
-                                    return TalviMex.Manager.CursorType.SizeV;
+                                    return CursorType .SizeV;
                                 }
                             }
 
@@ -512,7 +512,7 @@ namespace TalviMex.Control
                             );
                                 if (r.Contains(e.Location))
                                 {
-                                    return TalviMex.Manager.CursorType.SizeH;
+                                    return CursorType .SizeH;
                                 }
                             }
                             // Coordinates are moved into the canvas's own frame before being

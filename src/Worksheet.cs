@@ -8,6 +8,7 @@ namespace TalviMex.Control
     using System.ComponentModel;
 
     using TalviMex.Manager;
+    using Pen = TalviMex.Manager.Pen;
     using System.Threading;
     using TalviMex.Math;
 
@@ -3289,7 +3290,7 @@ namespace TalviMex.Control
 
             var context = new FileContext(target.SessionProfile, file);
             context.SuppressUI = true;
-            context.ErrorOccured += new ErrorOccuredEventHandler(
+            context.ErrorOccured += new TalviMex.Manager.ErrorOccuredEventHandler( 
                 (ActionContext ctx2, string errMsg) => { res.AppendLine("Error: Cannot open file."); ctx2.Cancel = true; });
             context.PluginsRequested += new PluginsRequestEventHandler(
                 (ActionContext ctx2) => { res.AppendLine($"Error: Plug-in requested."); ctx2.Cancel = true; });

@@ -987,7 +987,7 @@ namespace TalviMex.Control
                 Rectangle rc = Worksheet.NormalizeRectangle(Pointer.Center.X, mouseCurrent.X, Pointer.Center.Y, mouseCurrent.Y);
                 mouseCurrent = pnt;
 
-                if (isPickedUp && Status == WorksheetEditStatus.FullEditable)
+                if (isPickedUp && Status == WorksheetEditStatus.Editable )
                 {
                     // Scroll to that point if necessary.
                     if (mouseCurrent.X + CurrentContext.Offset.X - hScrollBar.Value < (gridSize - 1) / 2 && hScrollBar.Value >= hScrollBar.SmallChange)
@@ -1075,8 +1075,8 @@ namespace TalviMex.Control
                         SelectRegions(SelectionType.ByRectangle);
                         // The repaint rectangle covers the old and new bands together, padded by 2
                         // on each side and 5 in size, so a band that shrinks erases its old edge.
-                        int left = Math.Min(rc2.Left, rc.X), top = Math.Min(rc2.Top, rc.Y);
-                        int width = Math.Max(rc2.Width, rc.Right - left), height = Math.Max(rc2.Height, rc.Bottom - top);
+                        int left = System.Math.Min(rc2.Left, rc.X), top = System.Math.Min(rc2.Top, rc.Y);
+                        int width = System.Math.Max(rc2.Width, rc.Right - left), height = System.Math.Max(rc2.Height, rc.Bottom - top);
                         Invalidate(
                             left - 2 - hScrollBar.Value + CurrentContext.Offset.X,
                             top - 2 - vScrollBar.Value + CurrentContext.Offset.Y,
@@ -1342,7 +1342,7 @@ namespace TalviMex.Control
             if (vScrollBar == null || hScrollBar == null) return;
             if (IntelliSense.HandleWheel(wheelDelta)) return;
 
-            if (Status == WorksheetEditStatus.FullEditable && point.X < WorksheetSize.Width - GlobalProfile.ScrollBarWidth || point.Y < WorksheetSize.Height - GlobalProfile.ScrollBarWidth)
+            if (Status == WorksheetEditStatus.Editable && point.X < WorksheetSize.Width - GlobalProfile.ScrollBarWidth || point.Y < WorksheetSize.Height - GlobalProfile.ScrollBarWidth)
             {
                 bool success = false;
                 // Now find region under point and call OnMouseWheel there only.
@@ -1380,7 +1380,7 @@ namespace TalviMex.Control
                 // Rounding to two decimals stops float drift from piling up across many wheel
                 // steps, so 1.0 + 0.1 is stored as 1.1 and not 1.0999999. When the result would be
                 // 0 it is rejected, so zooming out stops at 0.1.
-                float newScale = (float)Math.Round(ScaleFactor + (wheelDelta > 0 ? 0.1f : -0.1f), 2);
+                float newScale = (float)System.Math.Round(ScaleFactor + (wheelDelta > 0 ? 0.1f : -0.1f), 2);
                 if (newScale > 0)
                 {
                     this.ScaleFactor = newScale;
@@ -1731,12 +1731,12 @@ namespace TalviMex.Control
             // Both conversions floor, so one is not the exact inverse of the other. At scale 1.5,
             // AcceptScaleFactor(7) is 10, but AcceptScaleFactorReverse(10) is floor(6.67) = 6, not
             // 7.
-            return (int)Math.Floor(ScaleFactor * number);
+            return (int)System.Math.Floor(ScaleFactor * number);
         }
 
         public int AcceptScaleFactorReverse(int number)
         {
-            return (int)Math.Floor(number / ScaleFactor);
+            return (int)System.Math.Floor(number / ScaleFactor);
         }
         #endregion
 

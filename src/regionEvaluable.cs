@@ -4,6 +4,12 @@ using System.Drawing;
 using System.Xml;
 
 using TalviMex.Manager;
+using Brush = TalviMex.Manager.Brush;
+using Pen = TalviMex.Manager.Pen;
+using Font = TalviMex.Manager.Font;
+using FontFamily = TalviMex.Manager.FontFamily;
+using FontStyle = TalviMex.Manager.FontStyle;
+using SolidBrush = TalviMex.Manager.SolidBrush;
 using TalviMex.Math;
 using Drawing = System.Drawing;
 
@@ -11,9 +17,6 @@ namespace TalviMex.Control
 {
     #region Events
 
-    public delegate bool EvaluateActionEventHandler(RegionEvaluable region, bool immediate);
-    public delegate void RegionEvaluationStateEventHandler(RegionEvaluable region, bool state);
-    public delegate void ErrorOccuredEventHandler(Exception ex, int row, Term errorTerm, RegionEvaluable errorRegion);
 
     #endregion
 

@@ -1,0 +1,4 @@
+namespace TalviMex.Math.Matrix
+{
+    internal static class GapscanNamespacePlaceholder { }
+}
