@@ -57,6 +57,7 @@ namespace TalviMex.Control
             {
                 return hMenuButton;
             }
+            set { hMenuButton = value; }
         }
 
         public string DialogPath

@@ -272,9 +272,10 @@ namespace TalviMex.Control
             this.Size = new Size(100, 50);
             currentErrorSize = new Size();
             SelectedRegions = new List<RegionBase>();
+            CreateParts();
         }
 
-        public bool Created { get { return false; } }
+        public bool Created { get; private set; }
 
         private void HideCursorIfRequired()
         {
