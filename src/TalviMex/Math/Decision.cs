@@ -37,7 +37,7 @@ namespace TalviMex.Math
     public static class Decision
     {
         public static TNumber NumericCalculation(Entry entry, Store store) { throw null; }
-        public static MItem SymbolicCalculation(Entry entry, Store store) { throw null; }
+        public static MItem SymbolicCalculation(Entry entry, Store store) { return Symbolic.Algebra.Calculate(entry, store); }
         public static Entry Preprocessing(Entry entry, Store store) { throw null; }
         public static FunctionsData dataFast;
         public static FunctionsData dataLegacy;
