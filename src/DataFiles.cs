@@ -51,6 +51,10 @@ namespace TalviMex.Control
                 if (!OpenFileType(stream, worksheet, context, out data))
                     return false;
             }
+            // A synchronous open marks the history initial only here, after the transaction
+            // above has recorded the loaded regions.
+            if (!context.Async && context.outside && !context.infoOnly)
+                worksheet.History.MarkAsInitial();
             return true;
         }
 
@@ -190,6 +194,8 @@ namespace TalviMex.Control
             context.PageModel = worksheet.PageModel;
             context.Id = worksheet.Params.Id;
             context.Revision = worksheet.Params.Revision;
+            context.AutoEvaluation = worksheet.Params.AutoEvaluation;
+            context.OutputUnitsSystem = worksheet.Params.OutputUnitsSystem;
             context.SessionProfile = worksheet.SessionProfile;
             context.RegionsBounds = worksheet.GetRegionsBounds(!context.outside);
 
@@ -319,6 +325,8 @@ namespace TalviMex.Control
                         Sheet.PagesOptions = Context.PagesOptions;
                         Sheet.Params.Id = Context.Id;
                         Sheet.Params.Revision = Context.Revision;
+                        Sheet.Params.AutoEvaluation = Context.AutoEvaluation;
+                        Sheet.Params.OutputUnitsSystem = Context.OutputUnitsSystem;
                         Sheet.Params.GeneratorVersion = Context.GeneratorVersion;
                         Sheet.Params.Title = Path.GetFileName(Context.FileName);
                         // A read-only source leaves FileName empty, so a later save cannot
@@ -431,10 +439,8 @@ namespace TalviMex.Control
                     Sheet.Status = prevStatus;
                 }
 
-                // FinalizeSave is only called here on the async path, so synchronous callers never
-                // run the stream disposal or temp-file swap.
-                if (Context.Async)
-                    FinalizeSave();
+                // Both paths finish here: the stream is disposed and the temp file swapped in.
+                FinalizeSave();
             }
 
             private void FinalizeSave()

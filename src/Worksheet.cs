@@ -2082,7 +2082,10 @@ namespace TalviMex.Control
             {
                 // CUT copies first and then falls through to removal.
                 if (value == "COPY" || value == "CUT")
+                {
                     this.Clipboard.SetRegions(this);
+                    this.clipboardStatus = this.Clipboard.ContainsAny ? ClipboardStatus.HasData : ClipboardStatus.Empty;
+                }
 
                 if (value == "\b" || value == "BACK" || value == "DELETE" || value == "CUT")
                 {
@@ -2654,6 +2657,7 @@ namespace TalviMex.Control
             if (this.Created)
                 this.LanguageNotifier.Verify();
             this.History = new HistoryManager(this);
+            this.History.OnWorksheetHistoryChanged += new HistoryChangedDelegate(History_OnWorksheetHistoryChanged);
 
             return true;
         }
