@@ -417,7 +417,7 @@ namespace TalviMex.Control
         }
 
         /// <summary>
-        /// Only operators and function calls other than "#" and "∞" can be defined. Text and
+        /// Only operands and function calls other than "#" and "∞" can be defined. Text and
         /// numbers never count.
         /// </summary>
         static bool IsTermDefinable(Term term)
@@ -425,7 +425,7 @@ namespace TalviMex.Control
             if (MathMethods.IsTextOrNumber(term))
                 return false;
 
-            if (term.Type == TermType.Operator || term.Type == TermType.FunctionCall)
+            if (term.Type == TermType.Operand || term.Type == TermType.FunctionCall)
                 if (term.Text != "#" && term.Text != "∞")
                     return true;
 
@@ -578,7 +578,7 @@ namespace TalviMex.Control
                             guess = regions.Current as RegionEvaluable;
                             found = true;
                         }
-                        else if (currentTerm.Type == TermType.Operator)
+                        else if (currentTerm.Type == TermType.Operand)
                             if (terms[terms.Length - 1].Type == TermType.FunctionCall)
                             {
                                 if (regions.Current == args.CurrentRegion)

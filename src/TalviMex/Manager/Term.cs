@@ -1,45 +1,107 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
+using System.Runtime.CompilerServices;
 
 namespace TalviMex.Manager
 {
+    /// <summary>
+    /// One element of a postfix expression. Terms compare by value (Text, Type, ArgsCount).
+    /// </summary>
     public class Term
     {
-        public Term(string text, TermType type, int argsCount) { throw null; }
-        public Term(string text, TermType type) { throw null; }
-        public Term(Term value) { throw null; }
-        public static Term Empty { get { throw null; } }
+        public Term(string text, TermType type, int argsCount)
+        {
+            this.Text = text;
+            this.Type = type;
+            this.ArgsCount = argsCount;
+        }
+
+        public Term(string text, TermType type) : this(text, type, 0)
+        {
+        }
+
+        public Term(Term value) : this(value.Text, value.Type, value.ArgsCount)
+        {
+        }
+
+        // A fresh instance each time: terms are mutable.
+        public static Term Empty { get { return new Term("", TermType.Operand, 0); } }
+
         public string Text { get; set; }
         public TermType Type { get; set; }
-        public int ArgsCount { get { throw null; } }
-        // semantic requirement: src compares terms with ==/!= against freshly built Terms
-        public static bool operator ==(Term a, Term b) { throw null; }
-        public static bool operator !=(Term a, Term b) { throw null; }
-        public override bool Equals(object obj) { throw null; }
-        public override int GetHashCode() { throw null; }
+        public int ArgsCount { get; }
+
+        public static bool operator ==(Term a, Term b)
+        {
+            if (ReferenceEquals(a, b))
+                return true;
+            if (ReferenceEquals(a, null) || ReferenceEquals(b, null))
+                return false;
+            return a.Text == b.Text && a.Type == b.Type && a.ArgsCount == b.ArgsCount;
+        }
+
+        public static bool operator !=(Term a, Term b)
+        {
+            return !(a == b);
+        }
+
+        public override bool Equals(object obj)
+        {
+            return this == obj as Term;
+        }
+
+        public override int GetHashCode()
+        {
+            return ((this.Text ?? "").GetHashCode() * 31 + (int)this.Type) * 31 + this.ArgsCount;
+        }
+
+        public override string ToString()
+        {
+            return this.Text;
+        }
     }
 
-    // four vocabularies for the same term kinds are used across src files - see gaps.md (TermType) before assigning values
-    public enum TermType
+    /// <summary>
+    /// Four kinds of term; the files name each kind under several aliases.
+    /// </summary>
+    public enum TermType : byte
     {
-        Operand, Operator, Function, Bracket, Number,
-        Unidentified, MathOperator, CommonFunction, LeftBracket, OperatorOrArgSep,
-        Text, FunctionCall, IncompleteOperator, Variable,
+        Operand = 0, Unidentified = 0, Text = 0, Number = 0, Variable = 0,
+        Operator = 1, MathOperator = 1, OperatorOrArgSep = 1, IncompleteOperator = 1,
+        Function = 2, CommonFunction = 2, FunctionCall = 2,
+        Bracket = 3, LeftBracket = 3,
     }
 
     public enum TermOrigin { Undefined, BuiltIn, Custom }
 
+    /// <summary>
+    /// Compares terms by reference, so equal terms at different places stay apart.
+    /// </summary>
     public class TermsReferencesComparer : IEqualityComparer<Term>
     {
-        public TermsReferencesComparer() { throw null; }
-        public bool Equals(Term x, Term y) { throw null; }
-        public int GetHashCode(Term obj) { throw null; }
+        public bool Equals(Term x, Term y)
+        {
+            return ReferenceEquals(x, y);
+        }
+
+        public int GetHashCode(Term obj)
+        {
+            return RuntimeHelpers.GetHashCode(obj);
+        }
     }
 
+    /// <summary>
+    /// Describes a function: its name and the arguments the editor fills in for a new call.
+    /// </summary>
     public class TermInfo
     {
-        public string Text { get { throw null; } }
-        public Term[] DefaultArguments { get { throw null; } }
+        public TermInfo(string text, Term[] defaultArguments)
+        {
+            this.Text = text;
+            this.DefaultArguments = defaultArguments;
+        }
+
+        public string Text { get; }
+        public Term[] DefaultArguments { get; }
     }
 }
