@@ -417,7 +417,7 @@ namespace TalviMex.Control
         }
 
         /// <summary>
-        /// Only operators and function calls other than "#" and "∞" can be defined. Text and
+        /// Only operands and function calls other than "#" and "∞" can be defined. Text and
         /// numbers never count.
         /// </summary>
         static bool IsTermDefinable(Term term)
@@ -425,7 +425,7 @@ namespace TalviMex.Control
             if (MathMethods.IsTextOrNumber(term))
                 return false;
 
-            if (term.Type == TermType.Operator || term.Type == TermType.FunctionCall)
+            if (term.Type == TermType.Operand || term.Type == TermType.FunctionCall)
                 if (term.Text != "#" && term.Text != "∞")
                     return true;
 
@@ -578,7 +578,7 @@ namespace TalviMex.Control
                             guess = regions.Current as RegionEvaluable;
                             found = true;
                         }
-                        else if (currentTerm.Type == TermType.Operator)
+                        else if (currentTerm.Type == TermType.Operand)
                             if (terms[terms.Length - 1].Type == TermType.FunctionCall)
                             {
                                 if (regions.Current == args.CurrentRegion)
@@ -2082,7 +2082,10 @@ namespace TalviMex.Control
             {
                 // CUT copies first and then falls through to removal.
                 if (value == "COPY" || value == "CUT")
+                {
                     this.Clipboard.SetRegions(this);
+                    this.clipboardStatus = this.Clipboard.ContainsAny ? ClipboardStatus.HasData : ClipboardStatus.Empty;
+                }
 
                 if (value == "\b" || value == "BACK" || value == "DELETE" || value == "CUT")
                 {
@@ -2654,6 +2657,7 @@ namespace TalviMex.Control
             if (this.Created)
                 this.LanguageNotifier.Verify();
             this.History = new HistoryManager(this);
+            this.History.OnWorksheetHistoryChanged += new HistoryChangedDelegate(History_OnWorksheetHistoryChanged);
 
             return true;
         }
