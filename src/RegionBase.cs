@@ -46,6 +46,7 @@ namespace TalviMex.Control
         private Color textColor;
         private Color backColor;
         private int fontHeight;
+        private Font font;
 
         public RegionBase(SessionProfile sessionProfile)
         {
@@ -57,7 +58,6 @@ namespace TalviMex.Control
             this.textColor = TalviMexColors.RegularText;
             this.backColor = Color.Transparent;
             this.fontHeight = (int)sessionProfile.Drawing.FontSize;
-            this.Font = new Font(FontFamily.GenericMonospace, this.fontHeight, FontStyle.Regular);
             this.size = new Size(GlobalProfile.CanvasGridSize * 2, GlobalProfile.CanvasGridSize * 2);
             this.dblclick = new Timer { Interval = 500, AutoReset = false };
             this.UpdatePalette();
@@ -76,7 +76,7 @@ namespace TalviMex.Control
             this.textColor = region.textColor;
             this.backColor = region.backColor;
             this.fontHeight = region.fontHeight;
-            this.Font = region.Font;
+            this.font = region.font;
             this.DrawBase = region.DrawBase;
             this.Link = region.Link;
             this.Dependences = new List<AssemblyInfo>(region.Dependences);
@@ -110,7 +110,14 @@ namespace TalviMex.Control
         public bool FixedLayout { get { return this.Parent != null && this.Parent.Status == WorksheetEditStatus.ReadOnly; } }
         public bool DrawBase { get; set; }
         public bool IsChildRegion { get; set; }
-        public Font Font { get; set; }
+        /// <summary>
+        /// Made on first use at FontHeight, since only painting needs it.
+        /// </summary>
+        public Font Font
+        {
+            get { return this.font ?? (this.font = new Font(FontFamily.GenericMonospace, this.fontHeight, FontStyle.Regular)); }
+            set { this.font = value; if (value != null) this.fontHeight = (int)value.Size; }
+        }
         public int Bottom { get { return this.Location.Y + this.Size.Height; } }
         public int Right { get { return this.Location.X + this.Size.Width; } }
         public string Link { get; set; }
@@ -202,7 +209,7 @@ namespace TalviMex.Control
                 if (this.fontHeight == value || value <= 0)
                     return;
                 this.fontHeight = value;
-                this.Font = new Font(this.Font.FontFamily, value, this.Font.Style);
+                this.font = this.font == null ? null : new Font(this.font.FontFamily, value, this.font.Style);
                 this.CreateHistoryStep("font");
             }
         }
@@ -416,7 +423,7 @@ namespace TalviMex.Control
             if (height != this.fontHeight && height > 0)
             {
                 this.fontHeight = height;
-                this.Font = new Font(this.Font.FontFamily, height, this.Font.Style);
+                this.font = null;
             }
             this.Link = reader.GetAttribute("link");
             this.UpdatePalette();
