@@ -9,36 +9,82 @@ namespace TalviMex.Manager
         void Initialize();
     }
 
+    /// <summary>Describes an assembly (the application or a plug-in); two are equal when their PublicGuid is.</summary>
     public class AssemblyInfo
     {
-        public AssemblyInfo(string title, Version version, Guid publicGuid) { throw null; }
-        public AssemblyInfo(string title, string description, string author, Version version, Guid publicGuid) { throw null; }
-        public string Title { get { throw null; } }
-        public Version Version { get { throw null; } }
-        public Guid PublicGuid { get { throw null; } }
+        public AssemblyInfo(string title, Version version, Guid publicGuid) : this(title, string.Empty, string.Empty, version, publicGuid)
+        {
+        }
+
+        public AssemblyInfo(string title, string description, string author, Version version, Guid publicGuid)
+        {
+            this.Title = title;
+            this.Description = description;
+            this.Author = author;
+            this.Version = version;
+            this.PublicGuid = publicGuid;
+        }
+
+        public string Title { get; private set; }
+        public string Description { get; private set; }
+        public string Author { get; private set; }
+        public Version Version { get; private set; }
+        public Guid PublicGuid { get; private set; }
+
+        public override bool Equals(object obj)
+        {
+            var other = obj as AssemblyInfo;
+            return other != null && other.PublicGuid == this.PublicGuid;
+        }
+
+        public override int GetHashCode()
+        {
+            return this.PublicGuid.GetHashCode();
+        }
     }
 
     public class PluginInfo
     {
-        public PluginInfo(IPlugin plugin, AssemblyInfo info, string path) { throw null; }
-        public IPlugin Plugin { get { throw null; } }
-        public AssemblyInfo Info { get { throw null; } }
-        public bool Enabled { get { throw null; } }
+        public PluginInfo(IPlugin plugin, AssemblyInfo info, string path)
+        {
+            this.Plugin = plugin;
+            this.Info = info;
+            this.Path = path;
+            this.Enabled = true;
+        }
+
+        public IPlugin Plugin { get; private set; }
+        public AssemblyInfo Info { get; private set; }
+        /// <summary>The file the plug-in was loaded from; empty for a built-in one.</summary>
+        public string Path { get; private set; }
+        public bool Enabled { get; set; }
     }
 
     public static class PluginsManager
     {
-        public static bool IsPluginInstalled(Guid id) { throw null; }
+        /// <summary>Whether GlobalProfile.Plugins holds a plug-in with this id.</summary>
+        public static bool IsPluginInstalled(Guid id)
+        {
+            foreach (PluginInfo plugin in GlobalProfile.Plugins)
+                if (plugin.Info.PublicGuid == id)
+                    return true;
+            return false;
+        }
     }
 
+    /// <summary>Marks a drawn element that a region keeps (see RegionEvaluable.DeletedValues).</summary>
     public interface IPrimitive { }
 
+    /// <summary>The context of an action (evaluation, file reading or writing) that a handler can cancel.</summary>
     public class ActionContext
     {
-        public ActionContext(SessionProfile sessionProfile) { throw null; }
-        public bool Cancel { set { throw null; } }
+        public ActionContext(SessionProfile sessionProfile)
+        {
+        }
+
+        public bool Cancel { get; set; }
     }
-    // third use of the name ErrorOccuredEventHandler (Worksheet.cs:3292); src must qualify it, see gaps.md
+
     public delegate void ErrorOccuredEventHandler(ActionContext context, string message);
     public delegate void PluginsRequestEventHandler(ActionContext context);
 }

@@ -39,7 +39,13 @@ namespace TalviMex.Manager
 
     public class TermInfo
     {
-        public string Text { get { throw null; } }
-        public Term[] DefaultArguments { get { throw null; } }
+        public TermInfo(string text, Term[] defaultArguments)
+        {
+            this.Text = text;
+            this.DefaultArguments = defaultArguments;
+        }
+
+        public string Text { get; private set; }
+        public Term[] DefaultArguments { get; private set; }
     }
 }

@@ -1,0 +1,122 @@
+using System.Drawing;
+using TalviMex.Manager;
+using Xunit;
+using Bitmap = Android.Graphics.Bitmap;
+using Brush = TalviMex.Manager.Brush;
+using Font = TalviMex.Manager.Font;
+using FontFamily = TalviMex.Manager.FontFamily;
+using FontStyle = TalviMex.Manager.FontStyle;
+using Graphics = TalviMex.Manager.Graphics;
+using GraphicsUnit = TalviMex.Manager.GraphicsUnit;
+using Pen = TalviMex.Manager.Pen;
+using SolidBrush = TalviMex.Manager.SolidBrush;
+
+namespace TalviMex.Control.Tests
+{
+    public class ManagerTests
+    {
+        static PaintContext NewPaintContext(SessionProfile profile, Bitmap bitmap)
+        {
+            var context = new PaintContext(profile, new Brush[] { new SolidBrush(Color.Red) }, new Pen[] { new Pen(Color.Blue) }, null)
+            {
+                Graphics = Graphics.FromImage(bitmap),
+                ClipRectangle = new Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                TextColor = TalviMexColors.RegularText,
+            };
+            context.NormalFont = new Font(FontFamily.GenericMonospace, 20, FontStyle.Regular, GraphicsUnit.Pixel);
+            return context;
+        }
+
+        static int CountChangedPixels(Bitmap bitmap)
+        {
+            int changed = 0;
+            for (int x = 0; x < bitmap.Width; x++)
+                for (int y = 0; y < bitmap.Height; y++)
+                    if (bitmap.GetPixel(x, y) != Color.White.ToArgb())
+                        changed++;
+            return changed;
+        }
+
+        [Fact]
+        public void TermTextState_SplitsTextIntoCursorPartsAndEditsByPart()
+        {
+            var profile = new SessionProfile();
+
+            // A quoted text with the cursor inside it: one part per character.
+            var state = new TermTextManager.TermTextState(profile, "\"ab\"", 1);
+            Assert.Equal(4, state.Count);
+            Assert.True(state.IsText);
+            Assert.Equal("\"b\"", state.Remove(1, 1));
+            Assert.Equal("\"xb\"", state.Insert(1, "x"));
+
+            // The cursor on the closing quote, or no cursor, is outside the text.
+            Assert.False(new TermTextManager.TermTextState(profile, "\"ab\"", 3).IsText);
+            Assert.False(new TermTextManager.TermTextState(profile, "\"ab\"", -1).IsText);
+
+            // A surrogate pair and a letter with a combining mark are one part each.
+            Assert.Equal(3, new TermTextManager.TermTextState(profile, "x\U0001D466e\u0301", 0).Count);
+            Assert.Equal(0, new TermTextManager.TermTextState(profile, "", 0).Count);
+        }
+
+        [Fact]
+        public void PaintContext_MeasuresOperatorsAndTextWithTheProfileFonts()
+        {
+            var profile = new SessionProfile();
+            var context = NewPaintContext(profile, BitmapUtility.CreateBitmap(1, 1));
+
+            string glyph;
+            SizeF plus, small;
+            Assert.True(context.GetSymbolByOperator("+", out glyph, out plus));
+            Assert.Equal("+", glyph);
+            Assert.True(plus.Width > 0 && plus.Height > 0);
+            Assert.False(context.GetSymbolByOperator("/", out glyph, out small));
+            Assert.Equal(SizeF.Empty, small);
+
+            // Longer text is wider; a larger size is taller; empty text has no size.
+            SizeF shortText = context.MeasureString("ab", context.OperatorFont), longText = context.MeasureString("abcdef", context.OperatorFont);
+            Assert.True(longText.Width > shortText.Width * 2);
+            Assert.Equal(shortText.Height, longText.Height);
+            Assert.True(context.MeasureEquationString("ab", 40, TermType.Operator).Height > shortText.Height * 1.5);
+            Assert.Equal(SizeF.Empty, context.MeasureString("", context.OperatorFont));
+
+            // A new session font size gives larger operator fonts.
+            profile.Update(new SessionOptions { FontHeight = 30 });
+            context.NormalFont = new Font(FontFamily.GenericMonospace, 30, FontStyle.Regular, GraphicsUnit.Pixel);
+            Assert.True(context.MeasureString("ab", context.OperatorFont).Width > shortText.Width);
+        }
+
+        [Fact]
+        public void PaintContext_DrawsOperatorsAndBracketsOntoABitmap()
+        {
+            var profile = new SessionProfile();
+            Bitmap bitmap = BitmapUtility.CreateBitmap(60, 40);
+            var context = NewPaintContext(profile, bitmap);
+            context.Graphics.Clear(Color.White);
+            Assert.Equal(0, CountChangedPixels(bitmap));
+
+            context.DrawOperator("=", 5, 5, Point.Empty, 30, 0, false);
+            int afterOperator = CountChangedPixels(bitmap);
+            Assert.True(afterOperator > 5);
+
+            var mem = new DrawMemory("x", TermType.Operand) { Location = new Point(30, 0) };
+            context.CustomParenthesisDrawing(20, FontStyle.Regular, 0, 0, 0, mem, 30, "(");
+            Assert.True(CountChangedPixels(bitmap) > afterOperator + 10);
+            Assert.Equal(Color.Blue.ToArgb(), bitmap.GetPixel(32, 15));
+        }
+
+        [Fact]
+        public void FileParsingContext_FollowsTheSessionPresetOnlyWhenAskedTo()
+        {
+            var profile = new SessionProfile { DecimalPlaces = 2, TrailingZeros = true };
+            var context = new FileParsingContext(profile);
+            Assert.Equal(2, context.DecimalPlaces);
+            Assert.True(context.TrailingZeros);
+            Assert.Equal("ENG", context.Language);
+
+            profile["NumbersOutputFormatDisambiguation"] = "Fixed";
+            context = new FileParsingContext(profile);
+            Assert.Equal(4, context.DecimalPlaces);
+            Assert.False(context.TrailingZeros);
+        }
+    }
+}
