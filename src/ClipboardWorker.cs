@@ -55,9 +55,14 @@ namespace TalviMex.Control
             if (held == null)
                 return;
 
+            // Some regions do not copy their location when cloned, so it is set again.
             var regions = new List<RegionBase>();
             foreach (RegionBase region in held)
-                regions.Add(region.Clone());
+            {
+                RegionBase copy = region.Clone();
+                copy.Location = region.Location;
+                regions.Add(copy);
+            }
             worksheet.CreateRegions(regions, false, LocationCorrectionMode.CorrectWithCursor);
         }
 
