@@ -211,6 +211,14 @@ namespace TalviMex.Math.Symbolic
         {
             if (store == null || depth > 50)
                 return null;
+            // The store's definitions in the order they were made; the last one counts.
+            var shared = store.Shared;
+            for (int i = shared.Count - 1; i >= 0; i--)
+            {
+                var d = shared[i];
+                if (d.Name != null && d.Name.Text == name && d.Result != null && (d.Variables == null ? 0 : d.Variables.Length) == args)
+                    return d;
+            }
             return null;
         }
 
@@ -325,13 +333,7 @@ namespace TalviMex.Math.Symbolic
         public static MItem Simplify(Poly p)
         {
             var terms = new List<KeyValuePair<Num, Mono>>(p.T.Values);
-            terms.Sort((x, y) =>
-            {
-                int c = (x.Value.F.Count == 0).CompareTo(y.Value.F.Count == 0);
-                if (c == 0)
-                    c = y.Value.Degree.CompareTo(x.Value.Degree);
-                return c != 0 ? c : string.CompareOrdinal(x.Value.Key, y.Value.Key);
-            });
+            terms.Sort((x, y) => Compare(x.Value, y.Value));
             MItem r = null;
             foreach (var t in terms)
             {
@@ -340,6 +342,25 @@ namespace TalviMex.Math.Symbolic
                 r = r == null ? item : Op(minus ? "-" : "+", r, item);
             }
             return r ?? new MItem(0);
+        }
+
+        /// <summary>
+        /// The number last, higher degrees first, then by atom and with higher powers first.
+        /// </summary>
+        static int Compare(Mono x, Mono y)
+        {
+            int c = (x.F.Count == 0).CompareTo(y.F.Count == 0);
+            if (c == 0)
+                c = y.Degree.CompareTo(x.Degree);
+            var a = new List<KeyValuePair<string, KeyValuePair<MItem, Num>>>(x.F);
+            var b = new List<KeyValuePair<string, KeyValuePair<MItem, Num>>>(y.F);
+            for (int k = 0; c == 0 && k < a.Count && k < b.Count; k++)
+            {
+                c = string.CompareOrdinal(a[k].Key, b[k].Key);
+                if (c == 0)
+                    c = b[k].Value.Value.Value.CompareTo(a[k].Value.Value.Value);
+            }
+            return c != 0 ? c : a.Count.CompareTo(b.Count);
         }
 
         static MItem Product(Num c, Mono m)
