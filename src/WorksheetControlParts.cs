@@ -32,6 +32,8 @@ namespace TalviMex.Control
         {
             this.hScrollBar = new RichScrollBar();
             this.vScrollBar = new RichScrollBar();
+            this.hScrollBar.ValueChanged += this.ScrollBarsValueChanged;
+            this.vScrollBar.ValueChanged += this.ScrollBarsValueChanged;
             this.currentError = new ErrorControl();
             this.LanguageNotifier = new LanguageHint();
 

@@ -105,6 +105,33 @@ namespace TalviMex.Control.Tests
         }
 
         [Fact]
+        public void PaintContext_MeasuresAndDrawsTermsInTheirKindsBrush()
+        {
+            var profile = new SessionProfile();
+            Bitmap bitmap = BitmapUtility.CreateBitmap(120, 60);
+            var context = NewPaintContext(profile, bitmap);
+
+            SizeF x = context.MeasureTerm(new DrawMemory("x", TermType.Operand), "x", false, -1);
+            SizeF xyz = context.MeasureTerm(new DrawMemory("xyz", TermType.Operand), "xyz", false, -1);
+            SizeF indexed = context.MeasureTerm(new DrawMemory("x.1", TermType.Operand), "x.1", false, 1);
+            Assert.True(x.Width > 0 && x.Height > 0);
+            Assert.True(xyz.Width > x.Width);
+            // The subscript goes after the body and one index font size lower.
+            Assert.True(indexed.Width > x.Width && indexed.Height > x.Height);
+
+            // Quoted text is drawn with the profile's string brush, here dark green.
+            context.Graphics.Clear(Color.White);
+            var text = new DrawMemory("\"ab\"", TermType.Operand) { Location = new Point(5, 5) };
+            context.DrawTerm(text, "ab", 0, 0, 0, false);
+            Assert.True(CountChangedPixels(bitmap) > 20);
+            bool green = false;
+            for (int i = 0; i < 120 && !green; i++)
+                for (int j = 0; j < 60 && !green; j++)
+                    green = bitmap.GetPixel(i, j) == Color.DarkGreen.ToArgb();
+            Assert.True(green);
+        }
+
+        [Fact]
         public void FileParsingContext_FollowsTheSessionPresetOnlyWhenAskedTo()
         {
             var profile = new SessionProfile { DecimalPlaces = 2, TrailingZeros = true };
