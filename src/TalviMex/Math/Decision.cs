@@ -28,32 +28,10 @@ namespace TalviMex.Math
         public StoreScope Scope { get; private set; }
 
         /// <summary>
-        /// Every definition in the order made (replayed ones included).
+        /// Every definition in the order made (replayed ones included); a later one hides earlier
+        /// ones of the same name and argument count.
         /// </summary>
-        public IList<Definition> Definitions { get { return definitions.AsReadOnly(); } }
-
-        /// <summary>
-        /// Adds a definition; it hides earlier ones of the same name and argument count.
-        /// </summary>
-        public void Add(Definition definition)
-        {
-            definitions.Add(definition);
-        }
-
-        /// <summary>
-        /// The visible definitions: the last one of each name and argument count.
-        /// </summary>
-        public List<Definition> Shared
-        {
-            get
-            {
-                var r = new List<Definition>();
-                for (int i = 0; i < definitions.Count; i++)
-                    if (Find(definitions[i].Name.Text, definitions[i].Name.ArgsCount) == definitions[i])
-                        r.Add(definitions[i]);
-                return r;
-            }
-        }
+        public List<Definition> Shared { get { return definitions; } }
 
         internal Definition Find(string name, int argsCount)
         {
@@ -95,6 +73,14 @@ namespace TalviMex.Math
             return Find(term.Text, term.Type == TermType.Function ? term.ArgsCount : 0) != null;
         }
 
+        HashSet<string> Visible()
+        {
+            var r = new HashSet<string>();
+            foreach (var d in definitions)
+                r.Add(d.Name.Text + "(" + d.Name.ArgsCount);
+            return r;
+        }
+
         /// <summary>
         /// True when the visible names differ from those of the previous store (or there is none).
         /// </summary>
@@ -102,14 +88,7 @@ namespace TalviMex.Math
         {
             if (previous == null)
                 return true;
-            var a = Shared;
-            var b = previous.Shared;
-            if (a.Count != b.Count)
-                return true;
-            for (int i = 0; i < a.Count; i++)
-                if (a[i].Name.Text != b[i].Name.Text || a[i].Name.ArgsCount != b[i].Name.ArgsCount)
-                    return true;
-            return false;
+            return !this.Visible().SetEquals(previous.Visible());
         }
     }
 
@@ -166,7 +145,7 @@ namespace TalviMex.Math
             return new Calc(store).Eval(Expand(e)).Copy();
         }
 
-        public static MItem SymbolicCalculation(Entry entry, Store store) { throw null; }
+        public static MItem SymbolicCalculation(Entry entry, Store store) { return Symbolic.Algebra.Calculate(entry, store); }
 
         /// <summary>
         /// A ":" root registers its definition and comes back as it is. Otherwise the names
@@ -340,7 +319,7 @@ namespace TalviMex.Math
             }
             else
                 throw new GeneralException(Errors.InvalidDefinition);
-            store.Add(def);
+            store.Shared.Add(def);
             return def;
         }
     }
