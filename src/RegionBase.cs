@@ -369,8 +369,8 @@ namespace TalviMex.Control
         public abstract RegionBase Clone();
 
         /// <summary>
-        /// Writes the region's attributes and content into the element the caller has started
-        /// (named after TagName); the caller ends it. Subclasses write their attributes first.
+        /// Writes the region's attributes into the element the caller has started; subclasses
+        /// write theirs first. The terms of an evaluable region are written by its WriteMath.
         /// </summary>
         public virtual void ToXml(XmlTextWriter writer, FileParsingContext parsingContext)
         {
@@ -399,17 +399,12 @@ namespace TalviMex.Control
                 if (!string.IsNullOrEmpty(area.Password)) writer.WriteAttributeString("password", area.Password);
             }
 
-            var evaluable = this as RegionEvaluable;
-            if (evaluable != null)
-            {
-                if (!evaluable.evaluable) writer.WriteAttributeString("evaluate", "false");
-                evaluable.WriteMath(writer, null);
-            }
+            if (this is RegionEvaluable && !((RegionEvaluable)this).evaluable)
+                writer.WriteAttributeString("evaluate", "false");
         }
 
         /// <summary>
-        /// Reads what ToXml wrote. The reader starts on the region's element and is left on its
-        /// end element (or on the element itself when it is empty).
+        /// Reads the attributes ToXml wrote; the reader stays on the region's element.
         /// </summary>
         public virtual void FromXml(XmlTextReader reader, FileParsingContext parsingContext)
         {
@@ -417,8 +412,10 @@ namespace TalviMex.Control
             this.location = new Point(number("left", 0), number("top", 0));
             this.size = new Size(number("width", this.size.Width), number("height", this.size.Height));
             this.border = reader.GetAttribute("border") == "true";
-            this.textColor = Color.FromArgb(number("color", TalviMexColors.RegularText.ToArgb()));
-            this.backColor = Color.FromArgb(number("background", Color.Transparent.ToArgb()));
+            if (reader.GetAttribute("color") != null)
+                this.textColor = Color.FromArgb(number("color", 0));
+            if (reader.GetAttribute("background") != null)
+                this.backColor = Color.FromArgb(number("background", 0));
             int height = number("fontSize", this.fontHeight);
             if (height != this.fontHeight && height > 0)
             {
@@ -439,74 +436,8 @@ namespace TalviMex.Control
                 area.Password = reader.GetAttribute("password") ?? string.Empty;
             }
 
-            var evaluable = this as RegionEvaluable;
-            if (evaluable != null)
-                evaluable.evaluable = evaluate;
-
-            if (reader.IsEmptyElement)
-                return;
-
-            // Content: <input>, <result action=...> and <contract>, each a list of <e> terms.
-            var parts = new Dictionary<string, List<Term>>();
-            int depth = reader.Depth;
-            while (reader.Read() && !(reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth))
-            {
-                if (reader.NodeType != XmlNodeType.Element || reader.Depth != depth + 1)
-                    continue;
-                string part = reader.Name;
-                OptimizationType optimization;
-                if (part == "result" && evaluable != null && Enum.TryParse(reader.GetAttribute("action"), true, out optimization))
-                    evaluable.optimization = optimization;
-                parts[part] = ReadTerms(reader);
-            }
-
-            if (evaluable == null || !parts.ContainsKey("input"))
-                return;
-
-            // Postfix order: input, then result joined to its units by "@", then "=".
-            var terms = parts["input"];
-            if (parts.ContainsKey("result"))
-            {
-                terms.AddRange(parts["result"]);
-                if (parts.ContainsKey("contract"))
-                {
-                    terms.AddRange(parts["contract"]);
-                    terms.Add(new Term("@", TermType.Operator, 2));
-                }
-                terms.Add(new Term("=", TermType.Operator, 2));
-            }
-            if (terms.Count > 0)
-                evaluable.Terms = terms.ToArray();
-        }
-
-        /// <summary>
-        /// Reads the &lt;e&gt; children of the current element, undoing WriteMath's string and unit
-        /// styles.
-        /// </summary>
-        private static List<Term> ReadTerms(XmlTextReader reader)
-        {
-            var terms = new List<Term>();
-            if (reader.IsEmptyElement)
-                return terms;
-            int depth = reader.Depth;
-            while (reader.Read() && !(reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth))
-            {
-                if (reader.NodeType != XmlNodeType.Element || reader.Name != "e")
-                    continue;
-                string type = reader.GetAttribute("type"), style = reader.GetAttribute("style");
-                int args = reader.GetAttribute("args") != null ? int.Parse(reader.GetAttribute("args")) : 0;
-                string text = string.Empty;
-                if (!reader.IsEmptyElement)
-                    while (reader.Read() && reader.NodeType != XmlNodeType.EndElement)
-                        text += reader.Value;
-                if (style == "string")
-                    text = "\"" + text + "\"";
-                else if (style == "unit")
-                    text = "'" + text;
-                TermType kind = type == "operator" ? TermType.Operator : type == "function" ? TermType.Function : type == "bracket" ? TermType.Bracket : TermType.Operand;
-                terms.Add(new Term(text, kind, args));
-            }
-            return terms;
+            if (this is RegionEvaluable)
+                ((RegionEvaluable)this).evaluable = evaluate;
         }
 
         /// <summary>
