@@ -133,13 +133,16 @@ namespace TalviMex.Manager
             return true;
         }
 
-        /// <summary>Raises OnKeyDown, then OnKeyPress when the key gives a character.</summary>
+        /// <summary>Raises OnKeyDown, then OnKeyPress when the key gives a character (Back, Enter, Tab and Escape give theirs).</summary>
         public override bool OnKeyDown(Keycode keyCode, KeyEvent e)
         {
             var args = GetKeyEventArgs(keyCode, e);
             OnKeyDown(args);
             char c = (char)e.UnicodeChar;
-            if (c == 0)
+            // As on Windows, Ctrl with a letter gives its control character and with other keys none.
+            if (e.IsCtrlPressed && !e.IsAltPressed)
+                c = c >= 'a' && c <= 'z' || c >= 'A' && c <= 'Z' ? (char)(char.ToUpperInvariant(c) - '@') : '\0';
+            else if (c == 0)
                 switch (args.KeyCode)
                 {
                     case Keys.Back: c = '\b'; break;
