@@ -1,0 +1,149 @@
+using System.Drawing;
+using System.Linq;
+using TalviMex.Manager;
+using Xunit;
+
+namespace TalviMex.Control.Tests
+{
+    public class MathPainterTests
+    {
+        // A focused math region, laid out as the worksheet does, that gets each key as a command.
+        static MathRegion Type(params string[] keys)
+        {
+            var region = new MathRegion(new SessionProfile());
+            region.InitLayout();
+            region.Focused = true;
+            foreach (string key in keys)
+                region.OnCommandSend(key);
+            return region;
+        }
+
+        static string Texts(Term[] terms) => string.Join(" ", terms.Select(t => t.Text));
+
+        static void Click(RegionBase region, int x, int y)
+        {
+            var e = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
+            region.OnMouseDown(e);
+            region.OnMouseUp(e);
+        }
+
+        static int InkedPixels(RegionBase region)
+        {
+            var bmp = region.DrawToBitmap();
+            int count = 0;
+            for (int x = 0; x < bmp.Width; x++)
+                for (int y = 0; y < bmp.Height; y++)
+                    if (bmp.GetPixel(x, y) != Color.White.ToArgb())
+                        count++;
+            return count;
+        }
+
+        [Fact]
+        public void TypingBuildsPostfixTermsAndLayout()
+        {
+            MathRegion definition = Type("x", ":", "2", "\r");
+            Assert.Equal("x 2 :", Texts(definition.Terms));
+            Assert.False(definition.Focused);
+
+            // The new operator climbs past "3" only as far as the "+" that it binds tighter than.
+            MathRegion sum = Type("2", "+", "3", "*", "4"), two = Type("2");
+            Assert.Equal("2 3 4 * +", Texts(sum.Terms));
+            Assert.Equal(new[] { 4, 0 }, sum.CurrentTermIndexes);
+            Assert.True(sum.Size.Width > two.Size.Width);
+
+            // A fraction stacks its parts: taller than the row and centred on its bar.
+            MathRegion fraction = Type("1", "/", "2");
+            Assert.Equal("1 2 /", Texts(fraction.Terms));
+            Assert.True(fraction.Size.Height > 2 * two.Size.Height - 16);
+        }
+
+        [Fact]
+        public void ClickPutsTheCursorInTheTermUnderIt()
+        {
+            MathRegion sum = Type("2", "+", "3", "*", "4");
+            // The cursor after "3" tells where "3" is drawn; the region's rectangles include its 4 px inset.
+            sum.CurrentTermIndexes = new[] { 1, 0 };
+            Rectangle after3 = sum.CurrentCursorLocation;
+            sum.CurrentTermIndexes = new[] { 4, 0 };
+            Click(sum, after3.X - 4 - 2, after3.Y - 4 + after3.Height / 2);
+            Assert.Equal(new[] { 1, 0 }, sum.CurrentTermIndexes);
+
+            // Left of "2" the cursor goes before it; typing there puts the digits in front.
+            Click(sum, 0, after3.Y - 4 + after3.Height / 2);
+            Assert.Equal(new[] { 0, -1 }, sum.CurrentTermIndexes);
+            sum.OnCommandSend("1");
+            Assert.Equal("12 3 4 * +", Texts(sum.Terms));
+        }
+
+        [Fact]
+        public void PaintedRegionShowsItsText()
+        {
+            MathRegion sum = Type("2", "+", "3", "*", "4", "\r"), two = Type("2", "\r");
+            int inkSum = InkedPixels(sum), inkTwo = InkedPixels(two);
+            Assert.True(inkTwo > 10);
+            Assert.True(inkSum > 2 * inkTwo);
+        }
+
+        [Fact]
+        public void AnswerUnitsAndLineBreaksJoinTheLayout()
+        {
+            // "=" adds a placeholder answer, merged as "input answer units @ =".
+            MathRegion region = Type("a", "+", "b", "=");
+            Assert.Equal("a b + # # @ =", Texts(region.Terms));
+            Assert.True(region.Size.Width > Type("a", "+", "b").Size.Width);
+
+            // Shift+Enter breaks "a+(b+c)" as "(a+b)+c" after "a"; the second line makes it taller.
+            region = Type("a", "+", "b", "+", "c");
+            int width = region.Size.Width, height = region.Size.Height;
+            GlobalProfile.IsShiftKeyPressed = true;
+            try
+            {
+                region.OnCommandSend("\r");
+            }
+            finally
+            {
+                GlobalProfile.IsShiftKeyPressed = false;
+            }
+            Assert.Equal("a b + c +", Texts(region.Terms));
+            Assert.True(region.Size.Height > height);
+            Assert.True(region.Size.Width < width);
+        }
+
+        [Fact]
+        public void SeparatorAndSelectionFollowTheTree()
+        {
+            // The separator climbs from the cursor to the enclosing function and adds an argument.
+            MathRegion region = Type("sin(", "1", ";", "2");
+            Assert.Equal("1 2 sin", Texts(region.Terms));
+            Assert.Equal(2, region.Terms[2].ArgsCount);
+
+            // SLEFT widens the selection to whole subtrees: "b" alone, then "a*b".
+            region = Type("c", "+", "a", "*", "b");
+            region.OnCommandSend("SLEFT");
+            Assert.Equal("b", Texts(region.GetSelectedItems()));
+            region.OnCommandSend("SLEFT");
+            Assert.Equal("a b *", Texts(region.GetSelectedItems()));
+        }
+
+        [Fact]
+        public void DraggingAMatrixCornerAddsColumns()
+        {
+            MathRegion matrix = Type("mat(2;2)");
+            Assert.Equal("# # # # 2 2 mat", Texts(matrix.Terms));
+            // The bottom right corner of the content (the region less its insets and caret room).
+            int x = matrix.Size.Width - 10, y = matrix.Size.Height - 8;
+            Assert.Equal(CursorType.SizeNWSE, matrix.GetCursorType(new MouseEventArgs(MouseButtons.None, 0, x, y, 0)));
+            Assert.Equal(CursorType.Default, matrix.GetCursorType(new MouseEventArgs(MouseButtons.None, 0, x / 2, y / 2, 0)));
+
+            var press = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
+            matrix.OnMouseDown(press);
+            matrix.OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, x + 200, y, 0));
+            matrix.OnMouseUp(press);
+            Term[] terms = matrix.Terms;
+            int cols = int.Parse(terms[terms.Length - 2].Text);
+            Assert.Equal("2", terms[terms.Length - 3].Text);
+            Assert.True(cols > 2);
+            Assert.Equal(2 * cols + 2, terms[terms.Length - 1].ArgsCount);
+        }
+    }
+}
