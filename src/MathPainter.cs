@@ -348,8 +348,10 @@ namespace TalviMex.Control
 
         SizeF OperatorGlyph(PaintContext context, string text, out string glyph)
         {
+            // The glyph codes that stand for another character belong to a symbol font this build
+            // lacks, so those operators draw their own text.
             SizeF size;
-            if (!context.GetSymbolByOperator(text, out glyph, out size))
+            if (!context.GetSymbolByOperator(text, out glyph, out size) || glyph.Length > 0 && glyph != text)
                 size = context.MeasureEquationString(glyph = text, context.OperatorSize, TermType.Operator);
             return size;
         }

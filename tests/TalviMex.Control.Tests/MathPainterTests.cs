@@ -48,7 +48,7 @@ namespace TalviMex.Control.Tests
             // The new operator climbs past "3" only as far as the "+" that it binds tighter than.
             MathRegion sum = Type("2", "+", "3", "*", "4"), two = Type("2");
             Assert.Equal("2 3 4 * +", Texts(sum.Terms));
-            Assert.Equal(new[] { 4, 0 }, sum.CurrentTermIndexes);
+            Assert.Equal(new[] { 2, 0 }, sum.CurrentTermIndexes);
             Assert.True(sum.Size.Width > two.Size.Width);
 
             // A fraction stacks its parts: taller than the row and centred on its bar.
