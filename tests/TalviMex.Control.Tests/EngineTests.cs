@@ -35,6 +35,30 @@ namespace TalviMex.Control.Tests
         static string Show(TNumber n, int places = 4, int threshold = 0, FractionsType fractions = FractionsType.Decimals, bool zeros = false, bool significant = false)
             => Texts(n.obj.ToTerms(places, threshold, fractions, zeros, significant, MidpointRounding.AwayFromZero));
 
+        // The way the control joins the engine: MathRegion.OnEvaluation, one store for the sheet.
+        static string Region(Store store, string postfix)
+        {
+            var region = new MathRegion(new SessionProfile()) { Terms = T(postfix) };
+            region.OnEvaluation(store);
+            return Texts(region.Terms);
+        }
+
+        [Fact]
+        public void MathRegionsAnswerThroughTheEngine()
+        {
+            var store = NewStore();
+            Region(store, "x 2 :,2,o");
+            Assert.Equal("x 3 + 5 # @ =", Region(store, "x 3 +,2,o # # @,2,o =,2,o"));
+            // Leftover base units get the built-in unit that they reduce to.
+            Assert.Equal("2 'kN * 2000 'N * # @ =", Region(store, "2 'kN *,2,o # # @,2,o =,2,o"));
+            Assert.Equal("3 'kg * 2 'm * * 's 2 ^ / 6 'N * # @ =", Region(store, "3 'kg *,2,o 2 'm *,2,o *,2,o 's 2 ^,2,o /,2,o # # @,2,o =,2,o"));
+            // A requested unit divides the answer; °C goes through its backward relation.
+            Assert.Equal("1 'km * 200 'm * + 1200 'm @ =", Region(store, "1 'km *,2,o 200 'm *,2,o +,2,o # 'm @,2,o =,2,o"));
+            Assert.Equal("300 'K * 26.85 '°C @ =", Region(store, "300 'K *,2,o # '°C @,2,o =,2,o"));
+            // "y=" on an unfocused region: the error is shown and passed on.
+            Assert.Throws<NotDefinedException>(() => Region(store, "y # # @,2,o =,2,o"));
+        }
+
         [Fact]
         public void DefinitionsAreUsedAndReplayed()
         {
