@@ -35,6 +35,7 @@ namespace TalviMex.Control
         float fontSize;
         static Pen cursorPen, errorPen;
         static SolidBrush selectionBrush;
+        readonly object sync = new object();
 
         // Layout: set by PrepareForPaint, null while it is stale.
         DrawMemory[] mem;
@@ -94,9 +95,8 @@ namespace TalviMex.Control
         /// </summary>
         public int FindParent2(SessionProfile sessionProfile, int index, Term ins, int[] watch)
         {
-            if (!Valid(index))
-                return index;
-            if (kids[index].Length == 0 && mem != null && caret[index] != null && watch[1] < caret[index].Length - 2)
+            int real;
+            if (!Valid(index) || terms[index].Type == TermType.Operand && watch[1] < GlobalProfile.SplitUnicodeText(sessionProfile, user[index].Text, out real).Count - 1)
                 return index;
             for (int i = index; parent[i] != i && terms[parent[i]].Type == TermType.Operator; i = parent[i])
             {
@@ -169,6 +169,12 @@ namespace TalviMex.Control
         /// the input itself. The input's own Term objects are kept, so editing them edits the input.
         /// </summary>
         public void MergeEquation(SessionProfile sessionProfile, Term[] input, MathAnswer answer, Term[] units, int cursor)
+        {
+            lock (sync)
+                Merge(sessionProfile, input, answer, units, cursor);
+        }
+
+        void Merge(SessionProfile sessionProfile, Term[] input, MathAnswer answer, Term[] units, int cursor)
         {
             profile = sessionProfile;
             this.cursor = cursor;
@@ -260,11 +266,14 @@ namespace TalviMex.Control
         /// </summary>
         public Size PrepareForPaint(MathRegion region, PaintContext context, Term[] input, MathAnswer answer, Term[] units, bool inputDataVisibility, int cursor, Font font, out int middleLine)
         {
-            MergeEquation(region.SessionProfile, input, answer, units, cursor);
-            showInput = inputDataVisibility;
-            baseFont = font;
-            Size size = Layout(context, out middleLine);
-            return new Size(size.Width + 2 * Inset + 2, size.Height + 2 * Inset);
+            lock (sync)
+            {
+                Merge(region.SessionProfile, input, answer, units, cursor);
+                showInput = inputDataVisibility;
+                baseFont = font;
+                Size size = Layout(context, out middleLine);
+                return new Size(size.Width + 2 * Inset + 2, size.Height + 2 * Inset);
+            }
         }
 
         void SetScale(PaintContext context, float s)
@@ -278,6 +287,20 @@ namespace TalviMex.Control
         }
 
         Size Layout(PaintContext context, out int middleLine)
+        {
+            try
+            {
+                return Place(context, out middleLine);
+            }
+            catch
+            {
+                // A half-built layout must not be painted.
+                mem = null;
+                throw;
+            }
+        }
+
+        Size Place(PaintContext context, out int middleLine)
         {
             int n = terms.Length;
             mem = new DrawMemory[n];
@@ -293,11 +316,11 @@ namespace TalviMex.Control
             for (int i = 0; i < n; i++)
                 kind[i] = KindOf(i);
             // Without the input only the answer and units show; an unfocused region hides an empty unit.
-            if (answerLength > 0)
+            if (answerLength > 0 && kids[n - 1].Length == 2)
             {
-                int top = n - 1, at = kids[top].Length == 2 ? kids[top][1] : top, units = kids[at].Length == 2 ? kids[at][1] : top;
-                hidden[kids[top][0]] = !showInput;
-                hidden[units] |= units != top && cursor == -1 && kids[units].Length == 0 && terms[units].Text == "#";
+                int at = kids[n - 1][1], units = kids[at].Length == 2 ? kids[at][1] : at;
+                hidden[kids[n - 1][0]] = !showInput;
+                hidden[units] = cursor == -1 && kids[units].Length == 0 && terms[units].Text == "#";
             }
             // Top down: scale and hiding pass from each term to its arguments.
             for (int i = n - 1; i >= 0; i--)
@@ -585,7 +608,17 @@ namespace TalviMex.Control
                 Layout(context, out middle);
         }
 
+        /// <summary>
+        /// Draws the laid out terms with the selection, the error term's frame and the cursor. A
+        /// layout on the evaluation thread waits for it.
+        /// </summary>
         public void Paint(MathRegion region, PaintContext context, int[] watch, int[] sel, ref int lc, int errorTerm, bool focused)
+        {
+            lock (sync)
+                PaintTerms(context, watch, sel, errorTerm, focused);
+        }
+
+        void PaintTerms(PaintContext context, int[] watch, int[] sel, int errorTerm, bool focused)
         {
             if (terms == null)
                 return;

@@ -123,6 +123,24 @@ namespace TalviMex.Control.Tests
             Assert.Equal("b", Texts(region.GetSelectedItems()));
             region.OnCommandSend("SLEFT");
             Assert.Equal("a b *", Texts(region.GetSelectedItems()));
+
+            // Dragging the mouse from "a" to "b" selects the same subtree.
+            region = Type("c", "+", "a", "*", "b");
+            region.CurrentTermIndexes = new[] { 1, 0 };
+            Rectangle a = region.CurrentCursorLocation;
+            region.CurrentTermIndexes = new[] { 2, 0 };
+            Rectangle b = region.CurrentCursorLocation;
+            int y = a.Y - 4 + a.Height / 2;
+            region.OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, a.X - 6, y, 0));
+            region.OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, b.X - 6, y, 0));
+            Assert.Equal("a b *", Texts(region.GetSelectedItems()));
+
+            // A deleted operator leaves "$"; an operator typed at the end of its left side takes its place.
+            region = Type("a", "+", "b", "LEFT", "BACK");
+            Assert.Equal("a b $", Texts(region.Terms));
+            region.OnCommandSend("LEFT");
+            region.OnCommandSend("-");
+            Assert.Equal("a b -", Texts(region.Terms));
         }
 
         [Fact]
