@@ -47,7 +47,10 @@ namespace TalviMex.Control
 
         public Store CreateStore()
         {
-            return new Store(this.sessionProfile);
+            var store = new Store(this.sessionProfile);
+            if (this.parameters != null && !string.IsNullOrEmpty(this.parameters.OutputUnitsSystem))
+                store.Scope.OutputUnitsSystem = this.parameters.OutputUnitsSystem;
+            return store;
         }
 
         public event TraceEvaluationData OnDataTrace;
@@ -99,7 +102,7 @@ namespace TalviMex.Control
                     EvaluateRegion(region, store, sessionProfile, context);
                     context.RaiseProgress(region, enumerator.CurrentIndex + 1, regions.Count, watch);
 
-                    if (IsAborted(store))
+                    if (store.ActionAborted)
                         return;
                 }
                 action = "done";
@@ -117,6 +120,10 @@ namespace TalviMex.Control
         static void EvaluateRegion(RegionEvaluable region, Store store, SessionProfile sessionProfile, EvaluationContext context)
         {
             region.SetEvaluationState(true);
+            // A region sets these only in some cases, so they are reset to keep them its own.
+            store.Action = null;
+            store.FractionsTypeNumeric = FractionsType.Default;
+            store.Optimization = default(OptimizationType);
             int count = store.Shared.Count;
             try
             {
@@ -146,6 +153,7 @@ namespace TalviMex.Control
         {
             var general = e as GeneralException;
             region.ErrorText = general != null ? general.GetErrorText(sessionProfile) : e.Message;
+            region.ErrorId = general != null ? general.Error : Errors.Unspecified;
 
             var notDefined = e as NotDefinedException;
             var terms = region.Terms;
@@ -156,13 +164,8 @@ namespace TalviMex.Control
             }
         }
 
-        static bool IsAborted(Store store)
-        {
-            return false;
-        }
-
         /// <summary>
-        /// Puts saved definitions into a store, in their order.
+        /// Puts saved definitions into a store, in their order (Shared is the store's live list).
         /// </summary>
         internal static void Replay(Store store, IEnumerable<Definition> definitions)
         {
