@@ -57,6 +57,10 @@ namespace TalviMex.Control
             {
                 return hMenuButton;
             }
+            set
+            {
+                hMenuButton = value;
+            }
         }
 
         public string DialogPath
@@ -76,8 +80,8 @@ namespace TalviMex.Control
         }
 
         /// <summary>
-        /// DialogPath, Content and MenuButton are never assigned here, so they read as null unless
-        /// set elsewhere in the class.
+        /// DialogPath and Content are never assigned here, so they read as null unless set
+        /// elsewhere in the class. The caller that runs a button's action sets MenuButton.
         /// </summary>
         public MenuButtonArgs(Worksheet sheet)
         {
@@ -110,6 +114,10 @@ namespace TalviMex.Control
 
         public string Name
         {
+            get
+            {
+                return sName;
+            }
             set
             {
                 sName = value;

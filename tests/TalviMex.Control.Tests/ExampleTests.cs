@@ -1,0 +1,40 @@
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace TalviMex.Control.Tests
+{
+    public class ExampleTests
+    {
+        [Fact]
+        public void ScriptDefinesEvaluatesSavesAndOpensAgain()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "example-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            string script = string.Join("\n",
+                "click 20 20", "type x:2", "key Enter",
+                "click 20 80", "type x+3=", "key Enter", "evaluate", "list",
+                "save " + file, "clear", "list", "open " + file, "evaluate", "list");
+            var output = new StringWriter();
+            try
+            {
+                TalviMex.Example.Program.Run(new StringReader(script), output);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+
+            // Each "list" starts with "N region(s)"; a failing step prints "line N: ...".
+            string text = output.ToString().Replace("\r", "");
+            Assert.DoesNotMatch(@"(?m)^line \d+:", text);
+            string[] lists = Regex.Split(text.Trim(), @"(?m)^(?=\d+ region\(s\))");
+            Assert.Equal(3, lists.Length);
+            Assert.StartsWith("2 region(s)", lists[0]);
+            Assert.Contains("x:2", lists[0]);
+            Assert.Matches(@"x\+3=5.* answer 5\n", lists[0]);
+            Assert.DoesNotContain("| error", lists[0]);
+            Assert.Equal("0 region(s)", lists[1].Trim());
+            Assert.Equal(lists[0].Trim(), lists[2].Trim());
+        }
+    }
+}
