@@ -57,10 +57,7 @@ namespace TalviMex.Control
             {
                 return hMenuButton;
             }
-            set
-            {
-                hMenuButton = value;
-            }
+            set { hMenuButton = value; }
         }
 
         public string DialogPath
