@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -27,7 +28,7 @@ namespace TalviMex.Control.Tests
             // Each "list" starts with "N region(s)"; a failing step prints "line N: ...".
             string text = output.ToString().Replace("\r", "");
             Assert.DoesNotMatch(@"(?m)^line \d+:", text);
-            string[] lists = Regex.Split(text.Trim(), @"(?m)^(?=\d+ region\(s\))");
+            string[] lists = Regex.Split(text.Trim(), @"(?m)^(?=\d+ region\(s\))").Where(s => s.Length > 0).ToArray();
             Assert.Equal(3, lists.Length);
             Assert.StartsWith("2 region(s)", lists[0]);
             Assert.Contains("x:2", lists[0]);
