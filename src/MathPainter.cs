@@ -422,7 +422,8 @@ namespace TalviMex.Control
                         string glyph;
                         SizeF z = OperatorGlyph(context, t.Text, out glyph);
                         int gw = (int)(z.Width + 2 * context.OperatorSize / 5 - 4), gh = (int)z.Height;
-                        if (i == terms.Length - 1 && answerLength > 0 && !showInput)
+                        // No "=" without the input, no gap before hidden units.
+                        if (n == 2 && (t.Text == "=" && hidden[k[0]] || t.Text == "@" && hidden[k[1]]))
                             gw = gh = 0;
                         if (n == 2 && BreakIndex.Contains(i))
                         {

@@ -143,8 +143,16 @@ namespace TalviMex.Control.Tests
             Assert.Equal("a b -", Texts(region.Terms));
         }
 
+        static void Drag(RegionBase region, int x, int y, int dx, int dy)
+        {
+            var press = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
+            region.OnMouseDown(press);
+            region.OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, x + dx, y + dy, 0));
+            region.OnMouseUp(press);
+        }
+
         [Fact]
-        public void DraggingAMatrixCornerAddsColumns()
+        public void MatrixDragSidesResizeInputAndAnswer()
         {
             MathRegion matrix = Type("mat(2;2)");
             Assert.Equal("# # # # 2 2 mat", Texts(matrix.Terms));
@@ -152,16 +160,25 @@ namespace TalviMex.Control.Tests
             int x = matrix.Size.Width - 10, y = matrix.Size.Height - 8;
             Assert.Equal(CursorType.SizeNWSE, matrix.GetCursorType(new MouseEventArgs(MouseButtons.None, 0, x, y, 0)));
             Assert.Equal(CursorType.Default, matrix.GetCursorType(new MouseEventArgs(MouseButtons.None, 0, x / 2, y / 2, 0)));
-
-            var press = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
-            matrix.OnMouseDown(press);
-            matrix.OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, x + 200, y, 0));
-            matrix.OnMouseUp(press);
+            Drag(matrix, x, y, 200, 0);
             Term[] terms = matrix.Terms;
             int cols = int.Parse(terms[terms.Length - 2].Text);
             Assert.Equal("2", terms[terms.Length - 3].Text);
             Assert.True(cols > 2);
             Assert.Equal(2 * cols + 2, terms[terms.Length - 1].ArgsCount);
+
+            // An evaluated 2x3 matrix: its answer's right side clips the columns shown.
+            var profile = new SessionProfile();
+            matrix = Type("mat(2;3)", "1", "RIGHT", "2", "RIGHT", "3", "RIGHT", "4", "RIGHT", "5", "RIGHT", "6", "=");
+            matrix.OnEvaluation(new TalviMex.Math.Store(profile));
+            matrix.Focused = false;
+            matrix.PrePainter();
+            Assert.Equal("1 2 3 4 5 6 2 3 mat 1 2 3 4 5 6 2 3 mat # @ =", Texts(matrix.Terms));
+            x = matrix.Size.Width - 10;
+            Assert.Equal(CursorType.SizeH, matrix.GetCursorType(new MouseEventArgs(MouseButtons.None, 0, x, matrix.Middle, 0)));
+            Drag(matrix, x, matrix.Middle, -1000, 0);
+            Assert.Equal(new Size(1, 2), matrix.Answer.ClipMatrix.Size);
+            Assert.Equal("1 4 2 1 mat # @ =", Texts(matrix.Terms.Skip(9).ToArray()));
         }
     }
 }
