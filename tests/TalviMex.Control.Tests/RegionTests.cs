@@ -171,5 +171,29 @@ namespace TalviMex.Control.Tests
             Assert.False(copy.Evaluable);
             Assert.Equal("pw", copy.Password);
         }
+
+        [Fact]
+        public void RegionIsDraggedByItsEdgeAndTheMoveUndone()
+        {
+            var ws = NewSheet();
+            ws.Layout(0, 0, 600, 400);
+            var region = Region(ws, 2 * Grid, 4 * Grid);
+            ws.CreateRegions(new[] { region }, false, LocationCorrectionMode.PreserveOriginal);
+
+            // A press on the region's edge picks it up; the drag needs the scroll bars (W7).
+            Touch(ws, Android.Views.MotionEventActions.Down, 2 * Grid + 1, 5 * Grid);
+            Touch(ws, Android.Views.MotionEventActions.Move, 4 * Grid + 1, 7 * Grid);
+            Touch(ws, Android.Views.MotionEventActions.Move, 6 * Grid + 1, 9 * Grid);
+            Touch(ws, Android.Views.MotionEventActions.Up, 6 * Grid + 1, 9 * Grid);
+            Assert.Equal(new Point(6 * Grid, 8 * Grid), region.Location);
+
+            ws.Insert("UNDO");
+            Assert.Equal(new Point(2 * Grid, 4 * Grid), region.Location);
+        }
+
+        static void Touch(Worksheet ws, Android.Views.MotionEventActions action, int x, int y)
+        {
+            ws.OnTouchEvent(Android.Views.MotionEvent.Obtain(0, 0, action, x, y, Android.Views.MetaKeyStates.None));
+        }
     }
 }
