@@ -197,8 +197,12 @@ namespace TalviMex.Control.Tests
         {
             var sheetFiles = new SheetFiles(".tms");
             var otherFiles = new SheetFiles(".other");
-            foreach (var p in new[] { otherFiles, sheetFiles })
-                GlobalProfile.Plugins.Add(new PluginInfo(p, new AssemblyInfo("Test files " + p.GetHashCode(), new Version(1, 0), Guid.NewGuid()), ""));
+            var infos = new[] { otherFiles, sheetFiles }.Select(p => new PluginInfo(p, new AssemblyInfo("Test files", new Version(1, 0), Guid.NewGuid()), "")).ToList();
+            GlobalProfile.Plugins.AddRange(infos);
+            // DataFiles lists the file plug-ins once, on first use (a host registers them before);
+            // the list is dropped so that it is built again with these.
+            var cache = typeof(DataFiles).GetField("handleFileTypesPlugins", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            cache.SetValue(null, null);
 
             var ws = NewSheet();
             Type(ws, Grid, Grid, "x:2");
@@ -246,6 +250,8 @@ namespace TalviMex.Control.Tests
             finally
             {
                 File.Delete(file);
+                GlobalProfile.Plugins.RemoveAll(infos.Contains);
+                cache.SetValue(null, null);
             }
         }
     }
