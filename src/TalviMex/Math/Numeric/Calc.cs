@@ -654,15 +654,17 @@ namespace TalviMex.Math.Numeric
         }
 
         /// <summary>
-        /// diff(f, x, n) at the current value of x, by central differences.
+        /// diff(f, x, n) at the current value of x: the five-point central difference, applied n
+        /// times.
         /// </summary>
         TNumber Derivative(Entry f, Entry x, TNumber x0, int n)
         {
-            if (n == 0)
+            if (n <= 0)
                 return Bound(x, x0, f);
-            var h = Binary("*", Scalar(System.Math.Max(1, System.Math.Abs(Real(x0, false))) * System.Math.Pow(1e-15, 1.0 / (n + 2))), Scalar(1, AsScalar(x0).units));
-            var d = Binary("-", Derivative(f, x, Binary("+", x0, h), n - 1), Derivative(f, x, Binary("-", x0, h), n - 1));
-            return Binary("/", d, Binary("*", Scalar(2), h));
+            var h = Binary("*", Scalar(System.Math.Max(1, System.Math.Abs(Real(x0, false))) * System.Math.Pow(1e-15, 1.0 / (n + 4))), Scalar(1, AsScalar(x0).units));
+            Func<double, double, TNumber> at = (k, c) => Binary("*", Scalar(c), Derivative(f, x, Binary("+", x0, Binary("*", Scalar(k), h)), n - 1));
+            var d = Binary("+", Binary("+", at(-2, 1), at(-1, -8)), Binary("+", at(1, 8), at(2, -1)));
+            return Binary("/", d, Binary("*", Scalar(12), h));
         }
 
         /// <summary>
