@@ -146,6 +146,8 @@ namespace TalviMex.Control
         {
             var general = e as GeneralException;
             region.ErrorText = general != null ? general.GetErrorText(sessionProfile) : e.Message;
+            if (general != null)
+                region.ErrorId = general.Error;
 
             var notDefined = e as NotDefinedException;
             var terms = region.Terms;
@@ -158,7 +160,7 @@ namespace TalviMex.Control
 
         static bool IsAborted(Store store)
         {
-            return false;
+            return store.ActionAborted;
         }
 
         /// <summary>

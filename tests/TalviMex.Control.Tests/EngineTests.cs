@@ -161,11 +161,15 @@ namespace TalviMex.Control.Tests
             Assert.Equal("0.50", Show(store, "1 2 /,2,o", 2, 0, FractionsType.Decimals, true));
             Assert.Equal("2 3 /", Show(store, "2 3 /,2,o", 3, 0, FractionsType.Basic));
             Assert.Equal("0.667", Show(store, "2 3 /,2,o", 3, 0, FractionsType.None));
+            // "=" gives Default: the profile's format (decimals); Off ("auto") shows simple fractions only.
+            Assert.Equal("0.667", Show(store, "2 3 /,2,o", 3, 0, FractionsType.Default));
+            Assert.Equal("1 2 / - 3.1416", Show(store, "1 2 /,2,o -,1,o", 4, 0, FractionsType.Off) + " " + Show(store, "π", 4, 0, FractionsType.Off));
             Assert.Equal("1.235 10 4 ^ *", Show(store, "12345", 3, 3));
             Assert.Equal("12345", Show(store, "12345", 3, 6));
             Assert.Equal("1.5 10 5 - ^ * -", Show(store, "0.000015 -,1,o", 3, 3));
             Assert.Equal("123500", Show(store, "123456", 4, 0, FractionsType.Decimals, false, true));
             Assert.Equal("1 2 i * -", Show(store, "1 2 i *,2,o -,2,o"));
+            Assert.Equal("1 -", Show(store, "e i π *,2,o ^,2,o"));
             Assert.Equal("0.3", Texts(Num(store, "0.1 0.2 +,2,o").obj.ToTerms()));
         }
     }

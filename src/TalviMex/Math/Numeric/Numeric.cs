@@ -203,10 +203,10 @@ namespace TalviMex.Math.Numeric
                 return;
             }
             double re = Value.Real, im = Value.Imaginary;
-            // Rounding noise of complex arithmetic is not shown.
-            if (System.Math.Abs(im) <= 1e-14 * System.Math.Abs(re))
+            // Rounding noise of complex arithmetic, and a part that rounds to 0, are not shown.
+            if (System.Math.Abs(im) <= 1e-14 * System.Math.Abs(re) || f.ShowsZero(im))
                 im = 0;
-            if (System.Math.Abs(re) <= 1e-14 * System.Math.Abs(im))
+            if (System.Math.Abs(re) <= 1e-14 * System.Math.Abs(im) || im != 0 && f.ShowsZero(re))
                 re = 0;
             bool hasRe = re != 0 || im == 0;
             if (hasRe)
@@ -409,6 +409,15 @@ namespace TalviMex.Math.Numeric
             }
             if (neg)
                 terms.Add(Op("-", 1));
+        }
+
+        public bool ShowsZero(double v)
+        {
+            if (Exact || v == 0 || double.IsNaN(v))
+                return v == 0;
+            var t = new List<Term>();
+            Real(t, System.Math.Abs(v));
+            return t.Count == 1 && t[0].Text.Trim('0', '.').Length == 0;
         }
 
         void Scientific(List<Term> terms, string mantissa, int e)
