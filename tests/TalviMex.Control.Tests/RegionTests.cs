@@ -191,6 +191,27 @@ namespace TalviMex.Control.Tests
             Assert.Equal(new Point(2 * Grid, 4 * Grid), region.Location);
         }
 
+        [Fact]
+        public void ErrorOfTheFocusedRegionPopsUpUntilAClickElsewhere()
+        {
+            var ws = NewSheet();
+            ws.Layout(0, 0, 600, 400);
+            var region = Region(ws, 2 * Grid, 4 * Grid);
+            region.Focused = true;
+            ws.CreateRegions(new[] { region }, false, LocationCorrectionMode.PreserveOriginal);
+            Assert.True(ws.StartEvaluationAndWait());
+            Assert.NotEmpty(((RegionEvaluable)region).ErrorText);
+
+            // Painting the focused region shows its error in the pop-up (W1).
+            ws.Draw(new Android.Graphics.Canvas(Android.Graphics.Bitmap.CreateBitmap(600, 400, Android.Graphics.Bitmap.Config.Argb8888)));
+            Assert.True(ws.currentError.Visible);
+            Assert.Equal(((RegionEvaluable)region).ErrorText, ws.currentError.Text);
+
+            Touch(ws, Android.Views.MotionEventActions.Down, 30 * Grid, 30 * Grid);
+            Touch(ws, Android.Views.MotionEventActions.Up, 30 * Grid, 30 * Grid);
+            Assert.False(ws.currentError.Visible);
+        }
+
         static void Touch(Worksheet ws, Android.Views.MotionEventActions action, int x, int y)
         {
             ws.OnTouchEvent(Android.Views.MotionEvent.Obtain(0, 0, action, x, y, Android.Views.MetaKeyStates.None));
