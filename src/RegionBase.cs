@@ -269,14 +269,16 @@ namespace TalviMex.Control
         }
 
         /// <summary>
-        /// Hands a line to the owner, which draws it above all regions.
+        /// Hands a line, given relative to e.ClipRectangle, to the owner in drawing coordinates;
+        /// the worksheet draws such lines above all regions. Without an owner it is drawn here.
         /// </summary>
         public void CustomLineDrawing(PaintEventArgs e, Pen pen, int x1, int y1, int x2, int y2)
         {
+            int x = e.ClipRectangle.X, y = e.ClipRectangle.Y;
             if (this.DrawCustomLine != null)
-                this.DrawCustomLine(e, pen, x1, y1, x2, y2);
+                this.DrawCustomLine(e, pen, x + x1, y + y1, x + x2, y + y2);
             else
-                e.Graphics.DrawLine(pen, e.ClipRectangle.X + x1, e.ClipRectangle.Y + y1, e.ClipRectangle.X + x2, e.ClipRectangle.Y + y2);
+                e.Graphics.DrawLine(pen, x + x1, y + y1, x + x2, y + y2);
         }
 
         /// <summary>
