@@ -28,7 +28,7 @@ namespace TalviMex.Example
     ///   menu NAME              runs a plug-in menu item or a context menu item of the current region
     ///   evaluate               evaluates the whole worksheet and waits
     ///   save FILE / open FILE / clear
-    ///   collapse I / expand I  collapses or expands the area listed as I
+    ///   collapse / expand      collapses or expands the current area
     ///   lock PW / unlock PW    locks or unlocks the current or selected areas
     ///   password PW            the password the host answers when the control asks for one
     ///   font N / color text|back NAME / border   formats the current or selected regions
@@ -172,7 +172,7 @@ namespace TalviMex.Example
                     break;
                 case "collapse":
                 case "expand":
-                    ((AreaRegion)Regions()[Int(words[1])]).Collapse(words[0] == "collapse");
+                    ((AreaRegion)sheet.CurrentRegion).Collapse(words[0] == "collapse");
                     break;
                 case "lock":
                     sheet.LockRegion(rest);
@@ -238,7 +238,8 @@ namespace TalviMex.Example
         static void List()
         {
             List<RegionBase> regions = Regions();
-            output.WriteLine("{0} region(s)", regions.Count);
+            output.WriteLine("{0} region(s), current {1}, pointer {2},{3}", regions.Count,
+                regions.IndexOf(sheet.CurrentRegion), sheet.Pointer.Location.X, sheet.Pointer.Location.Y);
             for (int i = 0; i < regions.Count; i++)
             {
                 RegionBase r = regions[i];
@@ -251,9 +252,11 @@ namespace TalviMex.Example
                     text += " | answer " + TermsConverter.ToString(math.Answer.Terms);
                 if (evaluable != null && !string.IsNullOrEmpty(evaluable.ErrorText))
                     text += " | error " + evaluable.ErrorText;
+                if (evaluable != null && !evaluable.Evaluable)
+                    text += " | not evaluable";
                 var area = r as AreaRegion;
                 if (area != null)
-                    text += area.Collapsed ? " | collapsed" : " | expanded";
+                    text += (area.Collapsed ? " | collapsed" : " | expanded") + (string.IsNullOrEmpty(area.Password) ? "" : " | locked");
                 output.WriteLine(text);
             }
         }
@@ -316,13 +319,14 @@ namespace TalviMex.Example
         {
             // The whole worksheet: the view is laid out tall enough for every region while drawing.
             Rectangle bounds = sheet.GetRegionsBounds(false);
-            int width = System.Math.Max(ViewWidth, bounds.Right + 20), height = System.Math.Max(ViewHeight, bounds.Bottom + 20);
+            int oldWidth = sheet.Width, oldHeight = sheet.Height;
+            int width = System.Math.Max(oldWidth, bounds.Right + 20), height = System.Math.Max(oldHeight, bounds.Bottom + 20);
             sheet.Layout(0, 0, width, height);
             Bitmap bitmap = Bitmap.CreateBitmap(width, height, Bitmap.Config.Argb8888);
             sheet.Draw(new Canvas(bitmap));
             using (var stream = File.Create(file))
                 bitmap.Compress(Bitmap.CompressFormat.Png, 100, stream);
-            sheet.Layout(0, 0, ViewWidth, ViewHeight);
+            sheet.Layout(0, 0, oldWidth, oldHeight);
         }
 
         // ---------------------------------------------------------------- input, as Android delivers it

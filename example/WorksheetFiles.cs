@@ -122,7 +122,8 @@ namespace TalviMex.Example
                         yield return new Term(text, TermType.Function, args);
                         break;
                     case "bracket":
-                        yield return new Term(text, TermType.Bracket, 0);
+                        // A bracket holds the one operand before it.
+                        yield return new Term(text, TermType.Bracket, 1);
                         break;
                     default:
                         yield return new Term(text, TermType.Operand, 0);

@@ -34,8 +34,9 @@ namespace TalviMex.Control.Tests
             Assert.Contains("x:2", lists[0]);
             Assert.Matches(@"x\+3=5.* answer 5\n", lists[0]);
             Assert.DoesNotContain("| error", lists[0]);
-            Assert.Equal("0 region(s)", lists[1].Trim());
-            Assert.Equal(lists[0].Trim(), lists[2].Trim());
+            Assert.StartsWith("0 region(s)", lists[1]);
+            // The regions are listed the same (the header line also shows the pointer).
+            Assert.Equal(lists[0].Substring(lists[0].IndexOf('\n')).Trim(), lists[2].Substring(lists[2].IndexOf('\n')).Trim());
         }
     }
 }
