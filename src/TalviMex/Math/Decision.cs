@@ -55,7 +55,7 @@ namespace TalviMex.Math
             int[] counts;
             PluginInfo plugin;
             TermInfo info;
-            return Calc.BuiltIn.TryGetValue(s, out counts) && (counts[0] < 0 || Array.IndexOf(counts, term.ArgsCount) >= 0) ||
+            return Calc.BuiltIn.TryGetValue(s, out counts) && (counts[0] < 0 || term.ArgsCount < 0 || Array.IndexOf(counts, term.ArgsCount) >= 0) ||
                    Decision.dataFast.Contains(null, term, out plugin, out info, true) ||
                    Decision.dataLegacy.Contains(null, term, out plugin, out info, true);
         }
@@ -76,8 +76,8 @@ namespace TalviMex.Math
         HashSet<string> Visible()
         {
             var r = new HashSet<string>();
-            foreach (var d in definitions)
-                r.Add(d.Name.Text + "(" + d.Name.ArgsCount);
+            for (int i = definitions.Count - 1; i >= 0; i--)
+                r.Add(definitions[i].Name.Text + "(" + definitions[i].Name.ArgsCount);
             return r;
         }
 
