@@ -339,9 +339,30 @@ namespace TalviMex.Example
 
         static void Key(Keycode code, MetaKeyStates meta)
         {
-            clock += 50;
-            sheet.OnKeyDown(code, new KeyEvent(clock, clock, KeyEventActions.Down, code, 0, meta));
-            sheet.OnKeyUp(code, new KeyEvent(clock, clock, KeyEventActions.Up, code, 0, meta));
+            // As a keyboard sends them: the modifier keys go down first and come up last.
+            var modifiers = new[] { MetaKeyStates.CtrlOn, MetaKeyStates.ShiftOn, MetaKeyStates.AltOn }.Where(m => (meta & m) != 0).ToArray();
+            MetaKeyStates held = 0;
+            foreach (MetaKeyStates m in modifiers)
+                Send(true, ModifierKey(m), held |= m);
+            Send(true, code, meta);
+            Send(false, code, meta);
+            foreach (MetaKeyStates m in modifiers.Reverse())
+                Send(false, ModifierKey(m), held &= ~m);
+        }
+
+        static Keycode ModifierKey(MetaKeyStates m)
+        {
+            return m == MetaKeyStates.CtrlOn ? Keycode.CtrlLeft : m == MetaKeyStates.ShiftOn ? Keycode.ShiftLeft : Keycode.AltLeft;
+        }
+
+        static void Send(bool down, Keycode code, MetaKeyStates meta)
+        {
+            clock += 20;
+            var e = new KeyEvent(clock, clock, down ? KeyEventActions.Down : KeyEventActions.Up, code, 0, meta);
+            if (down)
+                sheet.OnKeyDown(code, e);
+            else
+                sheet.OnKeyUp(code, e);
         }
 
         static void TypeChar(char c)

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace TalviMex.Control.Tests
 {
+    [Collection("GlobalPlugins")]
     public class ExampleTests
     {
         [Fact]
@@ -15,6 +16,9 @@ namespace TalviMex.Control.Tests
                 "click 20 20", "type x:2", "key Enter",
                 "click 20 80", "type x+3=", "key Enter", "evaluate", "list",
                 "save " + file, "clear", "list", "open " + file, "evaluate", "list");
+            // DataFiles lists the file plug-ins once, on first use; an earlier test may have made
+            // that list before the example registered its plug-in, so it is dropped.
+            typeof(DataFiles).GetField("handleFileTypesPlugins", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             var output = new StringWriter();
             try
             {
