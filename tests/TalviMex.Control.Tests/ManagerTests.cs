@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Drawing;
+using Android.Views;
 using TalviMex.Manager;
 using Xunit;
 using Bitmap = Android.Graphics.Bitmap;
@@ -129,6 +131,41 @@ namespace TalviMex.Control.Tests
                 for (int j = 0; j < 60 && !green; j++)
                     green = bitmap.GetPixel(i, j) == Color.DarkGreen.ToArgb();
             Assert.True(green);
+        }
+
+        static void Key(View view, Keycode code, MetaKeyStates meta = MetaKeyStates.None)
+        {
+            view.OnKeyDown(code, new KeyEvent(0, 0, KeyEventActions.Down, code, 0, meta));
+            view.OnKeyUp(code, new KeyEvent(0, 0, KeyEventActions.Up, code, 0, meta));
+        }
+
+        [Fact]
+        public void Worksheet_MovesItsPointerByAndroidTouchesAndKeys()
+        {
+            var sheet = new Worksheet(new Android.Content.Context(), new SessionProfile());
+            sheet.Layout(0, 0, 300, 200);
+            sheet.RequestFocus();
+            Assert.True(sheet.Focused);
+
+            sheet.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, 57, 43, 0));
+            sheet.OnTouchEvent(MotionEvent.Obtain(0, 10, MotionEventActions.Up, 57, 43, 0));
+            Point start = sheet.Pointer.Location;
+
+            Key(sheet, Keycode.DpadRight);
+            Key(sheet, Keycode.DpadDown);
+            Assert.Equal(new Point(start.X + 10, start.Y + 10), sheet.Pointer.Location);
+            // Enter moves down a line; Back (Del) moves up a line; Space steps right.
+            Key(sheet, Keycode.Enter);
+            Key(sheet, Keycode.Enter);
+            Key(sheet, Keycode.Del);
+            Key(sheet, Keycode.Space);
+            Assert.Equal(new Point(start.X + 20, start.Y + 20), sheet.Pointer.Location);
+            // Shift+Enter is a command on key down only, so it moves one line, not two.
+            Key(sheet, Keycode.Enter, MetaKeyStates.ShiftOn);
+            Assert.Equal(new Point(start.X + 20, start.Y + 30), sheet.Pointer.Location);
+            Assert.True(GlobalProfile.IsShiftKeyPressed);
+            Key(sheet, Keycode.ShiftLeft);
+            Assert.False(GlobalProfile.IsShiftKeyPressed);
         }
 
         [Fact]
