@@ -128,35 +128,49 @@ namespace TalviMex.Math.Symbolic
                 return false;
             long num = 0, den = 1;
             bool point = false;
-            try
+            foreach (char c in text)
             {
-                foreach (char c in text)
+                if (c == '.' && !point)
+                    point = true;
+                else if (c >= '0' && c <= '9' && num < 10000000000000)
                 {
-                    if (c == '.' && !point)
-                        point = true;
-                    else if (c >= '0' && c <= '9')
-                    {
-                        num = checked(num * 10 + (c - '0'));
-                        if (point)
-                            den = checked(den * 10);
-                    }
-                    else
-                        return ParseDouble(text, out n);
+                    num = num * 10 + (c - '0');
+                    if (point)
+                        den *= 10;
                 }
-            }
-            catch (OverflowException)
-            {
-                return ParseDouble(text, out n);
+                else
+                    return ParseDouble(text, out n);
             }
             n = new Num(num, den);
             return true;
         }
 
+        /// <summary>
+        /// A number with 15 digits or more (e.g. a value the numeric engine wrote) is taken as a
+        /// double, and as the fraction it rounds (denominator up to 10^6) if there is one.
+        /// </summary>
         static bool ParseDouble(string text, out Num n)
         {
             double d;
             bool ok = double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
             n = new Num(d);
+            double x = d, p0 = 0, q0 = 1, p1 = 1, q1 = 0;
+            for (int i = 0; i < 40 && q1 <= 1e6 && !double.IsInfinity(x); i++)
+            {
+                double a = System.Math.Floor(x), p = a * p1 + p0, q = a * q1 + q0;
+                if (q > 1e6 || System.Math.Abs(p) > 1e15)
+                    break;
+                if (System.Math.Abs(p / q - d) <= 5e-15 * System.Math.Abs(d))
+                {
+                    n = new Num((long)p, (long)q);
+                    break;
+                }
+                p0 = p1;
+                q0 = q1;
+                p1 = p;
+                q1 = q;
+                x = 1 / (x - a);
+            }
             return ok;
         }
 
