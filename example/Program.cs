@@ -23,6 +23,7 @@ namespace TalviMex.Example
     ///                          Insert, F1-F12, A-Z, 0-9, ".", "=", "\")
     ///   click X Y [N]          touches at X,Y (N taps: double click)
     ///   drag X1 Y1 X2 Y2       touches down at X1,Y1, moves and lifts at X2,Y2
+    ///   down X Y / move X Y / up X Y   one touch event
     ///   size W H / focus       lays the view out at W x H / gives it focus
     ///   insert COMMAND         Worksheet.Insert, as a toolbar does (UNDO, REDO, EXPAND, =/, ...)
     ///   menu NAME              runs a plug-in menu item or a context menu item of the current region
@@ -133,6 +134,11 @@ namespace TalviMex.Example
                         Touch(MotionEventActions.Down, Int(words[1]), Int(words[2]));
                         Touch(MotionEventActions.Up, Int(words[1]), Int(words[2]));
                     }
+                    break;
+                case "down":
+                case "move":
+                case "up":
+                    Touch(words[0] == "down" ? MotionEventActions.Down : words[0] == "up" ? MotionEventActions.Up : MotionEventActions.Move, Int(words[1]), Int(words[2]));
                     break;
                 case "drag":
                     int x1 = Int(words[1]), y1 = Int(words[2]), x2 = Int(words[3]), y2 = Int(words[4]);
@@ -252,6 +258,8 @@ namespace TalviMex.Example
                     text += " | answer " + TermsConverter.ToString(math.Answer.Terms);
                 if (evaluable != null && !string.IsNullOrEmpty(evaluable.ErrorText))
                     text += " | error " + evaluable.ErrorText;
+                if (r.Selected)
+                    text += " | selected";
                 if (evaluable != null && !evaluable.Evaluable)
                     text += " | not evaluable";
                 var area = r as AreaRegion;
