@@ -9,8 +9,8 @@ using TalviMex.Manager;
 namespace TalviMex.Example
 {
     /// <summary>
-    /// The host's worksheet-file plug-in for ".tmx": a "worksheet" element holding one element per
-    /// region, named by the region's tag. Each region writes and reads its own attributes
+    /// The host's worksheet-file plug-in for ".tmx": a "worksheet" element with the worksheet's
+    /// settings, holding one element per region, named by the region's tag. Each region writes and reads its own attributes
     /// (ToXml/FromXml); the terms of an evaluable region are written by its WriteMath and read
     /// back here from the "input", "result" and "contract" elements.
     /// </summary>
@@ -37,6 +37,15 @@ namespace TalviMex.Example
             var writer = new XmlTextWriter(stream, new UTF8Encoding(false)) { Formatting = Formatting.Indented };
             writer.WriteStartDocument();
             writer.WriteStartElement("worksheet");
+            writer.WriteAttributeString("id", context.Id.ToString());
+            writer.WriteAttributeString("revision", context.Revision.ToString());
+            writer.WriteAttributeString("status", context.worksheetStatus.ToString());
+            writer.WriteAttributeString("autoEvaluation", context.AutoEvaluation ? "true" : "false");
+            writer.WriteAttributeString("units", context.OutputUnitsSystem);
+            writer.WriteAttributeString("pageMode", context.PageModel.Mode.ToString());
+            writer.WriteAttributeString("shortcut", context.Shortcut);
+            writer.WriteAttributeString("home", context.homeFile);
+            writer.WriteAttributeString("back", context.backFile);
             while (regions.MoveNext())
             {
                 RegionBase region = regions.Current;
@@ -59,8 +68,26 @@ namespace TalviMex.Example
             if (document.DocumentElement == null || document.DocumentElement.Name != "worksheet")
                 return false;
 
+            XmlElement root = document.DocumentElement;
+            Guid id;
+            int revision;
+            PageModelViewMode mode;
+            if (Guid.TryParse(root.GetAttribute("id"), out id))
+                context.Id = id;
+            if (int.TryParse(root.GetAttribute("revision"), out revision))
+                context.Revision = revision;
+            Enum.TryParse(root.GetAttribute("status"), out context.worksheetStatus);
+            context.AutoEvaluation = root.GetAttribute("autoEvaluation") == "true";
+            if (root.HasAttribute("units"))
+                context.OutputUnitsSystem = root.GetAttribute("units");
+            if (Enum.TryParse(root.GetAttribute("pageMode"), out mode))
+                context.PageModel.Mode = mode;
+            context.Shortcut = root.GetAttribute("shortcut");
+            context.homeFile = root.GetAttribute("home");
+            context.backFile = root.GetAttribute("back");
+
             var parsing = new FileParsingContext(context.SessionProfile);
-            foreach (XmlNode node in document.DocumentElement.ChildNodes)
+            foreach (XmlNode node in root.ChildNodes)
             {
                 var element = node as XmlElement;
                 if (element == null)
