@@ -101,9 +101,10 @@ namespace TalviMex.Control
         /// </summary>
         public List<RegionBase> Regions { get; private set; }
         /// <summary>
-        /// True while the region belongs to a worksheet.
+        /// True while the region is in its worksheet's list. A region given a Parent before it is
+        /// created there (a pasted plug-in region, a tooltip) is not activated yet.
         /// </summary>
-        public bool IsActivated { get { return this.Parent != null; } }
+        public bool IsActivated { get { return this.Parent != null && this.Parent.GetRegionIndex(this) >= 0; } }
         /// <summary>
         /// The layout of a region in a read-only worksheet cannot be changed.
         /// </summary>
