@@ -97,6 +97,7 @@ namespace TalviMex.Control
                     if (!region.CheckEvaluability())
                         continue;
 
+                    // The debugger breaks before a region, so there is no entry to show yet.
                     if (context.BreakNext || context.HasBreakpoint(region))
                         context.RaiseDebugStart(store, null);
                     EvaluateRegion(region, store, sessionProfile, context);

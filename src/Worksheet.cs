@@ -2783,15 +2783,15 @@ namespace TalviMex.Control
             bool waitForSuccess = true;
 
             // evalThread is set to null by EvaluationOnEval when the run ends, which also ends
-            // this loop.
-            while (this.Status == WorksheetEditStatus.Calculation && this.evalThread != null && this.evalThread.IsAlive)
+            // this loop. It is read once per pass, as the worker may clear it at any time.
+            while (this.Status == WorksheetEditStatus.Calculation && this.evalThread is Thread thread && thread.IsAlive)
             {
                 if (waitForSuccess && this.evalWatch.ElapsedMilliseconds >= maxTimeMs)
                 {
                     waitForSuccess = false;
 
                     SetDebuggerMode(DebuggerMode.TerminateExecution);
-                    this.evalThread.Abort("Max evaluation time exceeded.");
+                    thread.Abort("Max evaluation time exceeded.");
                 }
 
                 Thread.Sleep(sleepTimeMs);
