@@ -73,5 +73,20 @@ namespace TalviMex.Control.Tests
             // x is free while differentiating and takes its value afterwards.
             Assert.Equal("27", Sym(Store("x 3 :,2,o"), "x 3 ^,2,o x diff,2,f"));
         }
+
+        [Fact]
+        public void LeftoverUnitsAvoidTheRequestedOnes()
+        {
+            // MathRegion's units display: SimplifyEx gives the names of the requested units, and
+            // the leftover (units / relation, in MItem algebra) gets a unit without them: 6 N in
+            // seconds is 6 W/m (not N/s) times s.
+            var store = Store();
+            foreach (var q in new[] { "6*'N=6*'W/'m@'s|6 'N *,2,o # 's", "6*'J=6*'W@'s|6 'J *,2,o # 's" })
+            {
+                var region = new MathRegion(new SessionProfile()) { Terms = T(q.Split('|')[1] + " @,2,o =,2,o") };
+                region.OnEvaluation(store);
+                Assert.Equal(q.Split('|')[0], TermsConverter.ToString(region.Terms));
+            }
+        }
     }
 }

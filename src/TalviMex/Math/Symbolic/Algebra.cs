@@ -1,3 +1,4 @@
+// Part of the symbolic stand-in (see Symbolic.cs): exact numbers and the sum-of-products normal form.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
