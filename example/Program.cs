@@ -36,6 +36,7 @@ namespace TalviMex.Example
     ///   answer decimals|threshold|zeros|fraction VALUE   formats the current region's answer
     ///   readonly on|off / view pages|list|canvas
     ///   png FILE               draws the whole worksheet to a PNG file
+    ///   tooltip I FILE         draws the tooltip of the region listed as I to a PNG file
     ///   list                   prints every region
     /// </summary>
     public static class Program
@@ -209,6 +210,14 @@ namespace TalviMex.Example
                     break;
                 case "png":
                     DrawToPng(rest);
+                    break;
+                case "tooltip":
+                    Bitmap tooltip = sheet.GetCurrentTooltip(sheet.GetRegionIndex(Regions()[Int(words[1])]));
+                    if (tooltip == null)
+                        output.WriteLine("no tooltip");
+                    else
+                        using (var stream = File.Create(words[2]))
+                            tooltip.Compress(Bitmap.CompressFormat.Png, 100, stream);
                     break;
                 case "list":
                     List();
