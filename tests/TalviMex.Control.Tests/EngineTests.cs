@@ -90,6 +90,7 @@ namespace TalviMex.Control.Tests
             Assert.Equal("5 a *", Texts(next.Shared.Last().Result.ToTermsList()));
             Decision.Preprocessing(Entry.CreateMeta(T("a 2 :,2,o")), next);
             Assert.Equal("10", Show(next, "z"));
+            Assert.Equal("5 2 *", Texts(Decision.Preprocessing(Entry.CreateMeta(T("z")), next).ToTermsList()));
         }
 
         [Fact]

@@ -228,8 +228,10 @@ namespace TalviMex.Math
             if (IsName(e) && !bound.Contains(e.Text))
             {
                 var d = store.Find(e.Text, 0);
+                // A definition kept as an expression gets the names defined since then, its own
+                // name excepted.
                 if (d != null)
-                    return d.Value != null ? Entry.Create(d.Value.obj.ExactTerms()) : d.Result;
+                    return d.Value != null ? Entry.Create(d.Value.obj.ExactTerms()) : Substitute(d.Result, store, new HashSet<string>(bound) { e.Text });
             }
             return Node(e, x => Substitute(x, store, bound));
         }
