@@ -136,14 +136,6 @@ namespace TalviMex.Math.Numeric
             return Algebra.Simplify(Algebra.Eval(a, null, false).Div(Algebra.Eval(b, null, false)));
         }
 
-        /// <summary>
-        /// a raised to the power b, simplified (units use it for "^" and sqrt).
-        /// </summary>
-        public static MItem Pow(MItem a, MItem b)
-        {
-            return Algebra.Simplify(Algebra.Eval(a, null, false).Pow(Algebra.Eval(b, null, false)));
-        }
-
         public static bool operator ==(MItem a, MItem b)
         {
             if (ReferenceEquals(a, b))
