@@ -206,7 +206,8 @@ namespace TalviMex.Control.Tests
 
             var ws = NewSheet();
             Type(ws, Grid, Grid, "x:2");
-            Type(ws, Grid, 4 * Grid, "x+3");
+            Type(ws, Grid, 4 * Grid, "x+3=");
+            Assert.True(ws.StartEvaluationAndWait(0, int.MaxValue, true, 10000));
             ws.Params.AutoEvaluation = true;
             ws.Params.OutputUnitsSystem = "test units";
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".tms");
@@ -227,7 +228,7 @@ namespace TalviMex.Control.Tests
                 Assert.Equal(1, sheetFiles.Opened);
                 Assert.Equal(0, otherFiles.Opened + otherFiles.Saved);
                 var regions = Walk(opened.GetRegionsEnumerator()).Cast<MathRegion>().ToArray();
-                Assert.Equal(new[] { "x 2 :", "x 3 +" }, regions.Select(Text));
+                Assert.Equal(new[] { "x 2 :", "x 3 + 5 # @ =" }, regions.Select(Text));
                 Assert.Equal(4 * Grid, regions[1].Location.Y);
                 Assert.True(opened.Params.AutoEvaluation);
                 Assert.Equal("test units", opened.Params.OutputUnitsSystem);
@@ -239,6 +240,10 @@ namespace TalviMex.Control.Tests
                 Assert.True(opened.History.IsSaved);
                 opened.Insert("UNDO");
                 Assert.Equal(2, Walk(opened.GetRegionsEnumerator()).Count);
+
+                // Worksheet.Test opens the file, evaluates it again and finds the same answers.
+                string log;
+                Assert.True(Worksheet.Test(NewSheet(), file, 10000, out log), log);
 
                 // No plug-in saves this extension: failure, reported through completion.
                 var unknown = new FileContext(ws.SessionProfile, file + ".none");
