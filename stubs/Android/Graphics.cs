@@ -163,7 +163,6 @@ namespace Android.Graphics
 
         /// <summary>The distance above the baseline, negative as on Android.</summary>
         public float Ascent() { return -Metric((family, s) => family.GetCellAscent(s)); }
-        public float Descent() { return Metric((family, s) => family.GetCellDescent(s)); }
         public float FontSpacing { get { return Metric((family, s) => family.GetLineSpacing(s)); } }
 
         /// <summary>The advance width of the text.</summary>
@@ -190,9 +189,6 @@ namespace Android.Graphics
             this.g = SD.Graphics.FromImage(bitmap.Image);
             this.g.TextRenderingHint = SD.Text.TextRenderingHint.AntiAlias;
         }
-
-        public int Width { get { return this.bitmap.Width; } }
-        public int Height { get { return this.bitmap.Height; } }
 
         public int Save()
         {

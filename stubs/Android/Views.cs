@@ -117,10 +117,8 @@ namespace Android.Views
     {
         public View(Context context)
         {
-            this.Context = context;
         }
 
-        public Context Context { get; private set; }
         public int Left { get; private set; }
         public int Top { get; private set; }
         public int Right { get; private set; }

@@ -19,15 +19,11 @@ namespace TalviMex.Manager
         public AssemblyInfo(string title, string description, string author, Version version, Guid publicGuid)
         {
             this.Title = title;
-            this.Description = description;
-            this.Author = author;
             this.Version = version;
             this.PublicGuid = publicGuid;
         }
 
         public string Title { get; private set; }
-        public string Description { get; private set; }
-        public string Author { get; private set; }
         public Version Version { get; private set; }
         public Guid PublicGuid { get; private set; }
 
@@ -49,15 +45,12 @@ namespace TalviMex.Manager
         {
             this.Plugin = plugin;
             this.Info = info;
-            this.Path = path;
             this.Enabled = true;
         }
 
         public IPlugin Plugin { get; private set; }
         public AssemblyInfo Info { get; private set; }
-        /// <summary>The file the plug-in was loaded from; empty for a built-in one.</summary>
-        public string Path { get; private set; }
-        public bool Enabled { get; set; }
+        public bool Enabled { get; private set; }
     }
 
     public static class PluginsManager
