@@ -60,38 +60,58 @@ namespace TalviMex.Example
         public static void Run(TextReader script, TextWriter writer)
         {
             output = writer;
+            // The stand-in MessageBox writes to the trace listeners: the host shows its messages.
+            var messages = new MessageListener();
+            Trace.Listeners.Add(messages);
             try
             {
                 SetUpHost();
+                string line;
+                int number = 0;
+                while ((line = script.ReadLine()) != null)
+                {
+                    number++;
+                    line = line.Trim();
+                    if (line.Length == 0 || line.StartsWith("#"))
+                        continue;
+                    try
+                    {
+                        Step(line);
+                        WaitForEvaluation();
+                    }
+                    catch (Exception e)
+                    {
+                        Report("line " + number + ": " + line, e);
+                    }
+                }
             }
             catch (Exception e)
             {
                 Report("set-up", e);
-                return;
             }
-            string line;
-            int number = 0;
-            while ((line = script.ReadLine()) != null)
+            finally
             {
-                number++;
-                line = line.Trim();
-                if (line.Length == 0 || line.StartsWith("#"))
-                    continue;
-                try
-                {
-                    Step(line);
-                    WaitForEvaluation();
-                }
-                catch (Exception e)
-                {
-                    Report("line " + number + ": " + line, e);
-                }
+                Trace.Listeners.Remove(messages);
+            }
+        }
+
+        class MessageListener : TraceListener
+        {
+            public override void Write(string message)
+            {
+                output.Write(message);
+            }
+
+            public override void WriteLine(string message)
+            {
+                output.WriteLine("message: " + message);
             }
         }
 
         static void Report(string where, Exception e)
         {
-            for (; e.InnerException != null && e is TypeInitializationException; e = e.InnerException) { }
+            while (e is TypeInitializationException && e.InnerException != null)
+                e = e.InnerException;
             output.WriteLine("{0}: {1}: {2}", where, e.GetType().Name, e.Message);
             string frame = (e.StackTrace ?? string.Empty).Split('\n')[0].Trim();
             if (frame.Length > 0)
@@ -118,8 +138,8 @@ namespace TalviMex.Example
         static void Step(string line)
         {
             string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            string rest = line.Substring(words[0].Length).Trim();
-            switch (words[0].ToLowerInvariant())
+            string step = words[0].ToLowerInvariant(), rest = line.Substring(step.Length).Trim();
+            switch (step)
             {
                 case "type":
                     foreach (char c in rest)
@@ -139,7 +159,7 @@ namespace TalviMex.Example
                 case "down":
                 case "move":
                 case "up":
-                    Touch(words[0] == "down" ? MotionEventActions.Down : words[0] == "up" ? MotionEventActions.Up : MotionEventActions.Move, Int(words[1]), Int(words[2]));
+                    Touch(step == "down" ? MotionEventActions.Down : step == "up" ? MotionEventActions.Up : MotionEventActions.Move, Int(words[1]), Int(words[2]));
                     break;
                 case "drag":
                     int x1 = Int(words[1]), y1 = Int(words[2]), x2 = Int(words[3]), y2 = Int(words[4]);
@@ -167,11 +187,11 @@ namespace TalviMex.Example
                     break;
                 case "save":
                     using (var stream = File.Create(rest))
-                        if (!DataFiles.SaveFileType(stream, sheet, new FileContext(profile, System.IO.Path.GetFullPath(rest))))
+                        if (!DataFiles.SaveFileType(stream, sheet, FileContext(rest)))
                             output.WriteLine("not saved: " + rest);
                     break;
                 case "open":
-                    if (!sheet.Clear() || !DataFiles.OpenFileType(sheet, new FileContext(profile, System.IO.Path.GetFullPath(rest)) { SuppressUI = true }))
+                    if (!sheet.Clear() || !DataFiles.OpenFileType(sheet, FileContext(rest)))
                         output.WriteLine("not opened: " + rest);
                     break;
                 case "clear":
@@ -179,7 +199,7 @@ namespace TalviMex.Example
                     break;
                 case "collapse":
                 case "expand":
-                    ((AreaRegion)sheet.CurrentRegion).Collapse(words[0] == "collapse");
+                    ((AreaRegion)sheet.CurrentRegion).Collapse(step == "collapse");
                     break;
                 case "lock":
                     sheet.LockRegion(rest);
@@ -225,6 +245,13 @@ namespace TalviMex.Example
                 default:
                     throw new ArgumentException("unknown step");
             }
+        }
+
+        static FileContext FileContext(string file)
+        {
+            var context = new FileContext(profile, System.IO.Path.GetFullPath(file)) { SuppressUI = true };
+            context.ErrorOccured += (c, message) => output.WriteLine("file error: " + message);
+            return context;
         }
 
         static int Int(string s)
