@@ -151,6 +151,12 @@ namespace TalviMex.Manager
         {
             this.colors[index] = color;
         }
+
+        /// <summary>The default colour of a slot; new regions take slots 0 and 2 (Empty: none).</summary>
+        public Color GetColor(int index)
+        {
+            return this.colors[index];
+        }
     }
 
     /// <summary>The settings of one editing session: number formatting, separators, drawing and language.</summary>
