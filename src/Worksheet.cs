@@ -409,7 +409,7 @@ namespace TalviMex.Control
             while (spEnumerator.MoveNext())
             {
                 Rectangle bounds = spEnumerator.Current.Bounds;
-                if (bounds.Contains(new Point(spEnumerator.Current.Bounds.Left, Pointer.Location.Y + VerticalOffset)))
+                if (bounds.Contains(new Point(spEnumerator.Current.Bounds.Left, Pointer.Location.Y + CurrentContext.Offset.Y)))
                     return spEnumerator.Current.Index;
             }
 
