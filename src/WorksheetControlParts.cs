@@ -50,6 +50,16 @@ namespace TalviMex.Control
         }
 
         /// <summary>
+        /// OnPaint draws in unscaled worksheet units (it converts only the clip), so the canvas
+        /// is zoomed by ScaleFactor first.
+        /// </summary>
+        protected override void OnDraw(Android.Graphics.Canvas canvas)
+        {
+            canvas.Scale(this.ScaleFactor, this.ScaleFactor);
+            base.OnDraw(canvas);
+        }
+
+        /// <summary>
         /// The timer elapses on a pool thread, so the tick is passed to the UI thread when there
         /// is one.
         /// </summary>

@@ -203,6 +203,11 @@ namespace Android.Graphics
                     this.g.Restore(this.saved.Pop());
         }
 
+        public void Scale(float sx, float sy)
+        {
+            lock (this.bitmap.Image) this.g.ScaleTransform(sx, sy);
+        }
+
         public bool ClipRect(Rect rect)
         {
             lock (this.bitmap.Image)
