@@ -700,7 +700,7 @@ namespace TalviMex.Control
 
             if (regions[0] is RegionTranslatable ||
                 (regions[0] is RegionEvaluable && ((RegionEvaluable)regions[0]).ShowDescription) ||
-                regions[0] is AreaRegion)
+                (regions[0] is AreaRegion && ((AreaRegion)regions[0]).LabelRegion != null))
             {
                 MenuButton selectLanguageButton = new MenuButton(this.SessionProfile.CurrentLanguage.StringsGUI[204]);
                 selectLanguageButton.Name = "translatable_selectlanguage";
@@ -1072,7 +1072,7 @@ namespace TalviMex.Control
         {
             var enumerator = this.GetRegionsEnumeratorInternal();
             while (enumerator.MoveNext())
-                if (enumerator.Current is RegionTranslatable || (enumerator.Current is RegionEvaluable && ((RegionEvaluable)enumerator.Current).ShowDescription) || enumerator.Current is AreaRegion)
+                if (enumerator.Current is RegionTranslatable || (enumerator.Current is RegionEvaluable && ((RegionEvaluable)enumerator.Current).ShowDescription) || (enumerator.Current is AreaRegion && ((AreaRegion)enumerator.Current).LabelRegion != null))
                 {
                     RegionTranslatable tr;
                     if (enumerator.Current is RegionEvaluable && ((RegionEvaluable)enumerator.Current).ShowDescription)
