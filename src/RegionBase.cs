@@ -343,7 +343,11 @@ namespace TalviMex.Control
         }
 
         public virtual void OnCommandSend(string value) { }
-        public virtual void OnMouseDown(MouseEventArgs e) { }
+        /// <summary>
+        /// A press focuses the region, as AreaRegion does itself; the worksheet passes presses
+        /// without Ctrl only.
+        /// </summary>
+        public virtual void OnMouseDown(MouseEventArgs e) { this.Focused = true; }
         public virtual void OnMouseMove(MouseEventArgs e) { }
         public virtual void OnMouseUp(MouseEventArgs e) { }
         public virtual bool OnMouseWheel(MouseEventArgs e, int delta) { return false; }

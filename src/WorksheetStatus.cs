@@ -5,14 +5,11 @@ namespace TalviMex.Control
     /// </summary>
     public class CursorStatus
     {
-        /// <summary>
-        /// Only the constructor and the setter write this index; it is never read here.
-        /// </summary>
         private int regionIndex;
         /// <summary>
         /// Номер области в документе, где находится курсор
         /// </summary>
-        public int RegionIndex { set { regionIndex = value; } }
+        public int RegionIndex { get { return regionIndex; } set { regionIndex = value; } }
 
         /// <summary>
         /// Тип курсора
@@ -63,8 +60,7 @@ namespace TalviMex.Control
         public HistoryManager.StepType UnReDoStatus { get; set; }
 
         /// <summary>
-        /// IsEdited and IsLocked can only be written; the stored flags are not exposed by this
-        /// class.
+        /// IsEdited can only be written; its stored flag is not exposed by this class.
         /// </summary>
         private bool edited;
         /// <summary>
@@ -76,7 +72,7 @@ namespace TalviMex.Control
         /// <summary>
         /// Защищен ли документ
         /// </summary>
-        public bool IsLocked { set { locked = value; } }
+        public bool IsLocked { get { return locked; } set { locked = value; } }
 
         /// <summary>
         /// Регион
