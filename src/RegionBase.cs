@@ -343,7 +343,12 @@ namespace TalviMex.Control
         }
 
         public virtual void OnCommandSend(string value) { }
-        public virtual void OnMouseDown(MouseEventArgs e) { }
+        /// <summary>A click inside the region focuses it (the worksheet only makes it current).</summary>
+        public virtual void OnMouseDown(MouseEventArgs e)
+        {
+            this.Focused = true;
+        }
+
         public virtual void OnMouseMove(MouseEventArgs e) { }
         public virtual void OnMouseUp(MouseEventArgs e) { }
         public virtual bool OnMouseWheel(MouseEventArgs e, int delta) { return false; }
