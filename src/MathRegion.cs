@@ -320,11 +320,13 @@ namespace TalviMex.Control
 		internal void StartRename()
 		{
 			Editor.StartRename(watch[0]);
+			rename = true;
 		}
 
 		internal void StopRename()
 		{
 			Editor.StopRename();
+			rename = false;
 		}
 
 		/// <summary>
