@@ -2818,7 +2818,7 @@ namespace TalviMex.Control
             if (this.evalThread == null)
                 return true;
 
-            if (this.evalContext.TerminateNext)
+            if (this.evalContext != null && this.evalContext.TerminateNext)
             {
                 if (this.evalThread == null || !this.evalThread.IsAlive)
                 {
@@ -2859,7 +2859,7 @@ namespace TalviMex.Control
 
         /// <summary>
         /// Runs on the evaluation thread. evalContext is created here, so it stays null until the
-        /// worker has started, and TryAbortEvaluation reads it.
+        /// worker has started; TryAbortEvaluation and SetDebuggerMode check it.
         /// </summary>
         void StartEvaluationWorker()
         {
