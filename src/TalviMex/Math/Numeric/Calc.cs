@@ -78,6 +78,8 @@ namespace TalviMex.Math.Numeric
 
         public TNumber Eval(Entry e)
         {
+            // An aborted run throws here, also inside a catch block where the abort waits.
+            WorkingThread.Verify();
             int n = Count(e);
             if (n == 0 && e.Type != TermType.Function)
                 return Operand(e);
