@@ -55,8 +55,8 @@ namespace TalviMex.Control
             this.Dependences = new List<AssemblyInfo>();
             this.DrawBase = true;
             this.ReadyToInvalidate = true;
-            this.textColor = sessionProfile.Drawing.GetColor(0);
-            this.backColor = sessionProfile.Drawing.GetColor(2).IsEmpty ? Color.Transparent : sessionProfile.Drawing.GetColor(2);
+            this.textColor = TalviMexColors.RegularText;
+            this.backColor = Color.Transparent;
             this.fontHeight = (int)sessionProfile.Drawing.FontSize;
             this.size = new Size(GlobalProfile.CanvasGridSize * 2, GlobalProfile.CanvasGridSize * 2);
             this.dblclick = new Timer { Interval = 500, AutoReset = false };
@@ -343,11 +343,12 @@ namespace TalviMex.Control
         }
 
         public virtual void OnCommandSend(string value) { }
-        /// <summary>
-        /// A press focuses the region, as AreaRegion does itself; the worksheet passes presses
-        /// without Ctrl only.
-        /// </summary>
-        public virtual void OnMouseDown(MouseEventArgs e) { this.Focused = true; }
+        /// <summary>A click inside the region focuses it (the worksheet only makes it current).</summary>
+        public virtual void OnMouseDown(MouseEventArgs e)
+        {
+            this.Focused = true;
+        }
+
         public virtual void OnMouseMove(MouseEventArgs e) { }
         public virtual void OnMouseUp(MouseEventArgs e) { }
         public virtual bool OnMouseWheel(MouseEventArgs e, int delta) { return false; }
