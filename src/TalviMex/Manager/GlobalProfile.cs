@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("TalviMex.Control.Tests")]
-
 namespace TalviMex.Manager
 {
     /// <summary>Settings shared by every worksheet of the application.</summary>
