@@ -5,25 +5,12 @@ using TalviMex.Manager;
 using TalviMex.Math;
 using TalviMex.Math.Numeric;
 using Xunit;
+using static TalviMex.Control.Tests.Helpers;
 
 namespace TalviMex.Control.Tests
 {
     public class EngineTests
     {
-        // Postfix terms from tokens "text" (operand) or "text,args,kind" (kind: o operator, f function).
-        static Term[] T(string postfix)
-        {
-            return postfix.Split(' ').Select(s =>
-            {
-                string[] p = s.Split(',');
-                if (p.Length == 1)
-                    return new Term(s, TermType.Operand, 0);
-                return new Term(p[0], p[2] == "o" ? TermType.Operator : TermType.Function, int.Parse(p[1]));
-            }).ToArray();
-        }
-
-        static string Texts(IEnumerable<Term> terms) => string.Join(" ", terms.Select(t => t.Text));
-
         static Store NewStore() => new Store(new SessionProfile());
 
         // As MathRegion.CalculationMath: the answer of Decision.NumericCalculation(Entry.CreateMeta(input)).

@@ -6,6 +6,7 @@ using System.Linq;
 using TalviMex.Manager;
 using TalviMex.Math;
 using Xunit;
+using static TalviMex.Control.Tests.Helpers;
 
 namespace TalviMex.Control.Tests
 {
@@ -77,8 +78,6 @@ namespace TalviMex.Control.Tests
             return (MathRegion)typed;
         }
 
-        static string Text(RegionEvaluable r) => string.Join(" ", r.Terms.Select(t => t.Text));
-
         static List<RegionBase> Walk(RegionsEnumerator e)
         {
             var list = new List<RegionBase>();
@@ -104,7 +103,7 @@ namespace TalviMex.Control.Tests
             Assert.Contains("y", bad.ErrorText);
             Assert.Equal(0, bad.ErrorTerm);
             Assert.Single(define.Values);
-            Assert.Equal("x 3 + 5 # @ =", Text(answer));
+            Assert.Equal("x 3 + 5 # @ =", Texts(answer.Terms));
 
             // A run from the last region replays the definitions kept above it and leaves those
             // regions alone.
@@ -228,7 +227,7 @@ namespace TalviMex.Control.Tests
                 Assert.Equal(1, sheetFiles.Opened);
                 Assert.Equal(0, otherFiles.Opened + otherFiles.Saved);
                 var regions = Walk(opened.GetRegionsEnumerator()).Cast<MathRegion>().ToArray();
-                Assert.Equal(new[] { "x 2 :", "x 3 + 5 # @ =" }, regions.Select(Text));
+                Assert.Equal(new[] { "x 2 :", "x 3 + 5 # @ =" }, regions.Select(r => Texts(r.Terms)));
                 Assert.Equal(4 * Grid, regions[1].Location.Y);
                 Assert.True(opened.Params.AutoEvaluation);
                 Assert.Equal("test units", opened.Params.OutputUnitsSystem);

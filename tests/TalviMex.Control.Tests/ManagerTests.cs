@@ -3,6 +3,7 @@ using System.Drawing;
 using Android.Views;
 using TalviMex.Manager;
 using Xunit;
+using static TalviMex.Control.Tests.Helpers;
 using Bitmap = Android.Graphics.Bitmap;
 using Brush = TalviMex.Manager.Brush;
 using Font = TalviMex.Manager.Font;
@@ -17,26 +18,16 @@ namespace TalviMex.Control.Tests
 {
     public class ManagerTests
     {
-        static PaintContext NewPaintContext(SessionProfile profile, Bitmap bitmap)
+        static PaintContext NewPaintContext(SessionProfile profile, Bitmap bitmap, int width, int height)
         {
             var context = new PaintContext(profile, new Brush[] { new SolidBrush(Color.Red) }, new Pen[] { new Pen(Color.Blue) }, null)
             {
                 Graphics = Graphics.FromImage(bitmap),
-                ClipRectangle = new Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                ClipRectangle = new Rectangle(0, 0, width, height),
                 TextColor = TalviMexColors.RegularText,
             };
             context.NormalFont = new Font(FontFamily.GenericMonospace, 20, FontStyle.Regular, GraphicsUnit.Pixel);
             return context;
-        }
-
-        static int CountChangedPixels(Bitmap bitmap)
-        {
-            int changed = 0;
-            for (int x = 0; x < bitmap.Width; x++)
-                for (int y = 0; y < bitmap.Height; y++)
-                    if (bitmap.GetPixel(x, y) != Color.White.ToArgb())
-                        changed++;
-            return changed;
         }
 
         [Fact]
@@ -64,7 +55,7 @@ namespace TalviMex.Control.Tests
         public void PaintContext_MeasuresOperatorsAndTextWithTheProfileFonts()
         {
             var profile = new SessionProfile();
-            var context = NewPaintContext(profile, BitmapUtility.CreateBitmap(1, 1));
+            var context = NewPaintContext(profile, BitmapUtility.CreateBitmap(1, 1), 1, 1);
 
             string glyph;
             SizeF plus, small;
@@ -92,18 +83,18 @@ namespace TalviMex.Control.Tests
         {
             var profile = new SessionProfile();
             Bitmap bitmap = BitmapUtility.CreateBitmap(60, 40);
-            var context = NewPaintContext(profile, bitmap);
+            var context = NewPaintContext(profile, bitmap, 60, 40);
             context.Graphics.Clear(Color.White);
-            Assert.Equal(0, CountChangedPixels(bitmap));
+            Assert.Equal(0, Inked(bitmap));
 
             context.DrawOperator("=", 5, 5, Point.Empty, 30, 0, false);
-            int afterOperator = CountChangedPixels(bitmap);
+            int afterOperator = Inked(bitmap);
             Assert.True(afterOperator > 5);
 
             var mem = new DrawMemory("x", TermType.Operand) { Location = new Point(30, 0) };
             context.CustomParenthesisDrawing(20, FontStyle.Regular, 0, 0, 0, mem, 30, "(");
-            Assert.True(CountChangedPixels(bitmap) > afterOperator + 10);
-            Assert.Equal(Color.Blue.ToArgb(), bitmap.GetPixel(32, 15));
+            Assert.True(Inked(bitmap) > afterOperator + 10);
+            Assert.Equal(Color.Blue.ToArgb(), Image(bitmap).GetPixel(32, 15).ToArgb());
         }
 
         [Fact]
@@ -111,7 +102,7 @@ namespace TalviMex.Control.Tests
         {
             var profile = new SessionProfile();
             Bitmap bitmap = BitmapUtility.CreateBitmap(120, 60);
-            var context = NewPaintContext(profile, bitmap);
+            var context = NewPaintContext(profile, bitmap, 120, 60);
 
             SizeF x = context.MeasureTerm(new DrawMemory("x", TermType.Operand), "x", false, -1);
             SizeF xyz = context.MeasureTerm(new DrawMemory("xyz", TermType.Operand), "xyz", false, -1);
@@ -125,11 +116,12 @@ namespace TalviMex.Control.Tests
             context.Graphics.Clear(Color.White);
             var text = new DrawMemory("\"ab\"", TermType.Operand) { Location = new Point(5, 5) };
             context.DrawTerm(text, "ab", 0, 0, 0, false);
-            Assert.True(CountChangedPixels(bitmap) > 20);
+            Assert.True(Inked(bitmap) > 20);
+            var image = Image(bitmap);
             bool green = false;
             for (int i = 0; i < 120 && !green; i++)
                 for (int j = 0; j < 60 && !green; j++)
-                    green = bitmap.GetPixel(i, j) == Color.DarkGreen.ToArgb();
+                    green = image.GetPixel(i, j).ToArgb() == Color.DarkGreen.ToArgb();
             Assert.True(green);
         }
 

@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Linq;
 using TalviMex.Manager;
 using Xunit;
+using static TalviMex.Control.Tests.Helpers;
 
 namespace TalviMex.Control.Tests
 {
@@ -18,24 +19,11 @@ namespace TalviMex.Control.Tests
             return region;
         }
 
-        static string Texts(Term[] terms) => string.Join(" ", terms.Select(t => t.Text));
-
         static void Click(RegionBase region, int x, int y)
         {
             var e = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
             region.OnMouseDown(e);
             region.OnMouseUp(e);
-        }
-
-        static int InkedPixels(RegionBase region)
-        {
-            var bmp = region.DrawToBitmap();
-            int count = 0;
-            for (int x = 0; x < bmp.Width; x++)
-                for (int y = 0; y < bmp.Height; y++)
-                    if (bmp.GetPixel(x, y) != Color.White.ToArgb())
-                        count++;
-            return count;
         }
 
         [Fact]
@@ -79,7 +67,7 @@ namespace TalviMex.Control.Tests
         public void PaintedRegionShowsItsText()
         {
             MathRegion sum = Type("2", "+", "3", "*", "4", "\r"), two = Type("2", "\r");
-            int inkSum = InkedPixels(sum), inkTwo = InkedPixels(two);
+            int inkSum = Inked(sum.DrawToBitmap()), inkTwo = Inked(two.DrawToBitmap());
             Assert.True(inkTwo > 10);
             Assert.True(inkSum > 2 * inkTwo);
         }

@@ -2,22 +2,12 @@ using System.Linq;
 using TalviMex.Manager;
 using TalviMex.Math;
 using Xunit;
+using static TalviMex.Control.Tests.Helpers;
 
 namespace TalviMex.Control.Tests
 {
     public class SymbolicTests
     {
-        // Postfix terms from tokens "text" or "text,args,kind" (kind: o operator, f function, b bracket).
-        static Term[] T(string postfix)
-        {
-            return postfix.Split(' ').Select(s =>
-            {
-                string[] p = s.Split(',');
-                return p.Length == 1 ? new Term(s, TermType.Operand, 0)
-                    : new Term(p[0], p[2] == "o" ? TermType.Operator : p[2] == "f" ? TermType.Function : TermType.Bracket, int.Parse(p[1]));
-            }).ToArray();
-        }
-
         // A store with the definitions made as MathRegion.Definitions makes them.
         static Store Store(params string[] definitions)
         {

@@ -2,26 +2,12 @@ using System.Collections.Generic;
 using System.Linq;
 using TalviMex.Manager;
 using Xunit;
+using static TalviMex.Control.Tests.Helpers;
 
 namespace TalviMex.Control.Tests
 {
     public class TermModelTests
     {
-        // Builds postfix terms from "text" tokens ("text,args,kind"; kind: o operator, f function, b bracket).
-        static Term[] T(string postfix)
-        {
-            return postfix.Split(' ').Select(s =>
-            {
-                string[] p = s.Split(',');
-                if (p.Length == 1)
-                    return new Term(s, TermType.Operand, 0);
-                TermType type = p[2] == "o" ? TermType.Operator : p[2] == "f" ? TermType.Function : TermType.Bracket;
-                return new Term(p[0], type, int.Parse(p[1]));
-            }).ToArray();
-        }
-
-        static string Texts(IEnumerable<Term> terms) => string.Join(" ", terms.Select(t => t.Text));
-
         [Fact]
         public void BreakEquationRegroupsLongSumAtCursor()
         {
