@@ -99,15 +99,6 @@ namespace TalviMex.Control
                 this.ErrorOccured(this, message);
         }
 
-        /// <summary>
-        /// Raised by a plugin when the file needs plugins that are not installed.
-        /// </summary>
-        public void RaisePluginsRequested()
-        {
-            if (this.PluginsRequested != null)
-                this.PluginsRequested(this);
-        }
-
         public event TalviMex.Manager.ErrorOccuredEventHandler ErrorOccured;
         public event PluginsRequestEventHandler PluginsRequested;
     }

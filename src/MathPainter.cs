@@ -398,7 +398,7 @@ namespace TalviMex.Control
                 case KFunc:
                     {
                         SizeF z = context.MeasureTerm(m, m.Text, true, -1);
-                        caret[i] = Carets(context, m, s);
+                        caret[i] = Carets(context, m);
                         if (kind[i] == KOperand)
                         {
                             Row(i, new[] { -1 }, (int)z.Width, (int)z.Height);
@@ -586,7 +586,7 @@ namespace TalviMex.Control
         /// The x of each cursor place in a shown name, from before its first text part to after
         /// its last, measured from the glyph's left side.
         /// </summary>
-        int[] Carets(PaintContext context, DrawMemory m, float s)
+        int[] Carets(PaintContext context, DrawMemory m)
         {
             int real;
             List<string> parts = GlobalProfile.SplitUnicodeText(profile, m.Text, out real);

@@ -65,14 +65,6 @@ namespace Android.Graphics
             return new Bitmap(width, height);
         }
 
-        public int Width { get { return this.Image.Width; } }
-        public int Height { get { return this.Image.Height; } }
-
-        public int GetPixel(int x, int y)
-        {
-            lock (this.Image) return this.Image.GetPixel(x, y).ToArgb();
-        }
-
         /// <summary>Writes the bitmap to the stream; PNG is the one format here.</summary>
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {

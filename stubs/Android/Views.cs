@@ -23,7 +23,7 @@ namespace Android.Views
     public enum KeyEventActions { Down = 0, Up = 1, Multiple = 2 }
 
     [Flags]
-    public enum KeyEventFlags { SoftKeyboard = 2 }
+    public enum KeyEventFlags { }
 
     public class KeyEvent
     {
@@ -34,10 +34,6 @@ namespace Android.Views
             Keycode.Comma, Keycode.Period, Keycode.Grave, Keycode.Minus, Keycode.Equals, Keycode.LeftBracket,
             Keycode.RightBracket, Keycode.Backslash, Keycode.Semicolon, Keycode.Apostrophe, Keycode.Slash,
         };
-
-        public KeyEvent(KeyEventActions action, Keycode code) : this(0, 0, action, code, 0, MetaKeyStates.None)
-        {
-        }
 
         public KeyEvent(long downTime, long eventTime, KeyEventActions action, Keycode code, int repeat, MetaKeyStates metaState)
         {
@@ -100,10 +96,9 @@ namespace Android.Views
 
         public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, float x, float y, MetaKeyStates metaState)
         {
-            return new MotionEvent { DownTime = downTime, EventTime = eventTime, Action = action, x = x, y = y, MetaState = metaState };
+            return new MotionEvent { EventTime = eventTime, Action = action, x = x, y = y, MetaState = metaState };
         }
 
-        public long DownTime { get; private set; }
         public long EventTime { get; private set; }
         public MotionEventActions Action { get; private set; }
         public MetaKeyStates MetaState { get; private set; }

@@ -80,10 +80,6 @@ namespace TalviMex.Math.Symbolic
                 }
             return new Num(a.Value * b.Value);
         }
-        public Num Reciprocal()
-        {
-            return Exact && N != 0 ? new Num(D, N) : new Num(1 / Value);
-        }
 
         /// <summary>
         /// b^e; false when both are exact and the power is not (e.g. 2^(1/2)).
