@@ -24,7 +24,8 @@ namespace TalviMex.Control {
 			if (!Activated)
 				return false;
 
-			return false;
+			// No list is shown, so the request for one (Ctrl+Space) is consumed, not typed.
+			return value == "AUTOCOMPLETION";
 		}
 
 		public void ScrollChanged(int xBar, int yBar) {
