@@ -15,7 +15,6 @@ namespace TalviMex.Control
     {
         readonly SessionProfile sessionProfile;
         readonly WorksheetParams parameters;
-        readonly List<Term> breakpoints = new List<Term>();
 
         public EvaluationContext(SessionProfile sessionProfile, WorksheetParams parameters)
         {
@@ -27,22 +26,19 @@ namespace TalviMex.Control
         public bool TerminateNext { get; set; }
 
         /// <summary>
-        /// Breakpoints are keyed by the term object, as RegionEvaluable.DebugTerms is.
+        /// Nothing to keep: the worksheet's toggle has already changed the region's DebugTerms,
+        /// which HasBreakpoint reads live.
         /// </summary>
         public void AddBreakpoint(Term term, bool value)
         {
-            lock (this.breakpoints)
-            {
-                this.breakpoints.RemoveAll(t => ReferenceEquals(t, term));
-                if (value)
-                    this.breakpoints.Add(term);
-            }
         }
 
+        /// <summary>
+        /// The region's own breakpoints count, whether toggled before or during the run.
+        /// </summary>
         internal bool HasBreakpoint(RegionEvaluable region)
         {
-            lock (this.breakpoints)
-                return this.breakpoints.Exists(t => region.DebugTerms.ContainsKey(t));
+            return region.DebugTerms.Count > 0;
         }
 
         public Store CreateStore()
