@@ -339,7 +339,10 @@ namespace TalviMex.Example
                 MenuButton button = Find(sheet.GetStaticContextMenuItems(new[] { sheet.CurrentRegion }), name);
                 if (button != null)
                 {
-                    button.Action(new MenuButtonArgs(sheet) { CurrentRegion = sheet.CurrentRegion, MenuButton = button });
+                    // As the sheet's own input does, in one transaction: the history step and the
+                    // evaluation request of the action are dropped outside one.
+                    using (sheet.History.CreateTransaction())
+                        button.Action(new MenuButtonArgs(sheet) { CurrentRegion = sheet.CurrentRegion, MenuButton = button });
                     return;
                 }
             }
