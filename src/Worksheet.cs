@@ -2588,7 +2588,7 @@ namespace TalviMex.Control
                     ((RegionEvaluable)region).Description.RemoveCurrentValue();
                     region.PrePainter();
                 }
-                else if (region is AreaRegion && ((AreaRegion)region).LabelRegion.IsEmpty())
+                else if (region is AreaRegion && ((AreaRegion)region).LabelRegion != null && ((AreaRegion)region).LabelRegion.IsEmpty())
                 {
                     ((AreaRegion)region).LabelRegion.RemoveCurrentValue();
                     region.PrePainter();
