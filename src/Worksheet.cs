@@ -1949,7 +1949,7 @@ namespace TalviMex.Control
 
             if (value == "SELECTALL" && !this.HasCurrentRegion)
                 this.SelectRegions(SelectionType.All);
-            else if (value == "INSERTSECTION" && !this.HasCurrentRegion)
+            else if (value == "AUTOCOMPLETION" || value == "INSERTSECTION")
             {
             }
             else if (value.StartsWith("ALIGNV"))
