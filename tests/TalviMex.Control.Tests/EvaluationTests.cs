@@ -66,8 +66,6 @@ namespace TalviMex.Control.Tests
             }
         }
 
-        static Worksheet NewSheet() => new Worksheet(new Android.Content.Context(), new SessionProfile());
-
         static MathRegion Type(Worksheet ws, int x, int y, string text)
         {
             ws.Pointer.Location = new Point(x, y);
@@ -76,14 +74,6 @@ namespace TalviMex.Control.Tests
             var typed = ws.CurrentRegion;
             ws.Insert("\r");
             return (MathRegion)typed;
-        }
-
-        static List<RegionBase> Walk(RegionsEnumerator e)
-        {
-            var list = new List<RegionBase>();
-            while (e.MoveNext())
-                list.Add(e.Current);
-            return list;
         }
 
         [Fact]

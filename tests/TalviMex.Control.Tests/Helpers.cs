@@ -23,6 +23,16 @@ namespace TalviMex.Control.Tests
 
         public static string Texts(IEnumerable<Term> terms) => string.Join(" ", terms.Select(t => t.Text));
 
+        public static Worksheet NewSheet() => new Worksheet(new Android.Content.Context(), new SessionProfile());
+
+        public static List<RegionBase> Walk(RegionsEnumerator e)
+        {
+            var list = new List<RegionBase>();
+            while (e.MoveNext())
+                list.Add(e.Current);
+            return list;
+        }
+
         // What the bitmap holds, read back through its PNG.
         public static System.Drawing.Bitmap Image(Bitmap bitmap)
         {

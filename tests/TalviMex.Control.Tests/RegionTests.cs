@@ -5,17 +5,13 @@ using System.Drawing;
 using System.Linq;
 using TalviMex.Manager;
 using Xunit;
+using static TalviMex.Control.Tests.Helpers;
 
 namespace TalviMex.Control.Tests
 {
     public class RegionTests
     {
         static readonly int Grid = GlobalProfile.CanvasGridSize;
-
-        static Worksheet NewSheet()
-        {
-            return new Worksheet(new Android.Content.Context(), new SessionProfile());
-        }
 
         static RegionBase Region(Worksheet ws, int x, int y)
         {
@@ -24,12 +20,9 @@ namespace TalviMex.Control.Tests
 
         static List<RegionBase> Visible(Worksheet ws)
         {
-            var list = new List<RegionBase>();
             var e = ws.GetRegionsEnumerator();
             e.FilterInvisible = true;
-            while (e.MoveNext())
-                list.Add(e.Current);
-            return list;
+            return Walk(e);
         }
 
         static Point[] Locations(Worksheet ws)
