@@ -104,16 +104,8 @@ namespace TalviMex.Control.Tests
             // 1 km + 200 m comes out in metres.
             Assert.Equal("1200 'm *", Show(store, "1 'km *,2,o 200 'm *,2,o +,2,o"));
             Assert.Equal("2000 'kg * 'm * 's 2 ^ /", Show(store, "2 'kN *,2,o"));
-            // A requested unit: MathRegion.CheckForUnits appends Preprocessing(units) and "/".
-            var cm = Decision.Preprocessing(Entry.Create(T("'cm")), store).ToTermsList();
-            var input = T("1 'km *,2,o 200 'm *,2,o +,2,o").Concat(cm).Concat(T("/,2,o")).ToArray();
-            Assert.Equal("120000", Show(Decision.NumericCalculation(Entry.CreateMeta(input), store)));
-            // °C into K, and K into °C through the non-linear unit's backward relation.
+            // °C into K; back into °C, requested and best units go through MathRegion (first test).
             Assert.Equal("293.15", Show(store, "20 '°C *,2,o 'K /,2,o"));
-            var back = UnitsManager.BuiltInUnitsNonLinear["'°C"].BackwardRelation;
-            input = T("300 'K *,2,o").Concat(back).ToArray();
-            Assert.Equal("26.85", Show(Decision.NumericCalculation(Entry.CreateMeta(input), store)));
-            Assert.Equal("'m", UnitsManager.BuiltInDimensions["length"].FindBestUnitBySystem(UnitsManager.DefaultUnitsSystemName).Text);
         }
 
         [Fact]

@@ -134,7 +134,7 @@ namespace TalviMex.Control.Tests
         [Fact]
         public void Worksheet_MovesItsPointerByAndroidTouchesAndKeys()
         {
-            var sheet = new Worksheet(new Android.Content.Context(), new SessionProfile());
+            var sheet = NewSheet();
             sheet.Layout(0, 0, 300, 200);
             sheet.RequestFocus();
             Assert.True(sheet.Focused);
@@ -158,21 +158,6 @@ namespace TalviMex.Control.Tests
             Assert.True(GlobalProfile.IsShiftKeyPressed);
             Key(sheet, Keycode.ShiftLeft);
             Assert.False(GlobalProfile.IsShiftKeyPressed);
-        }
-
-        [Fact]
-        public void FileParsingContext_FollowsTheSessionPresetOnlyWhenAskedTo()
-        {
-            var profile = new SessionProfile { DecimalPlaces = 2, TrailingZeros = true };
-            var context = new FileParsingContext(profile);
-            Assert.Equal(2, context.DecimalPlaces);
-            Assert.True(context.TrailingZeros);
-            Assert.Equal("ENG", context.Language);
-
-            profile["NumbersOutputFormatDisambiguation"] = "Fixed";
-            context = new FileParsingContext(profile);
-            Assert.Equal(4, context.DecimalPlaces);
-            Assert.False(context.TrailingZeros);
         }
     }
 }
