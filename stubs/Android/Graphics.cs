@@ -65,14 +65,6 @@ namespace Android.Graphics
             return new Bitmap(width, height);
         }
 
-        public int Width { get { return this.Image.Width; } }
-        public int Height { get { return this.Image.Height; } }
-
-        public int GetPixel(int x, int y)
-        {
-            lock (this.Image) return this.Image.GetPixel(x, y).ToArgb();
-        }
-
         /// <summary>Writes the bitmap to the stream; PNG is the one format here.</summary>
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {
@@ -201,6 +193,11 @@ namespace Android.Graphics
             lock (this.bitmap.Image)
                 while (this.saved.Count >= saveCount && this.saved.Count > 0)
                     this.g.Restore(this.saved.Pop());
+        }
+
+        public void Scale(float sx, float sy)
+        {
+            lock (this.bitmap.Image) this.g.ScaleTransform(sx, sy);
         }
 
         public bool ClipRect(Rect rect)

@@ -5,25 +5,12 @@ using TalviMex.Manager;
 using TalviMex.Math;
 using TalviMex.Math.Numeric;
 using Xunit;
+using static TalviMex.Control.Tests.Helpers;
 
 namespace TalviMex.Control.Tests
 {
     public class EngineTests
     {
-        // Postfix terms from tokens "text" (operand) or "text,args,kind" (kind: o operator, f function).
-        static Term[] T(string postfix)
-        {
-            return postfix.Split(' ').Select(s =>
-            {
-                string[] p = s.Split(',');
-                if (p.Length == 1)
-                    return new Term(s, TermType.Operand, 0);
-                return new Term(p[0], p[2] == "o" ? TermType.Operator : TermType.Function, int.Parse(p[1]));
-            }).ToArray();
-        }
-
-        static string Texts(IEnumerable<Term> terms) => string.Join(" ", terms.Select(t => t.Text));
-
         static Store NewStore() => new Store(new SessionProfile());
 
         // As MathRegion.CalculationMath: the answer of Decision.NumericCalculation(Entry.CreateMeta(input)).
@@ -117,16 +104,8 @@ namespace TalviMex.Control.Tests
             // 1 km + 200 m comes out in metres.
             Assert.Equal("1200 'm *", Show(store, "1 'km *,2,o 200 'm *,2,o +,2,o"));
             Assert.Equal("2000 'kg * 'm * 's 2 ^ /", Show(store, "2 'kN *,2,o"));
-            // A requested unit: MathRegion.CheckForUnits appends Preprocessing(units) and "/".
-            var cm = Decision.Preprocessing(Entry.Create(T("'cm")), store).ToTermsList();
-            var input = T("1 'km *,2,o 200 'm *,2,o +,2,o").Concat(cm).Concat(T("/,2,o")).ToArray();
-            Assert.Equal("120000", Show(Decision.NumericCalculation(Entry.CreateMeta(input), store)));
-            // °C into K, and K into °C through the non-linear unit's backward relation.
+            // °C into K; back into °C, requested and best units go through MathRegion (first test).
             Assert.Equal("293.15", Show(store, "20 '°C *,2,o 'K /,2,o"));
-            var back = UnitsManager.BuiltInUnitsNonLinear["'°C"].BackwardRelation;
-            input = T("300 'K *,2,o").Concat(back).ToArray();
-            Assert.Equal("26.85", Show(Decision.NumericCalculation(Entry.CreateMeta(input), store)));
-            Assert.Equal("'m", UnitsManager.BuiltInDimensions["length"].FindBestUnitBySystem(UnitsManager.DefaultUnitsSystemName).Text);
         }
 
         [Fact]
