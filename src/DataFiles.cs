@@ -325,7 +325,8 @@ namespace TalviMex.Control
                         Sheet.PagesOptions = Context.PagesOptions;
                         Sheet.Params.Id = Context.Id;
                         Sheet.Params.Revision = Context.Revision;
-                        Sheet.Params.AutoEvaluation = Context.AutoEvaluation;
+                        // AutoEvaluation stays the host's: Worksheet.Test turns it off so that
+                        // opening does not evaluate before it compares.
                         Sheet.Params.OutputUnitsSystem = Context.OutputUnitsSystem;
                         Sheet.Params.GeneratorVersion = Context.GeneratorVersion;
                         Sheet.Params.Title = Path.GetFileName(Context.FileName);

@@ -219,9 +219,7 @@ namespace TalviMex.Control.Tests
                 var regions = Walk(opened.GetRegionsEnumerator()).Cast<MathRegion>().ToArray();
                 Assert.Equal(new[] { "x 2 :", "x 3 + 5 # @ =" }, regions.Select(r => Texts(r.Terms)));
                 Assert.Equal(4 * Grid, regions[1].Location.Y);
-                Assert.True(opened.Params.AutoEvaluation);
                 Assert.Equal("test units", opened.Params.OutputUnitsSystem);
-                // With AutoEvaluation read from the file, the open starts an evaluation.
                 for (int i = 0; i < 500 && opened.IsInEvalution; i++)
                     System.Threading.Thread.Sleep(10);
                 Assert.False(opened.IsInEvalution);
