@@ -409,6 +409,9 @@ namespace TalviMex.Control
 
             if (this is RegionEvaluable && !((RegionEvaluable)this).evaluable)
                 writer.WriteAttributeString("evaluate", "false");
+            // The error is kept so that Worksheet.Test can compare it after evaluating again.
+            if (this is RegionEvaluable && ((RegionEvaluable)this).ErrorId != Errors.Unspecified)
+                writer.WriteAttributeString("error", ((RegionEvaluable)this).ErrorId.ToString());
         }
 
         /// <summary>
@@ -446,6 +449,9 @@ namespace TalviMex.Control
 
             if (this is RegionEvaluable)
                 ((RegionEvaluable)this).evaluable = evaluate;
+            Errors error;
+            if (this is RegionEvaluable && Enum.TryParse(reader.GetAttribute("error"), out error))
+                ((RegionEvaluable)this).ErrorId = error;
         }
 
         /// <summary>
