@@ -173,7 +173,7 @@ namespace TalviMex.Control.Tests
             var region = Region(ws, 2 * Grid, 4 * Grid);
             ws.CreateRegions(new[] { region }, false, LocationCorrectionMode.PreserveOriginal);
 
-            // A press on the region's edge picks it up; the drag needs the scroll bars (W7).
+            // A press on the region's edge picks it up; the drag needs the scroll bars.
             Touch(ws, Android.Views.MotionEventActions.Down, 2 * Grid + 1, 5 * Grid);
             Touch(ws, Android.Views.MotionEventActions.Move, 4 * Grid + 1, 7 * Grid);
             Touch(ws, Android.Views.MotionEventActions.Move, 6 * Grid + 1, 9 * Grid);
@@ -195,7 +195,7 @@ namespace TalviMex.Control.Tests
             Assert.True(ws.StartEvaluationAndWait());
             Assert.NotEmpty(((RegionEvaluable)region).ErrorText);
 
-            // Painting the focused region shows its error in the pop-up (W1).
+            // Painting the focused region shows its error in the pop-up.
             ws.Draw(new Android.Graphics.Canvas(Android.Graphics.Bitmap.CreateBitmap(600, 400, Android.Graphics.Bitmap.Config.Argb8888)));
             Assert.True(ws.currentError.Visible);
             Assert.Equal(((RegionEvaluable)region).ErrorText, ws.currentError.Text);

@@ -5,8 +5,6 @@ using System.Globalization;
 
 namespace TalviMex.Manager
 {
-
-    // ---------------------------------------------------------------- units
     /// <summary>
     /// The built-in units: the SI base units, the coherent derived units (one per dimension), a
     /// few scaled units, decimal prefixes on any of them, and °C/°F as non-linear units. Unit
@@ -210,6 +208,4 @@ namespace TalviMex.Manager
             return unit;
         }
     }
-
-    // ---------------------------------------------------------------- drawing
 }
