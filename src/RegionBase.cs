@@ -55,8 +55,8 @@ namespace TalviMex.Control
             this.Dependences = new List<AssemblyInfo>();
             this.DrawBase = true;
             this.ReadyToInvalidate = true;
-            this.textColor = TalviMexColors.RegularText;
-            this.backColor = Color.Transparent;
+            this.textColor = sessionProfile.Drawing.GetColor(0);
+            this.backColor = sessionProfile.Drawing.GetColor(2).IsEmpty ? Color.Transparent : sessionProfile.Drawing.GetColor(2);
             this.fontHeight = (int)sessionProfile.Drawing.FontSize;
             this.size = new Size(GlobalProfile.CanvasGridSize * 2, GlobalProfile.CanvasGridSize * 2);
             this.dblclick = new Timer { Interval = 500, AutoReset = false };
