@@ -16,10 +16,6 @@ namespace TalviMex.Control
 
         private static readonly Dictionary<string, object> data = new Dictionary<string, object>();
 
-        public ClipboardWorker()
-        {
-        }
-
         public bool ContainsAny
         {
             get { lock (data) return data.Count > 0; }
