@@ -24,8 +24,7 @@ namespace TalviMex.Control {
 			if (!Activated)
 				return false;
 
-			// No list is shown, so the request for one (Ctrl+Space) is consumed, not typed.
-			return value == "AUTOCOMPLETION";
+			return false;
 		}
 
 		public void ScrollChanged(int xBar, int yBar) {
