@@ -1,0 +1,107 @@
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using TalviMex.Manager;
+using Xunit;
+using Bitmap = Android.Graphics.Bitmap;
+
+namespace TalviMex.Control.Tests
+{
+    [Collection("GlobalPlugins")]
+    public class JobsBTests
+    {
+        // Runs an example script; a failing step shows as "line N: ...".
+        static string Run(params string[] steps)
+        {
+            typeof(DataFiles).GetField("handleFileTypesPlugins", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            var output = new StringWriter();
+            TalviMex.Example.Program.Run(new StringReader(string.Join("\n", steps)), output);
+            string text = output.ToString().Replace("\r", "");
+            Assert.DoesNotMatch(@"(?m)^line \d+:", text);
+            return text;
+        }
+
+        [Fact]
+        public void TestComparesTheStoredAnswersAndErrorsWithAFreshEvaluation()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "jobsb-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            try
+            {
+                // y= makes y:# whose evaluation ends in an error; the file keeps it.
+                Run("click 20 20", "type x:2", "key Enter", "click 20 80", "type x+3=", "key Enter",
+                    "click 20 140", "type y=", "key Enter", "evaluate", "save " + file);
+                string log;
+                Assert.True(Worksheet.Test(Helpers.NewSheet(), file, 10000, out log), log);
+
+                File.WriteAllText(file, File.ReadAllText(file).Replace(">5<", ">6<"));
+                Assert.False(Worksheet.Test(Helpers.NewSheet(), file, 10000, out log));
+                Assert.Contains("Expected: x+3=6@#, actual: x+3=5@#", log);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void FocusedAreaTakesKeysAndALockedOneOpensOnlyWithItsPassword()
+        {
+            string text = Run("click 20 100", "menu area_insert", "type a", "key Ctrl+Enter", "list", "key Ctrl+Enter", "list",
+                "lock pw", "password no", "expand", "password pw", "expand", "unlock pw", "list");
+            string[] lists = Regex.Split(text, @"(?m)^(?=\d+ region\(s\))").Where(s => s.Length > 0).ToArray();
+            Assert.Contains("0: area at 0,100 | collapsed\n", lists[0]);
+            Assert.Contains("0: area at 0,100 | expanded\n", lists[1]);
+            Assert.Contains("message: The password is not correct.", lists[1]);
+            Assert.Contains("0: area at 0,100 | expanded\n1: area at 0,130 | expanded\n", lists[2]);
+        }
+
+        [Fact]
+        public void NewRegionsTakeTheDefaultColour()
+        {
+            Worksheet ws = Helpers.NewSheet();
+            ws.SetRegionColor(Color.Green, 0);
+            ws.Insert("x");
+            Assert.Equal(Color.Green.ToArgb(), ws.CurrentRegion.TextColor.ToArgb());
+        }
+
+        [Fact]
+        public void PageViewFindsThePointersPageAndZoomScalesTheDrawing()
+        {
+            Worksheet ws = Helpers.NewSheet();
+            ws.Layout(0, 0, 400, 300);
+            ws.DrawGrid = false;
+            ws.UpdatePageModel(PageModelViewMode.DrawingPages);
+            ws.Pointer.Location = new Point(20, ws.PageModel.CanvasSize.Height + 300);
+            foreach (char c in "x:2\r")
+                ws.Insert(c.ToString());
+            Assert.Equal(1, ws.GetCurrentPageIndex());
+
+            ws = Helpers.NewSheet();
+            ws.Layout(0, 0, 400, 300);
+            ws.DrawGrid = false;
+            ws.Pointer.Location = new Point(80, 60);
+            foreach (char c in "x:2")
+                ws.Insert(c.ToString());
+            ws.Insert("\r");
+            // Dark (text) pixels right of x 150 and below y 100: none at scale 1.
+            int[] inked = new int[2];
+            for (int i = 0; i < 2; i++)
+            {
+                ws.ScaleFactor = i + 1;
+                Bitmap bitmap = Bitmap.CreateBitmap(400, 300, Bitmap.Config.Argb8888);
+                ws.Draw(new Android.Graphics.Canvas(bitmap));
+                using (var image = Helpers.Image(bitmap))
+                    for (int x = 150; x < 300; x++)
+                        for (int y = 100; y < 250; y++)
+                        {
+                            Color pixel = image.GetPixel(x, y);
+                            if (pixel.A > 0 && pixel.R + pixel.G + pixel.B < 300)
+                                inked[i]++;
+                        }
+            }
+            Assert.Equal(0, inked[0]);
+            Assert.True(inked[1] > 0);
+        }
+    }
+}
