@@ -46,6 +46,19 @@ namespace TalviMex.Example
             writer.WriteAttributeString("shortcut", context.Shortcut);
             writer.WriteAttributeString("home", context.homeFile);
             writer.WriteAttributeString("back", context.backFile);
+            // The document properties, one "meta" element per language.
+            foreach (WorksheetInfo info in context.MetaData.Values)
+            {
+                writer.WriteStartElement("meta");
+                writer.WriteAttributeString("lang", info.LanguageAbbr);
+                writer.WriteAttributeString("title", info.Title);
+                writer.WriteAttributeString("author", info.Author);
+                writer.WriteAttributeString("translator", info.Translator);
+                writer.WriteAttributeString("description", info.Description);
+                writer.WriteAttributeString("company", info.Company);
+                writer.WriteAttributeString("keywords", info.Keywords);
+                writer.WriteEndElement();
+            }
             while (regions.MoveNext())
             {
                 RegionBase region = regions.Current;
@@ -92,6 +105,16 @@ namespace TalviMex.Example
                 var element = node as XmlElement;
                 if (element == null)
                     continue;
+                if (element.Name == "meta")
+                {
+                    context.MetaData[element.GetAttribute("lang")] = new WorksheetInfo(element.GetAttribute("lang"))
+                    {
+                        Title = element.GetAttribute("title"), Author = element.GetAttribute("author"),
+                        Translator = element.GetAttribute("translator"), Description = element.GetAttribute("description"),
+                        Company = element.GetAttribute("company"), Keywords = element.GetAttribute("keywords")
+                    };
+                    continue;
+                }
 
                 RegionBase region;
                 if (!Worksheet.TryGetRegionByTagName(context.SessionProfile, element.Name, out region))
