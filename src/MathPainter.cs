@@ -91,11 +91,13 @@ namespace TalviMex.Control
         /// <summary>
         /// The operator that follows the cursor at the end of the given term: climbs while the
         /// subtree is the last argument of an operator. Brackets and functions stop the climb, and
-        /// a cursor inside a name has no operator after it; both give the term itself.
+        /// a cursor inside a name has no operator after it; both give the term itself. On the way
+        /// the cursor moves up to the whole operand the new operator takes: the parents that bind
+        /// at least as tightly as it ("^" only tighter ones), so "2*3" then "+" gives 2*3+#.
         /// </summary>
         public int FindParent2(SessionProfile sessionProfile, int index, Term ins, int[] watch)
         {
-            int real;
+            int real, q, p = MathMethods.Priority(ins.Text, sessionProfile.ArgumentsSeparator);
             if (!Valid(index) || terms[index].Type == TermType.Operand && watch[1] < GlobalProfile.SplitUnicodeText(sessionProfile, user[index].Text, out real).Count - 1)
                 return index;
             for (int i = index; parent[i] != i && terms[parent[i]].Type == TermType.Operator; i = parent[i])
@@ -103,6 +105,11 @@ namespace TalviMex.Control
                 int[] k = kids[parent[i]];
                 if (k[k.Length - 1] != i)
                     return parent[i];
+                if (watch[0] == i && ((q = MathMethods.Priority(terms[parent[i]].Text, sessionProfile.ArgumentsSeparator)) > p || q == p && ins.Text != "^"))
+                {
+                    watch[0] = parent[i];
+                    watch[1] = 0;
+                }
             }
             return index;
         }
