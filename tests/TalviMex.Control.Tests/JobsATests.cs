@@ -70,6 +70,17 @@ namespace TalviMex.Control.Tests
         }
 
         [Fact]
+        public void TypedOperatorTakesTheOperandThatBindsTighter()
+        {
+            var ws = Sheet("2*3+4", "\r", "RIGHT", "-2^2*3-1");
+            var e = ws.GetRegionsEnumerator();
+            e.MoveNext();
+            Assert.Equal("2 3 * 4 +", Helpers.Texts(((MathRegion)e.Current).Terms));
+            e.MoveNext();
+            Assert.Equal("2 2 ^ 3 * - 1 -", Helpers.Texts(((MathRegion)e.Current).Terms));
+        }
+
+        [Fact]
         public void BreakpointSetBeforeTheRunStopsIt()
         {
             var ws = Sheet("x:2", "\r");
