@@ -118,7 +118,7 @@ namespace TalviMex.Example
 
                 RegionBase region;
                 if (!Worksheet.TryGetRegionByTagName(context.SessionProfile, element.Name, out region))
-                    region = new MissingRegion(context.SessionProfile);
+                    region = new MissingRegion(context.SessionProfile) { Message = "No plug-in for \"" + element.Name + "\" regions is installed." };
 
                 // Each region reads from a reader of its own element only, so it cannot run into
                 // the next one.

@@ -14,8 +14,7 @@ namespace TalviMex.Control
     public class MissingRegion : RegionEvaluable
 	{
         /// <summary>
-        /// Stays null for every instance built by the constructor shown, so evaluation falls back
-        /// to the generic error unless something else sets it.
+        /// Null unless the loader sets Message; evaluation then falls back to the generic error.
         /// </summary>
         private string message;
 
@@ -27,6 +26,10 @@ namespace TalviMex.Control
             get
             {
                 return message;
+            }
+            set
+            {
+                message = value;
             }
         }
 
