@@ -163,8 +163,7 @@ namespace TalviMex.Control
 
         public override string ToString()
         {
-            // Throws when the current language has no value, since the lookup returns null.
-            return GetTranslationValue(CurrentLanguage).ToString();
+            return Convert.ToString(GetTranslationValue(CurrentLanguage));
         }
     }
 }
