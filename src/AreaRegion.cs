@@ -144,6 +144,10 @@ public class AreaRegion : RegionBase
     void Init()
     {
         TagName = "area";
+        // The title is a "text" region from its plug-in, as a note is (CreateDescription).
+        RegionBase label;
+        if (Worksheet.TryGetRegionByTagName(SessionProfile, "text", out label))
+            LabelRegion = label as RegionTranslatable;
     }
 
     internal event AreaCollapseChangedEventHandler collapsedChanged;
