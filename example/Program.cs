@@ -125,6 +125,7 @@ namespace TalviMex.Example
             if (!GlobalProfile.Plugins.Any(p => p.Plugin is WorksheetFiles))
             {
                 GlobalProfile.Plugins.Add(new PluginInfo(new WorksheetFiles(), WorksheetFiles.Info, string.Empty));
+                GlobalProfile.Plugins.Add(new PluginInfo(new TextPlugin(), TextPlugin.Info, string.Empty));
                 Worksheet.ResetCustomRegionPlugins();
             }
             profile = new SessionProfile();
@@ -289,6 +290,8 @@ namespace TalviMex.Example
                 var evaluable = r as RegionEvaluable;
                 if (evaluable != null && evaluable.Terms != null)
                     text += " | " + TermsConverter.ToString(evaluable.Terms);
+                if (r is RegionTranslatable || evaluable != null && evaluable.Description != null || r is AreaRegion && ((AreaRegion)r).LabelRegion != null)
+                    text += " | \"" + (r is AreaRegion ? ((AreaRegion)r).Label : evaluable != null ? evaluable.DescriptionText : r.ToString()) + "\"";
                 var math = r as MathRegion;
                 if (math != null && math.Answer.Terms != null && math.Answer.Terms.Length > 0)
                     text += " | answer " + TermsConverter.ToString(math.Answer.Terms);
