@@ -50,10 +50,19 @@ namespace TalviMex.Control.Tests
             string text = Run("click 20 100", "menu area_insert", "type a", "key Ctrl+Enter", "list", "key Ctrl+Enter", "list",
                 "lock pw", "password no", "expand", "password pw", "expand", "unlock pw", "list");
             string[] lists = Regex.Split(text, @"(?m)^(?=\d+ region\(s\))").Where(s => s.Length > 0).ToArray();
-            Assert.Contains("0: area at 0,100 | collapsed\n", lists[0]);
-            Assert.Contains("0: area at 0,100 | expanded\n", lists[1]);
+            // The typed "a" is the area's title (a region from the example's "text" plug-in).
+            Assert.Contains("0: area at 0,100 | \"a\" | collapsed\n", lists[0]);
+            Assert.Contains("0: area at 0,100 | \"a\" | expanded\n", lists[1]);
             Assert.Contains("message: The password is not correct.", lists[1]);
-            Assert.Contains("0: area at 0,100 | expanded\n1: area at 0,130 | expanded\n", lists[2]);
+            Assert.Contains("0: area at 0,100 | \"a\" | expanded\n1: area at 0,130 | \"\" | expanded\n", lists[2]);
+        }
+
+        [Fact]
+        public void SpaceTurnsAWordIntoTextAndARegionTakesANote()
+        {
+            string text = Run("click 20 20", "type Hello", "key Space", "type world", "key Enter",
+                "click 20 100", "type x:2", "key Enter", "click 22 105", "menu evaluable_show_description", "type a note", "key Enter", "list");
+            Assert.Contains("0: text at 20,20 | \"Hello world\"\n1: math at 20,100 | x:2 | \"a note\"\n", text);
         }
 
         [Fact]
