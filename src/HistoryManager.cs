@@ -375,7 +375,7 @@ namespace TalviMex.Control
 				if (target == null)
 					return;
 				bool found;
-				for (int i = source.Count - 1; i >= 0; i--)
+				for (int i = 0; i < source.Count; i++)
 				{
 					found = false;
 					for (int j = target.Count - 1; j >= 0; j--)
