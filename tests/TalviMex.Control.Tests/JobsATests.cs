@@ -49,6 +49,14 @@ namespace TalviMex.Control.Tests
             Assert.Contains("x+3=5@# | answer 5", lists[2]);
         }
 
+        [Fact]
+        public void TypedKeysAreUndoneOneByOne()
+        {
+            string text = Run("click 20 20", "type 12+3", "key Ctrl+Z", "key Ctrl+Z", "list", "key Ctrl+Y", "key Ctrl+Y", "list");
+            Assert.Contains("| 12\n", text);
+            Assert.Contains("| 12+3\n", text);
+        }
+
         static Worksheet Sheet(params string[] keys)
         {
             var ws = Helpers.NewSheet();
