@@ -405,7 +405,11 @@ namespace TalviMex.Control
                 if (area.collapsed) writer.WriteAttributeString("collapsed", "true");
                 if (!area.evaluable) writer.WriteAttributeString("evaluate", "false");
                 if (!string.IsNullOrEmpty(area.Password)) writer.WriteAttributeString("password", area.Password);
+                if (area.Label.Length > 0) writer.WriteAttributeString("title", area.Label);
             }
+            // A shown note keeps the text of its current language.
+            if (this is RegionEvaluable && ((RegionEvaluable)this).ShowDescription)
+                writer.WriteAttributeString("note", ((RegionEvaluable)this).DescriptionText);
 
             if (this is RegionEvaluable && !((RegionEvaluable)this).evaluable)
                 writer.WriteAttributeString("evaluate", "false");
@@ -445,6 +449,19 @@ namespace TalviMex.Control
                 area.collapsed = reader.GetAttribute("collapsed") == "true";
                 area.evaluable = evaluate;
                 area.Password = reader.GetAttribute("password") ?? string.Empty;
+                if (reader.GetAttribute("title") != null)
+                    area.Label = reader.GetAttribute("title");
+            }
+            var owner = this as RegionEvaluable;
+            if (owner != null && reader.GetAttribute("note") != null)
+            {
+                owner.CreateDescription();
+                if (owner.Description != null)
+                {
+                    owner.Description.SetTranslationValue(reader.GetAttribute("note"));
+                    owner.Description.SetCurrentValue();
+                    owner.ShowDescription = true;
+                }
             }
 
             if (this is RegionEvaluable)
