@@ -60,9 +60,19 @@ namespace TalviMex.Control.Tests
         [Fact]
         public void SpaceTurnsAWordIntoTextAndARegionTakesANote()
         {
-            string text = Run("click 20 20", "type Hello", "key Space", "type world", "key Enter",
-                "click 20 100", "type x:2", "key Enter", "click 22 105", "menu evaluable_show_description", "type a note", "key Enter", "list");
-            Assert.Contains("0: text at 20,20 | \"Hello world\"\n1: math at 20,100 | x:2 | \"a note\"\n", text);
+            string file = Path.Combine(Path.GetTempPath(), "jobsb-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            try
+            {
+                string text = Run("click 20 20", "type Hello", "key Space", "type world", "key Enter",
+                    "click 20 100", "type x:2", "key Enter", "click 22 105", "menu evaluable_show_description", "type a note", "key Enter",
+                    "list", "save " + file, "clear", "open " + file, "list");
+                // Both kept in the file.
+                Assert.Equal(2, Regex.Matches(text, "0: text at 20,20 \\| \"Hello world\"\n1: math at 20,100 \\| x:2 \\| \"a note\"\n").Count);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]
