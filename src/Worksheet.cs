@@ -312,11 +312,12 @@ namespace TalviMex.Control
             else
             {
                 // Both points get their page offset and collapsed height added, so the delta is
-                // measured in region coordinates.
+                // measured in region coordinates. The start is looked up where destPnt was, at the
+                // outline's corner 2 in, or a collapsed area's top would move by its hidden height.
                 var ctx = this.GetLocationContext(destPnt);
                 destPnt = new Point(ctx.Offset.X + destPnt.X, ctx.Offset.Y + destPnt.Y + ctx.CollapsedHeight);
 
-                ctx = this.GetLocationContext(beginRegionLocation);
+                ctx = this.GetLocationContext(new Point(beginRegionLocation.X + 2, beginRegionLocation.Y + 2));
                 beginRegionLocation = new Point(ctx.Offset.X + beginRegionLocation.X, ctx.Offset.Y + beginRegionLocation.Y + ctx.CollapsedHeight);
 
                 var regionList = new List<RegionBase>();
