@@ -47,10 +47,10 @@ namespace TalviMex.Control.Tests
         [Fact]
         public void FocusedAreaTakesKeysAndALockedOneOpensOnlyWithItsPassword()
         {
-            string text = Run("click 20 100", "menu area_insert", "type a", "key Ctrl+Enter", "list", "key Ctrl+Enter", "list",
+            string text = Run("click 20 100", "menu area_insert", "type a", "key Ctrl+Enter", "click 400 400", "click 5 100", "list", "key Ctrl+Enter", "list",
                 "lock pw", "password no", "expand", "password pw", "expand", "unlock pw", "list");
             string[] lists = Regex.Split(text, @"(?m)^(?=\d+ region\(s\))").Where(s => s.Length > 0).ToArray();
-            // The typed "a" is the area's title (a region from the example's "text" plug-in).
+            // A tap on the collapsed top's edge leaves it in place. The typed "a" is the area's title (a region from the example's "text" plug-in).
             Assert.Contains("0: area at 0,100 | \"a\" | collapsed\n", lists[0]);
             Assert.Contains("0: area at 0,100 | \"a\" | expanded\n", lists[1]);
             Assert.Contains("message: The password is not correct.", lists[1]);
