@@ -28,7 +28,7 @@ namespace TalviMex.Control.Tests
                 "click 20 180", "type x+x*3", "key Home", "key Right", "key F8", "key Back", "type yy", "key Escape", "type 2",
                 // Ctrl+Space and Ctrl+Q are commands, not text, also on an empty spot.
                 "key Ctrl+Space", "key Ctrl+Q", "key Enter", "click 20 260", "key Ctrl+Space",
-                // Typing and Enter after inserting an area (it has no label without a text plug-in).
+                // Typing and Enter after inserting an area.
                 "click 20 340", "menu area_insert", "type a", "key Enter", "list");
             Assert.Contains("x:20\n", text);
             Assert.Contains("x+3=23@# | answer 23\n", text);
