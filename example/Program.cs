@@ -340,6 +340,8 @@ namespace TalviMex.Example
             if (sheet.HasCurrentRegion)
             {
                 MenuButton button = Find(sheet.GetStaticContextMenuItems(new[] { sheet.CurrentRegion }), name);
+                if (button != null && button.Action == null)
+                    throw new ArgumentException("menu item " + name + " opens a submenu: " + string.Join(", ", button.Children.Select(b => b.Name)));
                 if (button != null)
                 {
                     // As the sheet's own input does, in one transaction: the history step and the
