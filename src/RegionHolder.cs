@@ -482,7 +482,7 @@ namespace TalviMex.Control
                             );
                                 if (r.Contains(e.Location))
                                 {
-                                    return CursorType .SizeNWSE;
+                                    return CursorType.SizeNWSE;
                                 }
                             }
 
@@ -497,7 +497,7 @@ namespace TalviMex.Control
                             );
                                 if (r.Contains(e.Location))
                                 {
-                                    return CursorType .SizeV;
+                                    return CursorType.SizeV;
                                 }
                             }
 
@@ -512,7 +512,7 @@ namespace TalviMex.Control
                             );
                                 if (r.Contains(e.Location))
                                 {
-                                    return CursorType .SizeH;
+                                    return CursorType.SizeH;
                                 }
                             }
                             // Coordinates are moved into the canvas's own frame before being

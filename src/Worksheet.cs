@@ -3295,7 +3295,7 @@ namespace TalviMex.Control
 
             var context = new FileContext(target.SessionProfile, file);
             context.SuppressUI = true;
-            context.ErrorOccured += new TalviMex.Manager.ErrorOccuredEventHandler( 
+            context.ErrorOccured += new TalviMex.Manager.ErrorOccuredEventHandler(
                 (ActionContext ctx2, string errMsg) => { res.AppendLine("Error: Cannot open file."); ctx2.Cancel = true; });
             context.PluginsRequested += new PluginsRequestEventHandler(
                 (ActionContext ctx2) => { res.AppendLine($"Error: Plug-in requested."); ctx2.Cancel = true; });

@@ -988,7 +988,7 @@ namespace TalviMex.Control
                 Rectangle rc = Worksheet.NormalizeRectangle(Pointer.Center.X, mouseCurrent.X, Pointer.Center.Y, mouseCurrent.Y);
                 mouseCurrent = pnt;
 
-                if (isPickedUp && Status == WorksheetEditStatus.Editable )
+                if (isPickedUp && Status == WorksheetEditStatus.Editable)
                 {
                     // Scroll to that point if necessary.
                     if (mouseCurrent.X + CurrentContext.Offset.X - hScrollBar.Value < (gridSize - 1) / 2 && hScrollBar.Value >= hScrollBar.SmallChange)
