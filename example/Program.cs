@@ -143,12 +143,19 @@ namespace TalviMex.Example
             switch (step)
             {
                 case "type":
+                    // At a person's pace: a key typed while the control evaluates is dropped.
                     foreach (char c in rest)
+                    {
                         TypeChar(c);
+                        WaitForEvaluation();
+                    }
                     break;
                 case "key":
                     for (int i = words.Length > 2 ? int.Parse(words[2]) : 1; i > 0; i--)
+                    {
                         PressKey(words[1]);
+                        WaitForEvaluation();
+                    }
                     break;
                 case "click":
                     for (int i = words.Length > 3 ? int.Parse(words[3]) : 1; i > 0; i--)
