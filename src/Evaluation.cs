@@ -55,6 +55,7 @@ namespace TalviMex.Control
         public event RegionEvaluationStateEventHandler OnErrorState;
         public event ProgressEventHandler OnProgressChanged;
 
+        internal void RaiseDataTrace(RegionEvaluable region, Store store) { if (this.OnDataTrace != null) this.OnDataTrace(TermsConverter.ToString(region.Terms), store); }
         internal void RaiseDebugStart(Store store, Entry entry) { this.OnDebugStart?.Invoke(store, entry); }
         internal void RaiseEvaluation(string action) { this.OnEvaluation?.Invoke(action); }
         internal void RaiseErrorState(RegionEvaluable region, bool state) { this.OnErrorState?.Invoke(region, state); }
@@ -93,10 +94,14 @@ namespace TalviMex.Control
                     if (!region.CheckEvaluability())
                         continue;
 
-                    // The debugger breaks before a region, so there is no entry to show yet.
+                    // The debugger breaks before a region and shows the entry about to be evaluated;
+                    // the handler may end the run there.
                     if (context.BreakNext || context.HasBreakpoint(region))
-                        context.RaiseDebugStart(store, null);
+                        context.RaiseDebugStart(store, Entry.CreateMeta(region.Terms));
+                    if (context.TerminateNext)
+                        return;
                     EvaluateRegion(region, store, sessionProfile, context);
+                    context.RaiseDataTrace(region, store);
                     context.RaiseProgress(region, enumerator.CurrentIndex + 1, regions.Count, watch);
 
                     if (store.ActionAborted)

@@ -2868,7 +2868,8 @@ namespace TalviMex.Control
             {
                 this.evalContext = this.GetEvaluationContext();
 
-                evalContext.OnDataTrace += new TraceEvaluationData(this.EvaluationOnDataTrace);
+                if (evalWithDebug)
+                    evalContext.OnDataTrace += new TraceEvaluationData(this.EvaluationOnDataTrace);
                 evalContext.OnDebugStart += new DebugOccuredEventHandler(this.EvaluationOnDebugStart);
                 evalContext.OnEvaluation += new EvaluationEventHandler(this.EvaluationOnEval);
                 evalContext.OnErrorState += new RegionEvaluationStateEventHandler(EvalContext_OnErrorState);

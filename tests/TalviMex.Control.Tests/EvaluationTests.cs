@@ -127,6 +127,54 @@ namespace TalviMex.Control.Tests
         }
 
         [Fact]
+        public void SymbolicInputWithAnEmptySlotIsIncomplete()
+        {
+            var ws = NewSheet();
+            ws.Pointer.Location = new Point(Grid, Grid);
+            ws.Insert("b");
+            ws.Insert("+");
+            ws.Insert("==");
+            var region = (MathRegion)ws.CurrentRegion;
+            ws.Insert("\r");
+            Assert.True(ws.StartEvaluationAndWait(0, int.MaxValue, true, 10000));
+            Assert.Equal(Errors.IncompleteExpression, region.ErrorId);
+        }
+
+        [Fact]
+        public void DebuggerShowsTheEntryEndsTheRunAndTraces()
+        {
+            var ws = NewSheet();
+            ws.Params.AutoEvaluation = false;
+            Type(ws, Grid, Grid, "x:2");
+            Type(ws, Grid, 4 * Grid, "y:x+1");
+            ws.Pointer.Location = new Point(Grid, 7 * Grid);
+            foreach (char c in "y*4=")
+                ws.Insert(c.ToString());
+            var answer = (MathRegion)ws.CurrentRegion;
+            ws.Insert("TOGGLEBREAKPOINT");
+            ws.Insert("\r");
+
+            // The handler sees the entry at the breakpoint and ends the run there.
+            Entry shown = null;
+            DebugOccuredEventHandler stop = (store, entry) =>
+            {
+                shown = entry;
+                ws.SetDebuggerMode(DebuggerMode.TerminateExecution);
+            };
+            ws.OnDebugStart += stop;
+            Assert.True(ws.StartEvaluationAndWait(0, int.MaxValue, true, 10000));
+            Assert.NotNull(shown);
+            Assert.Equal("#", TermsConverter.ToString(answer.Answer.Terms));
+
+            // A debug run traces each region it evaluates, answer included.
+            ws.OnDebugStart -= stop;
+            var traces = new List<string>();
+            ws.OnDataTrace += (message, store) => traces.Add(message);
+            Assert.True(ws.StartEvaluationAndWait(1, int.MaxValue, true, 10000, 10, true));
+            Assert.Equal(new[] { "y:x+1", "y*4=12@#" }, traces);
+        }
+
+        [Fact]
         public void EnumeratorFollowsAreas()
         {
             var ws = NewSheet();

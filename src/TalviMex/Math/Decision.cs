@@ -145,7 +145,7 @@ namespace TalviMex.Math
             return new Calc(store).Eval(Expand(e)).Copy();
         }
 
-        public static MItem SymbolicCalculation(Entry entry, Store store) { return Symbolic.Algebra.Calculate(entry, store); }
+        public static MItem SymbolicCalculation(Entry entry, Store store) { return Symbolic.Algebra.Calculate(Check(entry), store); }
 
         /// <summary>
         /// A ":" root registers its definition and comes back as it is. Otherwise the names
