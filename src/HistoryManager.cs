@@ -502,7 +502,7 @@ namespace TalviMex.Control
 			if (region is RegionEvaluable)
 				((RegionEvaluable) region).EvaluationRequest += EvaluationRequestFunc;
 
-			// An empty region is recorded with no state, and HandleEmptyChanges fills it in later.
+			// An empty region is recorded with no state: an Edit in its own step, or else HandleEmptyChanges, fills it in.
 			PrepareStep(region, RegionChangeType.Add, region.IsEmpty());
 			// Adding or removing a region always requests sorting.
 			ScheduleUpdate(region, region.Location, !makeCurrent, true);
@@ -640,6 +640,11 @@ namespace TalviMex.Control
 		{
 			if (TryRegisterChanges(changes))
 				return;
+
+			foreach (RegionChange add in changes)
+				foreach (RegionChange edit in changes)
+					if (add.Type == RegionChangeType.Add && add.Forward == null && edit.Type == RegionChangeType.Edit && edit.Region == add.Region)
+						add.Forward = edit.Forward;
 
 			// A new change after some undos drops the redo branch.
 			if (lastStep != CurrentStep)

@@ -52,9 +52,19 @@ namespace TalviMex.Control.Tests
         [Fact]
         public void TypedKeysAreUndoneOneByOne()
         {
-            string text = Run("click 20 20", "type 12+3", "key Ctrl+Z", "key Ctrl+Z", "list", "key Ctrl+Y", "key Ctrl+Y", "list");
+            string text = Run("click 20 20", "type 12+3", "key Ctrl+Z", "key Ctrl+Z", "list", "key Ctrl+Z", "list",
+                "key Ctrl+Y", "key Ctrl+Y", "key Ctrl+Y", "list");
             Assert.Contains("| 12\n", text);
+            Assert.Contains("| 1\n", text);
             Assert.Contains("| 12+3\n", text);
+        }
+
+        [Fact]
+        public void MoveRightAfterCreationIsUndoneOnItsOwn()
+        {
+            string text = Run("click 20 20", "type a", "key Enter", "drag 21 30 201 230", "key Ctrl+Z", "list", "key Ctrl+Z", "list");
+            Assert.Contains("0: math at 20,20 | a\n", text);
+            Assert.Contains("0 region(s)", text);
         }
 
         static Worksheet Sheet(params string[] keys)
