@@ -173,6 +173,10 @@ namespace TalviMex.Control
 
         public bool Enabled
         {
+            get
+            {
+                return bEnabled;
+            }
             set
             {
                 bEnabled = value;
@@ -181,6 +185,10 @@ namespace TalviMex.Control
 
         public bool Visible
         {
+            get
+            {
+                return bVisible;
+            }
             set
             {
                 bVisible = value;

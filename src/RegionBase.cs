@@ -427,8 +427,7 @@ namespace TalviMex.Control
             this.location = new Point(number("left", 0), number("top", 0));
             this.size = new Size(number("width", this.size.Width), number("height", this.size.Height));
             this.border = reader.GetAttribute("border") == "true";
-            if (reader.GetAttribute("color") != null)
-                this.textColor = Color.FromArgb(number("color", 0));
+            this.textColor = Color.FromArgb(number("color", TalviMexColors.RegularText.ToArgb()));
             if (reader.GetAttribute("background") != null)
                 this.backColor = Color.FromArgb(number("background", 0));
             int height = number("fontSize", this.fontHeight);

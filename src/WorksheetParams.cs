@@ -26,10 +26,7 @@ namespace TalviMex.Control
         /// <summary>
         /// Заголовок документа
         /// </summary>
-        public string Title { set { title = value; } }
-        /// <summary>
-        /// The title can only be written; nothing in this class reads it.
-        /// </summary>
+        public string Title { get { return title; } set { title = value; } }
         private string title;
 
         /// <summary>

@@ -59,14 +59,11 @@ namespace TalviMex.Control
         /// </summary>
         public HistoryManager.StepType UnReDoStatus { get; set; }
 
-        /// <summary>
-        /// IsEdited can only be written; its stored flag is not exposed by this class.
-        /// </summary>
         private bool edited;
         /// <summary>
         /// Были ли изменения с этого документа
         /// </summary>
-        public bool IsEdited { set { edited = value; } }
+        public bool IsEdited { get { return edited; } set { edited = value; } }
 
         private bool locked;
         /// <summary>

@@ -85,6 +85,26 @@ namespace TalviMex.Control.Tests
         }
 
         [Fact]
+        public void BlackTextSurvivesSaveAndOpenWithAnotherDefaultColour()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "jobsb-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            try
+            {
+                Run("click 20 20", "type x", "key Enter", "save " + file);
+                Worksheet ws = Helpers.NewSheet();
+                ws.SetRegionColor(Color.Blue, 0);
+                Assert.True(DataFiles.OpenFileType(ws, new FileContext(ws.SessionProfile, file)));
+                var e = ws.GetRegionsEnumerator();
+                Assert.True(e.MoveNext());
+                Assert.Equal(TalviMexColors.RegularText.ToArgb(), e.Current.TextColor.ToArgb());
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void PageViewFindsThePointersPageAndZoomScalesTheDrawing()
         {
             Worksheet ws = Helpers.NewSheet();
