@@ -638,7 +638,7 @@ namespace TalviMex.Control
                 errorPen = new Pen(TalviMexColors.ErrorEntry, 1);
             }
             Rectangle clip = context.ClipRectangle;
-            if (sel != null && Valid(sel[0]) && Valid(sel[1]))
+            if (focused && sel != null && Valid(sel[0]) && Valid(sel[1]))
             {
                 Rectangle r = Rectangle.Empty;
                 for (int i = System.Math.Min(sel[0], sel[1]); i <= System.Math.Max(sel[0], sel[1]); i++)

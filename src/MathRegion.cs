@@ -155,6 +155,7 @@ namespace TalviMex.Control
 					ActualizeInput();
 
 				base.Focused = value;
+				PrePainter();
 			}
 		}
 

@@ -131,6 +131,23 @@ namespace TalviMex.Control.Tests
             Assert.Equal("a b -", Texts(region.Terms));
         }
 
+        [Fact]
+        public void LeftRegionDrawsAsReopened()
+        {
+            // "2" selected (Shift+Left) in an evaluated "1+2=", then left as Enter leaves it.
+            MathRegion region = Type("1", "+", "2", "=", "SLEFT");
+            region.OnEvaluation(new TalviMex.Math.Store(new SessionProfile()));
+            region.Focused = false;
+            var reopened = new MathRegion(new SessionProfile()) { Terms = region.Terms.Select(t => new Term(t)).ToArray() };
+            reopened.InitLayout();
+            Assert.Equal("1 2 + 3 # @ =", Texts(reopened.Terms));
+            Assert.Equal(reopened.Size, region.Size);
+            using (var image = Image(region.DrawToBitmap()))
+                for (int x = 0; x < image.Width; x++)
+                    for (int y = 0; y < image.Height; y++)
+                        Assert.NotEqual(Color.FromArgb(190, 215, 255).ToArgb(), image.GetPixel(x, y).ToArgb());
+        }
+
         static void Drag(RegionBase region, int x, int y, int dx, int dy)
         {
             var press = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
