@@ -441,7 +441,8 @@ namespace TalviMex.Control
                             off[b] = new Point(gw, top + above - C[b]);
                             W[i] = System.Math.Max(W[a], gw + W[b]);
                             H[i] = top + above + System.Math.Max(gh - gh / 2, H[b] - C[b]);
-                            C[i] = C[a];
+                            // What follows the term (as its parent's first argument) goes on its last line.
+                            C[i] = parent[i] != i && kids[parent[i]][0] == i ? top + above : C[a];
                         }
                         else if (n == 1)
                             Row(i, t.Text == "!" ? new[] { k[0], -1 } : new[] { -1, k[0] }, gw, gh);
