@@ -253,8 +253,8 @@ namespace TalviMex.Control
 		/// </summary>
 		System.Drawing.SizeF MeasureTerm(TalviMex.Manager.Font font, string text, int txtsDelimiter, out float lastChar, out int center)
 		{
-		    // The delimiter index applies to the replaced text, so the replacement must keep
-		    // character positions in step with the original.
+		    // The delimiter index applies to the replaced text, in which a special character
+		    // code is one character.
 		    text = TalviMex.Manager.GlobalProfile.ReplaceUnicodeChars(text);
 		    string[] subtexts;
 		    if (txtsDelimiter != -1 && txtsDelimiter < text.Length)  

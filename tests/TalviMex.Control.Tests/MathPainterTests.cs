@@ -148,6 +148,21 @@ namespace TalviMex.Control.Tests
                         Assert.NotEqual(Color.FromArgb(190, 215, 255).ToArgb(), image.GetPixel(x, y).ToArgb());
         }
 
+        [Fact]
+        public void SpecialCharacterNameShowsItsCharacter()
+        {
+            // Ctrl+K turns the mode on and off: "-" goes into the name as its code, one caret step.
+            MathRegion region = Type("b");
+            region.IsSpecCharsMode = true;
+            region.OnCommandSend("-");
+            region.IsSpecCharsMode = false;
+            foreach (string key in new[] { "c", "LEFT", "LEFT", "x" })
+                region.OnCommandSend(key);
+            Assert.Equal(@"bx\002D\c", Texts(region.Terms));
+            // Drawn as four characters, no wider than "bxxc".
+            Assert.True(region.Size.Width <= Type("b", "x", "x", "c").Size.Width);
+        }
+
         static void Drag(RegionBase region, int x, int y, int dx, int dy)
         {
             var press = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);

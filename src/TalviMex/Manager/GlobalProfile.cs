@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace TalviMex.Manager
 {
@@ -12,6 +13,8 @@ namespace TalviMex.Manager
         static readonly AssemblyInfo info = new AssemblyInfo("TalviMex", new Version(1, 0, 0, 0), new Guid("3C1E7E52-6A0B-4F47-9D3E-2B9B5D7A41C0"));
         static readonly List<PluginInfo> plugins = new List<PluginInfo>();
         static readonly string[] fatalErrors = GetFatalErrors();
+        // A special character code in a name: four hex digits between backslashes.
+        const string Code = @"\\[0-9A-Fa-f]{4}\\";
 
         static string[] GetFatalErrors()
         {
@@ -59,12 +62,13 @@ namespace TalviMex.Manager
         public static List<PluginInfo> Plugins { get { return plugins; } }
 
         /// <summary>
-        /// Replaces the characters a font cannot show (control characters) with a box, one for
-        /// one, so character positions stay the same.
+        /// Shows each special character code (four hex digits between backslashes, as the editor
+        /// stores it) as its character, and replaces the characters a font cannot show (control
+        /// characters) with a box.
         /// </summary>
         public static string ReplaceUnicodeChars(string text)
         {
-            char[] chars = text.ToCharArray();
+            char[] chars = Regex.Replace(text, Code, m => ((char)Convert.ToInt32(m.Value.Substring(1, 4), 16)).ToString()).ToCharArray();
             for (int i = 0; i < chars.Length; i++)
                 if (char.IsControl(chars[i]))
                     chars[i] = '\u25A1';
@@ -86,15 +90,22 @@ namespace TalviMex.Manager
 
         /// <summary>
         /// Splits text into the parts a cursor steps over: one per character, except that a
-        /// surrogate pair or a letter with its combining marks stays one part. realPosition is
-        /// the length of the text in chars.
+        /// surrogate pair, a letter with its combining marks or a special character code stays
+        /// one part. realPosition is the length of the text in chars.
         /// </summary>
         public static List<string> SplitUnicodeText(SessionProfile sessionProfile, string text, out int realPosition)
         {
             var result = new List<string>();
-            TextElementEnumerator parts = StringInfo.GetTextElementEnumerator(text ?? string.Empty);
-            while (parts.MoveNext())
-                result.Add(parts.GetTextElement());
+            // Split keeps the codes it splits at: they are the odd pieces.
+            string[] pieces = Regex.Split(text ?? string.Empty, "(" + Code + ")");
+            for (int i = 0; i < pieces.Length; i++)
+            {
+                TextElementEnumerator parts = StringInfo.GetTextElementEnumerator(pieces[i]);
+                while (i % 2 == 0 && parts.MoveNext())
+                    result.Add(parts.GetTextElement());
+                if (i % 2 == 1)
+                    result.Add(pieces[i]);
+            }
             realPosition = text == null ? 0 : text.Length;
             return result;
         }
