@@ -131,6 +131,38 @@ namespace TalviMex.Control.Tests
             Assert.Equal("a b -", Texts(region.Terms));
         }
 
+        [Fact]
+        public void LeftRegionDrawsAsReopened()
+        {
+            // "2" selected (Shift+Left) in an evaluated "1+2=", then left as Enter leaves it.
+            MathRegion region = Type("1", "+", "2", "=", "SLEFT");
+            region.OnEvaluation(new TalviMex.Math.Store(new SessionProfile()));
+            region.Focused = false;
+            var reopened = new MathRegion(new SessionProfile()) { Terms = region.Terms.Select(t => new Term(t)).ToArray() };
+            reopened.InitLayout();
+            Assert.Equal("1 2 + 3 # @ =", Texts(reopened.Terms));
+            Assert.Equal(reopened.Size, region.Size);
+            using (var image = Image(region.DrawToBitmap()))
+                for (int x = 0; x < image.Width; x++)
+                    for (int y = 0; y < image.Height; y++)
+                        Assert.NotEqual(Color.FromArgb(190, 215, 255).ToArgb(), image.GetPixel(x, y).ToArgb());
+        }
+
+        [Fact]
+        public void SpecialCharacterNameShowsItsCharacter()
+        {
+            // Ctrl+K turns the mode on and off: "-" goes into the name as its code, one caret step.
+            MathRegion region = Type("b");
+            region.IsSpecCharsMode = true;
+            region.OnCommandSend("-");
+            region.IsSpecCharsMode = false;
+            foreach (string key in new[] { "c", "LEFT", "LEFT", "x" })
+                region.OnCommandSend(key);
+            Assert.Equal(@"bx\002D\c", Texts(region.Terms));
+            // Drawn as four characters, no wider than "bxxc".
+            Assert.True(region.Size.Width <= Type("b", "x", "x", "c").Size.Width);
+        }
+
         static void Drag(RegionBase region, int x, int y, int dx, int dy)
         {
             var press = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
