@@ -100,11 +100,14 @@ namespace TalviMex.Manager
             string[] pieces = Regex.Split(text ?? string.Empty, "(" + Code + ")");
             for (int i = 0; i < pieces.Length; i++)
             {
-                TextElementEnumerator parts = StringInfo.GetTextElementEnumerator(pieces[i]);
-                while (i % 2 == 0 && parts.MoveNext())
-                    result.Add(parts.GetTextElement());
                 if (i % 2 == 1)
+                {
                     result.Add(pieces[i]);
+                    continue;
+                }
+                TextElementEnumerator parts = StringInfo.GetTextElementEnumerator(pieces[i]);
+                while (parts.MoveNext())
+                    result.Add(parts.GetTextElement());
             }
             realPosition = text == null ? 0 : text.Length;
             return result;
