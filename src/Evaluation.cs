@@ -55,7 +55,7 @@ namespace TalviMex.Control
         public event RegionEvaluationStateEventHandler OnErrorState;
         public event ProgressEventHandler OnProgressChanged;
 
-        internal void RaiseDataTrace(RegionEvaluable region, Store store) { if (this.OnDataTrace != null) this.OnDataTrace(TermsConverter.ToString(region.Terms), store); }
+        internal void RaiseDataTrace(RegionEvaluable region, Store store) { this.OnDataTrace?.Invoke(TermsConverter.ToString(region.Terms), store); }
         internal void RaiseDebugStart(Store store, Entry entry) { this.OnDebugStart?.Invoke(store, entry); }
         internal void RaiseEvaluation(string action) { this.OnEvaluation?.Invoke(action); }
         internal void RaiseErrorState(RegionEvaluable region, bool state) { this.OnErrorState?.Invoke(region, state); }
