@@ -362,15 +362,15 @@ public class AreaRegion : RegionBase
         return new AreaRegion(this);
     }
     /// <summary>
-    /// The copy is a single, collapsed, non-top divider with a non-empty password, so expanding it
-    /// goes through the password prompt in Collapse.
+    /// The copy is a single, collapsed, non-top divider with a fresh random password that nobody
+    /// knows, so expanding it goes through the password prompt in Collapse and never succeeds.
     /// </summary>
     public AreaRegion CloneProtected()
     {
         var ret = new AreaRegion(this);
 
         ret.Top = false;
-        ret.password = "TalviMex.Protection.AccessDenied.FakePass";
+        ret.password = Guid.NewGuid().ToString("N");
         ret.Single = true;
         ret.collapsed = true;
         // Location is set last. Its setter compares against the position already copied from this

@@ -295,18 +295,18 @@ public class MathAnswer
     #endregion
     #region Methods
     /// <summary>
-    /// Clearing termsAnswer together with setting isChanged makes the next read of Terms rebuild
-    /// the terms.
+    /// Setting isChanged makes the next read of Terms rebuild the terms from the numeric or
+    /// symbolic answer. An answer that holds only terms keeps them, as they cannot be rebuilt.
     /// </summary>
     void MarkChanged()
     {
-        termsAnswer = null;
         isChanged = true;
     }
     public void Clear()
     {
         numAnswer = null;
         symAnswer = null;
+        termsAnswer = null;
         MarkChanged();
 
         MatrixSizeOriginal = Size.Empty;

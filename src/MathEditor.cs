@@ -116,7 +116,9 @@ namespace TalviMex.Control
             if (cursorPosition == -1 || cursorPosition >= terms.Length)
                 return;
             painter.CurrentTerms = new List<int>();
-            for (int i = 0, ends = GetSideElementsLight(cursorPosition).Length; i < ends; i++)
+            // The right side of a split starts right after the left side's terms.
+            int first = cursorPosition < GetSideElementsLight(0).Length ? 0 : GetSideElementsLight(0).Length;
+            for (int i = first, ends = first + GetSideElementsLight(cursorPosition).Length; i < ends; i++)
             {
                 if (terms[i].Text == "@")
                     break;
@@ -1156,7 +1158,12 @@ namespace TalviMex.Control
                             li[j2] = terms[j2];
                         for (int i2 = 0; i2 < dargs.Length; i2++)
                             li[j2++] = new Term(dargs[i2]);
-                        li[j2++] = new Term(insString, TermType.CommonFunction, dargs.Length);
+                        // A nested default argument uses up the terms of its own arguments, so the
+                        // function may take fewer arguments than dargs has terms.
+                        int argsCount = 0;
+                        foreach (Term darg in dargs)
+                            argsCount += darg.Type != TermType.Text ? 1 - darg.ArgsCount : 1;
+                        li[j2++] = new Term(insString, TermType.CommonFunction, argsCount);
                         for (; j2 < li.Length; j2++)
                             li[j2] = terms[j2 - dargs.Length];
                         terms = li;
@@ -1258,11 +1265,10 @@ namespace TalviMex.Control
                         for (int i = 1; i < args.Length; i++)
                             list[j++] = new Term(args[i]);
                         list[j++] = ins;
-                        // The tail shift uses the new ins.ArgsCount, not args.Length. The two
-                        // match only when every default argument is a single text term; with
-                        // nested defaults the tail is copied from a different offset.
+                        // The tail shifts by args.Length, the number of terms inserted, which
+                        // differs from the new ins.ArgsCount when a default argument is nested.
                         for (; j < list.Length; j++)
-                            list[j] = terms[j - ins.ArgsCount];
+                            list[j] = terms[j - args.Length];
                         if (terms[watch[0]].Text != "#" && args.Length > 1)
                         {
                             watch[0] += 1;

@@ -963,7 +963,8 @@ namespace TalviMex.Control
 					else
 					{
 						Answer.Clear();
-						Units = new Term[] { new Term("#", TermType.Unidentified, 0) };
+						Units = l[1];
+						Input = l[0];
 					}
 				}
 				else if (value[value.Length - 1].Text == "=")

@@ -305,9 +305,9 @@ namespace TalviMex.Control
 		    if (MathRegion.IsTextName(mem.Text)) appropriate_brush = SessionProfile.Drawing.String.Brush;
 		    else if (mem.IsAbsolute) appropriate_brush = SessionProfile.Drawing.Absolute.Brush;
 		    else if (mem.IsUnit) appropriate_brush = SessionProfile.Drawing.Unit.Brush;
-		    else if (mem.Type == TermType.Function) appropriate_brush = SessionProfile.Drawing.UserDefinedFunction.Brush;
+		    else if (mem.Type == TermType.Function) appropriate_brush = mem.Origin == TermOrigin.BuiltIn ? SessionProfile.Drawing.BuiltInFunction.Brush : SessionProfile.Drawing.UserDefinedFunction.Brush;
 		    else if (MathMethods.IsNumber(SessionProfile, text)) appropriate_brush = SessionProfile.Drawing.Number.Brush;
-		    else appropriate_brush = SessionProfile.Drawing.UserDefinedVariable.Brush;
+		    else appropriate_brush = mem.Origin == TermOrigin.BuiltIn ? SessionProfile.Drawing.BuiltInVariable.Brush : SessionProfile.Drawing.UserDefinedVariable.Brush;
 		    // Any text colour other than the regular one forces the custom brush, even when the
 		    // caller did not ask for it.
 		    if (!useCustomBrush) if (TextColor.ToArgb() != TalviMexColors.RegularText.ToArgb()) useCustomBrush = true;
@@ -322,9 +322,8 @@ namespace TalviMex.Control
 		{
 		    text = TalviMex.Manager.GlobalProfile.ReplaceUnicodeChars(text);
 		    string[] subtexts;
-		    // Unlike the measuring overload, this does not check txtsDelimiter against the text
-		    // length, so an index outside the text throws.
-		    if (txtsDelimiter != -1) {
+		    // As in the measuring overload, an index at or past the end of the text means none.
+		    if (txtsDelimiter != -1 && txtsDelimiter < text.Length) {
 		            subtexts = new string[] { 
 		            	text.Substring(0, txtsDelimiter), 
 		            	text.Substring(txtsDelimiter + 1)  

@@ -38,6 +38,15 @@ namespace TalviMex.Control.Tests
         }
 
         [Fact]
+        public void RenameInTheRequestedUnitsChangesOnlyThem()
+        {
+            // Units requested after "=", then renamed there (F8); the input keeps its units.
+            string text = Run("click 20 20", "type 1'km+200'm=", "key Right 3", "type 'km",
+                "key F8", "key Back", "key Back", "type m", "key Escape", "key Enter", "list");
+            Assert.Contains("| 1*'km+200*'m=1200@'m | answer 1200\n", text);
+        }
+
+        [Fact]
         public void ContextMenuTogglesEvaluationAtOnceAndUndoably()
         {
             string text = Run("click 20 20", "type x:2", "key Enter", "click 20 100", "type x+3=", "key Enter",

@@ -76,6 +76,44 @@ namespace TalviMex.Control.Tests
         }
 
         [Fact]
+        public void ProtectedCopyOfALockedAreaHasAPasswordOfItsOwn()
+        {
+            string first = Path.Combine(Path.GetTempPath(), "jobsb-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            string second = Path.Combine(Path.GetTempPath(), "jobsb-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            try
+            {
+                // The example's file plug-in saves a locked area as its protected copy, which stays shut.
+                string text = Run("click 20 100", "menu area_insert", "type a", "lock pw", "save " + first, "save " + second,
+                    "open " + first, "click 5 100", "password pw", "expand", "list");
+                Assert.Contains("0: area at 0,100 | \"a\" | collapsed | locked\n", text);
+                string password(string file) => Regex.Match(File.ReadAllText(file), "password=\"([^\"]+)\"").Groups[1].Value;
+                Assert.NotEqual(password(first), password(second));
+            }
+            finally
+            {
+                File.Delete(first);
+                File.Delete(second);
+            }
+        }
+
+        [Fact]
+        public void AnswerOpenedFromAFileKeepsItsTermsWhenItsFormatChanges()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "jobsb-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            try
+            {
+                // Not evaluable, so the opened answer holds only the terms that the file keeps.
+                string text = Run("click 20 20", "type 2/3=", "key Enter", "click 22 30", "menu evaluable_evaluation",
+                    "save " + file, "open " + file, "click 22 30", "answer decimals 2", "list");
+                Assert.Contains("0: math at 20,20 | 2/3=0.6667@# | answer 0.6667 | not evaluable\n", text);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void NewRegionsTakeTheDefaultColour()
         {
             Worksheet ws = Helpers.NewSheet();

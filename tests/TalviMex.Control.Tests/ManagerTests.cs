@@ -125,6 +125,19 @@ namespace TalviMex.Control.Tests
             Assert.True(green);
         }
 
+        [Fact]
+        public void PaintContext_DrawsATermWhoseSubscriptStartsPastItsTextWhole()
+        {
+            Bitmap bitmap = BitmapUtility.CreateBitmap(120, 60);
+            var context = NewPaintContext(new SessionProfile(), bitmap, 120, 60);
+            context.Graphics.Clear(Color.White);
+            // Measuring takes such a start as no subscript; drawing does the same.
+            var mem = new DrawMemory("x.1", TermType.Operand) { Location = new Point(5, 5), IndexStart = 3 };
+            Assert.Equal(context.MeasureTerm(mem, "x.1", false, -1), context.MeasureTerm(mem, "x.1", false, 3));
+            context.DrawTerm(mem, "x.1", 0, 0, 0, false);
+            Assert.True(Inked(bitmap) > 20);
+        }
+
         static void Key(View view, Keycode code, MetaKeyStates meta = MetaKeyStates.None)
         {
             view.OnKeyDown(code, new KeyEvent(0, 0, KeyEventActions.Down, code, 0, meta));

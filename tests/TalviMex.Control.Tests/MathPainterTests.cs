@@ -132,6 +132,27 @@ namespace TalviMex.Control.Tests
         }
 
         [Fact]
+        public void FunctionWithNestedDefaultArgumentsKeepsTheTermsAround()
+        {
+            // A plug-in function whose defaults, 1+2 and 3, are two arguments in four terms.
+            TalviMex.Math.Decision.dataFast.Add(new PluginInfo(null, null, string.Empty), new TermInfo("pair", T("1 2 +,2,o 3")));
+            // Inserted whole on the right of "1+", and typed as a name and "(".
+            MathRegion inserted = Type("1", "+", "pair(;;;"), typed = Type("1", "+", "p", "a", "i", "r", "(");
+            Assert.Equal("1 # 2 + 3 pair +", Texts(inserted.Terms));
+            Assert.Equal("1 1 2 + 3 pair +", Texts(typed.Terms));
+            Assert.Equal(new[] { 2, 2 }, new[] { inserted.Terms[5].ArgsCount, typed.Terms[5].ArgsCount });
+        }
+
+        [Fact]
+        public void TermsWithUnitsAndNoAnswerSetInputAndUnits()
+        {
+            var region = new MathRegion(new SessionProfile()) { Terms = T("1 2 +,2,o") };
+            region.Terms = T("x 'm @,2,o");
+            Assert.Equal("x", Texts(region.Terms));
+            Assert.Equal("'m", Texts(region.Units));
+        }
+
+        [Fact]
         public void LeftRegionDrawsAsReopened()
         {
             // "2" selected (Shift+Left) in an evaluated "1+2=", then left as Enter leaves it.
