@@ -162,6 +162,8 @@ namespace TalviMex.Control
                 return;
 
             state = new TermTextManager(sessionProfile);
+            // Set once the +1 step for unit or absolute-value terms below is reached.
+            bool entered = false;
 
             try
             {
@@ -186,6 +188,7 @@ namespace TalviMex.Control
                 // real short text will be different
                 if (MathRegion.IsUnitOrAbsolute(terms[watch[0]].Text) && state.GetFor(terms[watch[0]], watch[1]).Count > 1)
                     watch[1]++;
+                entered = true;
 
                 // Closing brackets and braces are ignored outside text. Empty input is also
                 // ignored.
@@ -229,8 +232,8 @@ namespace TalviMex.Control
 
                     // This undoes the +1 applied at entry for unit or absolute-value terms, so
                     // callers see the caret offset they passed in. The finally block runs on every
-                    // return path, including recursive calls.
-                    if (MathRegion.IsUnitOrAbsolute(terms[watch[0]].Text) && state.GetFor(terms[watch[0]], watch[1]).Count > 1 && watch[1] != -1)
+                    // return path, including recursive calls; the returns before that step skip it.
+                    if (entered && MathRegion.IsUnitOrAbsolute(terms[watch[0]].Text) && state.GetFor(terms[watch[0]], watch[1]).Count > 1 && watch[1] != -1)
                         watch[1]--;
                 }
             }

@@ -1031,7 +1031,7 @@ namespace TalviMex.Control
 			{
 				// If the cursor was inside or after the old result, it is shifted by the change in
 				// result length or moved back into Input.
-				if (watch[0] > Input.Length)
+				if (watch[0] >= Input.Length)
 				{
 					if (Answer.Terms != null && watch[0] >= Input.Length + Answer.Terms.Length)
 					{

@@ -277,13 +277,14 @@ namespace TalviMex.Control
                     return;
                 }
 
-                // If the evaluation ends before the timer fires, the timer is cancelled. The flag
-                // was never set and nothing was drawn, so no repaint is needed.
+                // If the evaluation ends before the timer fires, the timer is cancelled. Unless the
+                // flag is still set from before, nothing was drawn, so no repaint is needed.
                 if (this.inEvaluationTimer.Enabled)
                 {
                     this.inEvaluationTimer.Enabled = false;
                     
-                    return;
+                    if (!this.inEvaluation)
+                        return;
                 }
 
                 this.inEvaluation = value;
