@@ -638,7 +638,7 @@ namespace TalviMex.Control
                         else
                             indexForTerms = 1;
 
-                        if (partitions[1].Length == 1)
+                        if (partitions[indexForTerms].Length == 1)
                             if (partitions[indexForTerms][0] == currentTerm)
                             {
                                 int currentPos = parIndex - tmp;
@@ -2758,6 +2758,9 @@ namespace TalviMex.Control
             this.evalEndIndex = endIndex;
             this.evalWithTests = withTests;
             this.evalWithDebug = withDebug;
+            // Created before the thread starts, so a stop or a breakpoint right after this call
+            // reaches the run.
+            this.evalContext = this.GetEvaluationContext();
 
             // Set before the thread starts, so a second call returns at the guard above.
             this.Status = WorksheetEditStatus.Calculation;
@@ -2859,15 +2862,12 @@ namespace TalviMex.Control
         }
 
         /// <summary>
-        /// Runs on the evaluation thread. evalContext is created here, so it stays null until the
-        /// worker has started; TryAbortEvaluation and SetDebuggerMode check it.
+        /// Runs on the evaluation thread with the evalContext that StartEvaluation created.
         /// </summary>
         void StartEvaluationWorker()
         {
             using (this.History.CreateTransaction(true))
             {
-                this.evalContext = this.GetEvaluationContext();
-
                 if (evalWithDebug)
                     evalContext.OnDataTrace += new TraceEvaluationData(this.EvaluationOnDataTrace);
                 evalContext.OnDebugStart += new DebugOccuredEventHandler(this.EvaluationOnDebugStart);
@@ -2944,6 +2944,7 @@ namespace TalviMex.Control
             evalStartIndex = -1;
             evalEndIndex = -1;
             evalWithTests = false;
+            evalWithDebug = false;
             this.Status = WorksheetEditStatus.Editable;
 
             UpdateScrollBarBookmarks();

@@ -392,10 +392,11 @@ namespace TalviMex.Control
                     vScrollTop += toDock;
                 }
 
-                // Only the horizontal width is clamped at zero. The vertical height is used as
-                // computed.
+                // Both lengths are clamped at zero.
                 if (hScrollWidth < 0)
                     hScrollWidth = 0;
+                if (vScrollHeight < 0)
+                    vScrollHeight = 0;
 
                 hScrollBar.Size = new Size(hScrollWidth, GlobalProfile.ScrollBarWidth);
                 hScrollBar.Location = new Point(hScrollLeft, Height - GlobalProfile.ScrollBarWidth);
@@ -1343,7 +1344,7 @@ namespace TalviMex.Control
             if (vScrollBar == null || hScrollBar == null) return;
             if (IntelliSense.HandleWheel(wheelDelta)) return;
 
-            if (Status == WorksheetEditStatus.Editable && point.X < WorksheetSize.Width - GlobalProfile.ScrollBarWidth || point.Y < WorksheetSize.Height - GlobalProfile.ScrollBarWidth)
+            if (Status == WorksheetEditStatus.Editable && (point.X < WorksheetSize.Width - GlobalProfile.ScrollBarWidth || point.Y < WorksheetSize.Height - GlobalProfile.ScrollBarWidth))
             {
                 bool success = false;
                 // Now find region under point and call OnMouseWheel there only.
@@ -1435,7 +1436,7 @@ namespace TalviMex.Control
                     e = new PaintEventArgs(e.Graphics, new Rectangle(clipRect.X, clipRect.Y, WorksheetSize.Width, clipRect.Height));
 
                 if (clipRect.Bottom > WorksheetSize.Height)
-                    e = new PaintEventArgs(e.Graphics, new Rectangle(clipRect.X, clipRect.Y, clipRect.Width, WorksheetSize.Height));
+                    e = new PaintEventArgs(e.Graphics, new Rectangle(clipRect.X, clipRect.Y, e.ClipRectangle.Width, WorksheetSize.Height));
 
                 // Page painting fills linesToDraw, so it is emptied first and drawn only after the
                 // enumerator has finished.
@@ -1556,9 +1557,7 @@ namespace TalviMex.Control
                 if (Created)
                 {
                     LanguageNotifier.Verify();
-                    // IntelliSense gets the offsets from before this change, because xBar and yBar
-                    // are updated only after this call.
-                    IntelliSense.ScrollChanged(xBar, yBar);
+                    IntelliSense.ScrollChanged(HorizontalOffset, VerticalOffset);
                 }
                 
                 Invalidate();
@@ -1715,7 +1714,7 @@ namespace TalviMex.Control
 
             // This overload only ever grows the scroll ranges, so it is a cheap update after one
             // region changes size. Shrinking needs the full resizer.
-            if (yBarMax - toReserve < region.Location.Y + region.Size.Height - bufferHeight + 5)
+            if (yBarMax - AcceptScaleFactorReverse(toReserve) < region.Location.Y + region.Size.Height - bufferHeight + 5)
                 DoSetYbarUpdate(newRegionHeight + AcceptScaleFactorReverse(toReserve) + 5);
 
             // Areas are left out of the width, which matches the full resizer.

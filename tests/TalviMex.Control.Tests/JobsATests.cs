@@ -139,5 +139,23 @@ namespace TalviMex.Control.Tests
             Assert.False(ws.IsInEvalution);
             Assert.Equal(WorksheetEditStatus.Editable, ws.Status);
         }
+
+        [Fact]
+        public void OneStopRightAfterTheStartEndsTheRun()
+        {
+            var ws = Sheet("sum(k^2", "RIGHT", "RIGHT", "k", "RIGHT", "1", "RIGHT", "100000000", "RIGHT", "RIGHT");
+            ws.Params.AutoEvaluation = false;
+            ws.Insert("=");
+            ws.StartEvaluation();
+            Assert.True(ws.TryAbortEvaluation());
+            Wait(ws, 3000);
+            bool running = ws.IsInEvalution;
+            while (ws.IsInEvalution)
+            {
+                ws.TryAbortEvaluation();
+                Thread.Sleep(50);
+            }
+            Assert.False(running);
+        }
     }
 }
