@@ -1344,7 +1344,7 @@ namespace TalviMex.Control
             if (vScrollBar == null || hScrollBar == null) return;
             if (IntelliSense.HandleWheel(wheelDelta)) return;
 
-            if (Status == WorksheetEditStatus.Editable && (point.X < WorksheetSize.Width - GlobalProfile.ScrollBarWidth || point.Y < WorksheetSize.Height - GlobalProfile.ScrollBarWidth))
+            if (Status == WorksheetEditStatus.Editable && point.X < WorksheetSize.Width - GlobalProfile.ScrollBarWidth && point.Y < WorksheetSize.Height - GlobalProfile.ScrollBarWidth)
             {
                 bool success = false;
                 // Now find region under point and call OnMouseWheel there only.
