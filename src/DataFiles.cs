@@ -67,8 +67,10 @@ namespace TalviMex.Control
         {
             List<RegionBase> regions = new List<RegionBase>();
             // This transaction belongs to OpenContext, which disposes it in Open, possibly on the
-            // background thread.
-            data = new OpenContext(worksheet, regions, context, worksheet.History.CreateTransaction(context.infoOnly));
+            // background thread. When no plugin opens the file, or one throws, it is disposed
+            // here.
+            HistoryManager.Transaction transaction = worksheet.History.CreateTransaction(context.infoOnly);
+            data = new OpenContext(worksheet, regions, context, transaction);
 
             foreach (TalviMex.Manager.PluginInfo pi in HandleFileTypesPlugins)
             {
@@ -99,12 +101,14 @@ namespace TalviMex.Control
                                     success = true;
                                     break;
                                 }
+                                // A failed attempt may have read part of the stream, so it is
+                                // rewound for the next file type.
+                                stream.Position = 0;
                             }
                             catch
                             {
                                 // A throwing attempt may have read part of the stream, so it is
-                                // rewound for the next file type. A plain false return does not
-                                // rewind it.
+                                // rewound for the next file type.
                                 stream.Position = 0;
                             }
                             finally
@@ -118,10 +122,18 @@ namespace TalviMex.Control
                 }
                 else
                 {
-                    // With an explicit extension, an exception from the plugin is not caught here;
-                    // it reaches the caller, which reports it.
-                    if (!plugin.OpenFileType(stream, regions, context))
-                        continue;
+                    // With an explicit extension, an exception from the plugin reaches the caller,
+                    // which reports it; the transaction is disposed first.
+                    try
+                    {
+                        if (!plugin.OpenFileType(stream, regions, context))
+                            continue;
+                    }
+                    catch
+                    {
+                        transaction.Dispose();
+                        throw;
+                    }
                 }
 
                 // With Async set, this returns true as soon as the plugin has parsed the file. The
@@ -140,6 +152,7 @@ namespace TalviMex.Control
             }
 
             // No plugin handled the file, so completion is still reported, here with failure.
+            transaction.Dispose();
             context.UpdateStatus(worksheet, false);
             return false;
         }
@@ -228,7 +241,8 @@ namespace TalviMex.Control
                 }
             }
 
-            data = new SaveContext(worksheet, context, stream, worksheet.History.CreateTransaction(context.infoOnly));
+            HistoryManager.Transaction transaction = worksheet.History.CreateTransaction(context.infoOnly);
+            data = new SaveContext(worksheet, context, stream, transaction);
 
             foreach (TalviMex.Manager.PluginInfo pi in HandleFileTypesPlugins)
             {
@@ -257,9 +271,10 @@ namespace TalviMex.Control
                 return;
             }
 
-            // With no plugin for the extension, the stream is disposed here and failure is
-            // reported through UpdateStatus.
+            // With no plugin for the extension, the stream and the transaction are disposed here
+            // and failure is reported through UpdateStatus.
             stream.Dispose();
+            transaction.Dispose();
             context.UpdateStatus(worksheet, false);
         }
 

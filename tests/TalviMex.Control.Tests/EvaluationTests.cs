@@ -286,10 +286,20 @@ namespace TalviMex.Control.Tests
                 unknown.Completed += (sheet, success) => completed = success;
                 Assert.False(DataFiles.SaveFileType(new MemoryStream(), ws, unknown));
                 Assert.False(completed);
+                // Nor opens it, nor a damaged file: the sheet still evaluates what is typed next.
+                File.WriteAllText(file + ".none", "x");
+                Assert.False(DataFiles.OpenFileType(ws, new FileContext(ws.SessionProfile, file + ".none") { SuppressUI = true }));
+                File.WriteAllText(file, "x");
+                Assert.False(DataFiles.OpenFileType(ws, new FileContext(ws.SessionProfile, file) { SuppressUI = true }));
+                var sum = Type(ws, Grid, 8 * Grid, "x+1=");
+                for (int i = 0; i < 500 && ws.IsInEvalution; i++)
+                    System.Threading.Thread.Sleep(10);
+                Assert.Equal("3", Texts(sum.Answer.Terms));
             }
             finally
             {
                 File.Delete(file);
+                File.Delete(file + ".none");
                 GlobalProfile.Plugins.RemoveAll(infos.Contains);
                 cache.SetValue(null, null);
             }
