@@ -65,7 +65,8 @@ namespace TalviMex.Control
 		protected void MakeUpdate(RegionBase region, Point location, bool evaluationSupported, bool evaluationRequired, bool sortingRequired)
 		{
 			// A moved region also needs re-sorting.
-			if (sortingRequired || region.Location != location)
+			bool moved = region.Location != location;
+			if (sortingRequired || moved)
 				SortingRequested = true;
 			
 			// The earlier of the old and new positions is kept, so evaluation starts before any
@@ -81,7 +82,7 @@ namespace TalviMex.Control
 			// Evaluation is requested only when auto-evaluation is on and the region can actually
 			// be evaluated.
 			if (evaluationSupported)
-				if (evaluationRequired || region.Location != location)
+				if (evaluationRequired || moved)
 					if (!EvaluationRequested && region is RegionEvaluable && ((RegionEvaluable)region).CheckEvaluability())
 						EvaluationRequested = true;
 		}

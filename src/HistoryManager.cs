@@ -646,11 +646,14 @@ namespace TalviMex.Control
 					if (add.Type == RegionChangeType.Add && add.Forward == null && edit.Type == RegionChangeType.Edit && edit.Region == add.Region)
 						add.Forward = edit.Forward;
 
-			// A new change after some undos drops the redo branch.
+			// A new change after some undos drops the redo branch, and with it a saved step
+			// in that branch, which no step can match again.
 			if (lastStep != CurrentStep)
 			{
 				steps.RemoveRange(CurrentStep + 1, steps.Count - CurrentStep - 1);
 				lastStep = CurrentStep;
+				if (zeroStep > CurrentStep)
+					zeroStep = -2;
 			}
 
 			WorksheetChange newChange = new WorksheetChange(changes);

@@ -67,6 +67,26 @@ namespace TalviMex.Control.Tests
             Assert.Contains("0 region(s)", text);
         }
 
+        [Fact]
+        public void UndoneMoveUpEvaluatesAgain()
+        {
+            string text = Run("click 20 20", "type x:2", "key Enter", "click 20 80", "type x+3=", "key Enter",
+                "drag 21 30 21 150", "list", "key Ctrl+Z", "list");
+            string[] lists = text.Split(new[] { "region(s)" }, System.StringSplitOptions.None);
+            Assert.Contains("error Not defined: x", lists[1]);
+            Assert.Contains("1: math at 20,80 | x+3=5@# | answer 5\n", lists[2]);
+        }
+
+        [Fact]
+        public void EditsAfterUndoingASavedStepAreUnsaved()
+        {
+            var ws = Sheet("12");
+            ws.History.MarkAsSaved();
+            ws.Insert("UNDO");
+            ws.Insert("3");
+            Assert.False(ws.History.IsSaved);
+        }
+
         static Worksheet Sheet(params string[] keys)
         {
             var ws = Helpers.NewSheet();
