@@ -437,13 +437,9 @@ namespace TalviMex.Control
 				this.yCorrPartial = this.regions.TopCorrection;
 			}
 			
+			// On a hit CurrentIndex is the page of the point; a full run with no hit ends one past
+			// the last page, which is then the point's page.
 			int pageIndex = this.CurrentIndex;
-			// stopY is cleared on a hit; a full run with no hit leaves it set, and then the point
-			// lies on the page after the last.
-			if (!this.stopY.HasValue)
-			{
-				pageIndex ++;
-			}
 			
 			return new LocationContext(pageIndex, this.yCorrPartial, this.Offset);
 		}

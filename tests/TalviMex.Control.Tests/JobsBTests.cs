@@ -115,6 +115,9 @@ namespace TalviMex.Control.Tests
             foreach (char c in "x:2\r")
                 ws.Insert(c.ToString());
             Assert.Equal(1, ws.GetCurrentPageIndex());
+            // The pointer's location context names the same page.
+            ws.UpdatePageModel(PageModelViewMode.DrawingPages);
+            Assert.Equal(1, ws.CurrentContext.PageIndex);
 
             ws = Helpers.NewSheet();
             ws.Layout(0, 0, 400, 300);
