@@ -7,9 +7,9 @@ namespace TalviMex.Control
     {
         private DragAndDropAction action;
         /// <summary>
-        /// The action is private and write-only, so callers cannot read it back through this type.
+        /// The action for a dropped file of these types.
         /// </summary>
-        private DragAndDropAction Action { set { action = value; } }
+        public DragAndDropAction Action { get { return action; } private set { action = value; } }
 
         ///<summary>
         /// Создает экземпляр класса

@@ -512,7 +512,7 @@ namespace TalviMex.Control
 				// with a 2-pixel tolerance.
 				if ((region.Bottom - top + pages.Offset.Y - 2) < 0 || 
 				    (region.Right - xBar + pages.Offset.X) - 2 < 0 ||
-				    (region.Bottom - top + pages.Offset.Y) - 2 > canvasSize.Height ||
+				    (region.Location.Y - top + pages.Offset.Y) - 2 > canvasSize.Height ||
 				    (region.Location.X - xBar + pages.Offset.X) + 2 > canvasSize.Width)
 				{
 					worksheet.HideError();

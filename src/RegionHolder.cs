@@ -656,9 +656,7 @@ namespace TalviMex.Control
                 }
                 else if (canv.Focused)
                 {
-                    // Unlike the math branch, the canvas gets the raw holder coordinates here with
-                    // no offset removed.
-                    var parsedMouseEvent = new MouseEventArgs(e.Button, 1, e.X, e.Y, 0);
+                    var parsedMouseEvent = new MouseEventArgs(e.Button, 1, e.X - canv.Location.X, e.Y - canv.Location.Y, 0);
                     canv.OnMouseMove(parsedMouseEvent);
                 }
                 else if (math.Focused)

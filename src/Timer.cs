@@ -21,9 +21,10 @@ namespace TalviMex.Control
         void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Nothing is raised when there are no subscribers. Elapsed may fire on a thread-pool
-            // thread.
-            if (Raise != null)
-                Raise(sender, e);
+            // thread, so the handler is read once.
+            TickEventHandler raise = Raise;
+            if (raise != null)
+                raise(sender, e);
         }
 
         /// <summary>

@@ -3,6 +3,7 @@
 using System;
 using System.Threading;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 using TalviMex.Manager;
 using TalviMex.Math;
@@ -18,6 +19,7 @@ namespace TalviMex.Math
 
         static int WorkingThreadsCount;
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static string Register()
         {
             WorkingThreadsCount = ((WorkingThreadsCount + 1));
@@ -40,6 +42,7 @@ namespace TalviMex.Math
             return "TalviMex working thread";
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Unregister()
         {
             // Guarded so extra Unregister calls never drive the count below zero.
