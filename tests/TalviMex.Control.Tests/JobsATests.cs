@@ -151,13 +151,8 @@ namespace TalviMex.Control.Tests
         [Fact]
         public void LongRunIsAborted()
         {
-            var ws = Sheet("sum(k^2", "RIGHT", "RIGHT", "k", "RIGHT", "1", "RIGHT", "100000000", "RIGHT", "RIGHT");
-            ws.Params.AutoEvaluation = false;
-            ws.Insert("=");
-            ws.StartEvaluation();
-            // Right after the start the worker has no context yet.
-            Assert.True(ws.TryAbortEvaluation());
-            // Then, while the region computes, a stop request and a thread abort.
+            var ws = LongRun();
+            // While the region computes, a stop request and a thread abort.
             Thread.Sleep(300);
             var watch = Stopwatch.StartNew();
             while (ws.IsInEvalution && watch.ElapsedMilliseconds < 5000)
@@ -172,10 +167,7 @@ namespace TalviMex.Control.Tests
         [Fact]
         public void OneStopRightAfterTheStartEndsTheRun()
         {
-            var ws = Sheet("sum(k^2", "RIGHT", "RIGHT", "k", "RIGHT", "1", "RIGHT", "100000000", "RIGHT", "RIGHT");
-            ws.Params.AutoEvaluation = false;
-            ws.Insert("=");
-            ws.StartEvaluation();
+            var ws = LongRun();
             Assert.True(ws.TryAbortEvaluation());
             Wait(ws, 3000);
             bool running = ws.IsInEvalution;
@@ -185,6 +177,16 @@ namespace TalviMex.Control.Tests
                 Thread.Sleep(50);
             }
             Assert.False(running);
+        }
+
+        // A sum that computes for seconds, started without waiting.
+        static Worksheet LongRun()
+        {
+            var ws = Sheet("sum(k^2", "RIGHT", "RIGHT", "k", "RIGHT", "1", "RIGHT", "100000000", "RIGHT", "RIGHT");
+            ws.Params.AutoEvaluation = false;
+            ws.Insert("=");
+            ws.StartEvaluation();
+            return ws;
         }
     }
 }
