@@ -2822,7 +2822,7 @@ namespace TalviMex.Control
             if (this.evalThread == null)
                 return true;
 
-            if (this.evalContext != null && this.evalContext.TerminateNext)
+            if (this.evalContext.TerminateNext)
             {
                 if (this.evalThread == null || !this.evalThread.IsAlive)
                 {
