@@ -117,7 +117,7 @@ namespace TalviMex.Control
                 return;
             painter.CurrentTerms = new List<int>();
             // The right side of a split starts right after the left side's terms.
-            int first = cursorPosition < GetSideElementsLight(0).Length ? 0 : GetSideElementsLight(0).Length;
+            int left = GetSideElementsLight(0).Length, first = cursorPosition < left ? 0 : left;
             for (int i = first, ends = first + GetSideElementsLight(cursorPosition).Length; i < ends; i++)
             {
                 if (terms[i].Text == "@")
