@@ -167,8 +167,11 @@ namespace TalviMex.Control.Tests
         [Fact]
         public void OneStopRightAfterTheStartEndsTheRun()
         {
-            var ws = LongRun();
+            // The run breaks before the sum and goes on only once the stop has been asked for.
+            var asked = new ManualResetEventSlim();
+            var ws = LongRun((store, entry) => asked.Wait(5000));
             Assert.True(ws.TryAbortEvaluation());
+            asked.Set();
             Wait(ws, 3000);
             bool running = ws.IsInEvalution;
             while (ws.IsInEvalution)
@@ -179,13 +182,16 @@ namespace TalviMex.Control.Tests
             Assert.False(running);
         }
 
-        // A sum that computes for seconds, started without waiting.
-        static Worksheet LongRun()
+        // A sum that computes for seconds, started without waiting; with a debug handler, the
+        // run breaks before it.
+        static Worksheet LongRun(DebugOccuredEventHandler onBreak = null)
         {
             var ws = Sheet("sum(k^2", "RIGHT", "RIGHT", "k", "RIGHT", "1", "RIGHT", "100000000", "RIGHT", "RIGHT");
             ws.Params.AutoEvaluation = false;
             ws.Insert("=");
-            ws.StartEvaluation();
+            if (onBreak != null)
+                ws.OnDebugStart += onBreak;
+            ws.StartEvaluation(0, int.MaxValue, true, onBreak != null);
             return ws;
         }
     }
