@@ -4,6 +4,9 @@ using System.Linq;
 using TalviMex.Manager;
 using Bitmap = Android.Graphics.Bitmap;
 
+// The engine's plug-in registry is global, and a test adds to it, so test classes run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TalviMex.Control.Tests
 {
     static class Helpers
