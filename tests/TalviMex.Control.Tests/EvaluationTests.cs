@@ -10,11 +10,6 @@ using static TalviMex.Control.Tests.Helpers;
 
 namespace TalviMex.Control.Tests
 {
-    // GlobalProfile.Plugins is shared: these tests change it, so they run alone.
-    [CollectionDefinition("GlobalPlugins", DisableParallelization = true)]
-    public class GlobalPluginsCollection { }
-
-    [Collection("GlobalPlugins")]
     public class EvaluationTests
     {
         static readonly int Grid = GlobalProfile.CanvasGridSize;

@@ -5,7 +5,6 @@ using Xunit;
 
 namespace TalviMex.Control.Tests
 {
-    [Collection("GlobalPlugins")]
     public class ExampleTests
     {
         [Fact]

@@ -4,7 +4,8 @@ using System.Linq;
 using TalviMex.Manager;
 using Bitmap = Android.Graphics.Bitmap;
 
-// The engine's plug-in registry is global, and a test adds to it, so test classes run one at a time.
+// GlobalProfile.Plugins and the engine's function list are shared, and tests change them, so
+// test classes run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TalviMex.Control.Tests

@@ -6,7 +6,6 @@ using Xunit;
 
 namespace TalviMex.Control.Tests
 {
-    [Collection("GlobalPlugins")]
     public class JobsATests
     {
         static string Run(params string[] script)

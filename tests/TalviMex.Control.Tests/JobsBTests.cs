@@ -8,7 +8,6 @@ using Bitmap = Android.Graphics.Bitmap;
 
 namespace TalviMex.Control.Tests
 {
-    [Collection("GlobalPlugins")]
     public class JobsBTests
     {
         // Runs an example script; a failing step shows as "line N: ...".
