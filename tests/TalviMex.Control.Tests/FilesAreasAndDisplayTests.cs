@@ -8,7 +8,7 @@ using Bitmap = Android.Graphics.Bitmap;
 
 namespace TalviMex.Control.Tests
 {
-    public class JobsBTests
+    public class FilesAreasAndDisplayTests
     {
         // Runs an example script; a failing step shows as "line N: ...".
         static string Run(params string[] steps)
@@ -24,7 +24,7 @@ namespace TalviMex.Control.Tests
         [Fact]
         public void TestComparesTheStoredAnswersAndErrorsWithAFreshEvaluation()
         {
-            string file = Path.Combine(Path.GetTempPath(), "jobsb-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            string file = Path.Combine(Path.GetTempPath(), "sheet-" + System.Guid.NewGuid().ToString("N") + ".tmx");
             try
             {
                 // y= makes y:# whose evaluation ends in an error; the file keeps it.
@@ -59,7 +59,7 @@ namespace TalviMex.Control.Tests
         [Fact]
         public void SpaceTurnsAWordIntoTextAndARegionTakesANote()
         {
-            string file = Path.Combine(Path.GetTempPath(), "jobsb-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            string file = Path.Combine(Path.GetTempPath(), "sheet-" + System.Guid.NewGuid().ToString("N") + ".tmx");
             try
             {
                 string text = Run("click 20 20", "type Hello", "key Space", "type world", "key Enter",
@@ -77,8 +77,8 @@ namespace TalviMex.Control.Tests
         [Fact]
         public void ProtectedCopyOfALockedAreaHasAPasswordOfItsOwn()
         {
-            string first = Path.Combine(Path.GetTempPath(), "jobsb-" + System.Guid.NewGuid().ToString("N") + ".tmx");
-            string second = Path.Combine(Path.GetTempPath(), "jobsb-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            string first = Path.Combine(Path.GetTempPath(), "sheet-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            string second = Path.Combine(Path.GetTempPath(), "sheet-" + System.Guid.NewGuid().ToString("N") + ".tmx");
             try
             {
                 // The example's file plug-in saves a locked area as its protected copy, which stays shut.
@@ -98,7 +98,7 @@ namespace TalviMex.Control.Tests
         [Fact]
         public void AnswerOpenedFromAFileKeepsItsTermsWhenItsFormatChanges()
         {
-            string file = Path.Combine(Path.GetTempPath(), "jobsb-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            string file = Path.Combine(Path.GetTempPath(), "sheet-" + System.Guid.NewGuid().ToString("N") + ".tmx");
             try
             {
                 // Not evaluable, so the opened answer holds only the terms that the file keeps.
@@ -124,7 +124,7 @@ namespace TalviMex.Control.Tests
         [Fact]
         public void BlackTextSurvivesSaveAndOpenWithAnotherDefaultColour()
         {
-            string file = Path.Combine(Path.GetTempPath(), "jobsb-" + System.Guid.NewGuid().ToString("N") + ".tmx");
+            string file = Path.Combine(Path.GetTempPath(), "sheet-" + System.Guid.NewGuid().ToString("N") + ".tmx");
             try
             {
                 Run("click 20 20", "type x", "key Enter", "save " + file);

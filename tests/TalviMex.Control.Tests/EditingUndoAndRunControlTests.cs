@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TalviMex.Control.Tests
 {
-    public class JobsATests
+    public class EditingUndoAndRunControlTests
     {
         static string Run(params string[] script)
         {
