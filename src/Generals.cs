@@ -69,7 +69,7 @@ namespace TalviMex.Control {
             Type = type;
             Location = location;
             // The float size is rounded to the nearest pixel, not truncated.
-            Size = new System.Drawing.Size((int)System.Math.Round((double)size.Width), (int)System.Math.Round((double)size.Height));
+            Size = new System.Drawing.Size((int)System.Math.Round(size.Width), (int)System.Math.Round(size.Height));
             this.pm = pm;
             Center = center;
             Duplicate = false;
@@ -161,7 +161,7 @@ namespace TalviMex.Control {
         /// </summary>
         public int ArgsCount { get { return pm == null ?0:pm.Length; } }
         public bool BreakIndex { get; set; }
-        public int? CenterRight { set { ai = value; } }
+        public int? CenterRight { set { centerRight = value; } }
         /// <summary>
         /// If mem is associated with some plugin this property stores that object.
         /// </summary>
@@ -185,7 +185,7 @@ namespace TalviMex.Control {
         {    return new TalviMex.Manager.Term(Text, Type, pm == null ? 0 : pm.Length);
         }
 
-        private int? ai;
+        private int? centerRight;
     }
 
     /// <summary>

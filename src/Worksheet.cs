@@ -472,7 +472,7 @@ namespace TalviMex.Control
                 if (area.Collapsed)
                     area.Collapse(false);
 
-            var terms = guess.GetcurrentTermsContainer() as MathRegion;
+            var termsContainer = guess.GetcurrentTermsContainer() as MathRegion;
 
             if (focus && prevRegion != null && prevRegion != guess)
             {
@@ -485,19 +485,19 @@ namespace TalviMex.Control
             else if (termPositionInitial == termPosition)
                 this.IntelliSense.ShowIfNeed(currentTerm);
 
-            terms.CurrentTermIndexes[0] = termPosition;
+            termsContainer.CurrentTermIndexes[0] = termPosition;
             // Puts the caret on the term's last character, one further left when the term text
             // starts with an apostrophe.
-            terms.CurrentTermIndexes[1] = new TermTextManager(SessionProfile).GetFor(currentTerm).Count - 1 - ((currentTerm.Text[0] == "'"[0]) ? 1 : 0);
+            termsContainer.CurrentTermIndexes[1] = new TermTextManager(SessionProfile).GetFor(currentTerm).Count - 1 - ((currentTerm.Text[0] == '\'') ? 1 : 0);
 
             // -1 means "select nothing". ScrollToContent passes it.
             if (termsCount > -1)
             {
-                terms.SelectedTermsIndexes[0] = termPosition - termsCount + 1;
-                terms.SelectedTermsIndexes[1] = termPosition;
+                termsContainer.SelectedTermsIndexes[0] = termPosition - termsCount + 1;
+                termsContainer.SelectedTermsIndexes[1] = termPosition;
             }
 
-            terms.Invalidate();
+            termsContainer.Invalidate();
             guess.PrePainter();
 
             // Without keyboard focus the control only updates the region state and does no
@@ -533,13 +533,13 @@ namespace TalviMex.Control
 
             // minPos keeps the cursor's term position. Matches in the current region are accepted
             // only where this position allows.
-            int termPost = termsContainer.CurrentTermIndexes[0];
-            int minPos = termPost;
+            int termPos = termsContainer.CurrentTermIndexes[0];
+            int minPos = termPos;
             int termCount;
-            Expression.Split(termsContainer.Terms, termPost, out termCount);
+            Expression.Split(termsContainer.Terms, termPos, out termCount);
             ++termCount; // because of overbar
             RegionEvaluable guess = guessCandidate;
-            int tmp;
+            int argsTermCount;
             Term[] terms;
             int stP;
 
@@ -557,7 +557,7 @@ namespace TalviMex.Control
                     parIndex = Expression.IndexOf(((RegionEvaluable)regions.Current).Terms, new[] { new Term(":", TermType.IncompleteOperator, 2) }, parIndex + 1);
                     if (parIndex == -1) break;
 
-                    var partitions = Expression.Split(((RegionEvaluable)regions.Current).Terms, parIndex, out tmp);
+                    var partitions = Expression.Split(((RegionEvaluable)regions.Current).Terms, parIndex, out argsTermCount);
                     terms = partitions[0];
                     if (Expression.IndexOf(terms, new[] { currentTerm }) != -1)
                     {
@@ -565,7 +565,7 @@ namespace TalviMex.Control
                         // that last left-side term sits in the region.
                         if (terms[terms.Length - 1] == currentTerm)
                         {
-                            stP = parIndex + terms.Length - 1 - tmp;
+                            stP = parIndex + terms.Length - 1 - argsTermCount;
                             // In the current region, a definition placed after the cursor is
                             // skipped and the search goes on to the next ":".
                             if (regions.Current == args.CurrentRegion)
@@ -575,7 +575,7 @@ namespace TalviMex.Control
                             }
 
                             termCount = terms.Length;
-                            termPost = stP;
+                            termPos = stP;
                             guess = regions.Current as RegionEvaluable;
                             found = true;
                         }
@@ -587,19 +587,19 @@ namespace TalviMex.Control
                                     int i = 0;
                                     // i adds up the lengths of the preceding parameters, giving
                                     // the offset of the matching one inside the left side.
-                                    foreach (var term in Expression.Split(terms, terms.Length - 1))
+                                    foreach (var paramTerms in Expression.Split(terms, terms.Length - 1))
                                     {
-                                        if (term.Length == 1)
-                                            if (term[0] == currentTerm)
+                                        if (paramTerms.Length == 1)
+                                            if (paramTerms[0] == currentTerm)
                                             {
                                                 termCount = 1;
-                                                termPost = parIndex + i - tmp;
+                                                termPos = parIndex + i - argsTermCount;
                                                 guess = regions.Current as RegionEvaluable;
                                                 found = true;
                                                 break;
                                             }
 
-                                        i += term.Length;
+                                        i += paramTerms.Length;
                                     }
                                 }
                                 else if (terms[0] == currentTerm)
@@ -607,7 +607,7 @@ namespace TalviMex.Control
                                         if (terms[terms.Length - 1].ArgsCount == 2 || terms[terms.Length - 1].ArgsCount == 3)
                                         {
                                             termCount = 1;
-                                            termPost = parIndex - tmp;
+                                            termPos = parIndex - argsTermCount;
                                             guess = regions.Current as RegionEvaluable;
                                             found = true;
                                         }
@@ -631,7 +631,7 @@ namespace TalviMex.Control
                                                                                                              new Term(Functions.For, TermType.FunctionCall, 3) }, parIndex + 1);
                         if (parIndex == -1) break;
 
-                        var partitions = Expression.Split(((RegionEvaluable)regions.Current).Terms, parIndex, out tmp);
+                        var partitions = Expression.Split(((RegionEvaluable)regions.Current).Terms, parIndex, out argsTermCount);
                         int indexForTerms;
                         if (((RegionEvaluable)regions.Current).Terms[parIndex].Text == Functions.For)
                             indexForTerms = 0;
@@ -641,12 +641,12 @@ namespace TalviMex.Control
                         if (partitions[indexForTerms].Length == 1)
                             if (partitions[indexForTerms][0] == currentTerm)
                             {
-                                int currentPos = parIndex - tmp;
+                                int currentPos = parIndex - argsTermCount;
                                 for (int i = 0; i < indexForTerms; i++)
                                     currentPos += partitions[i].Length;
 
                                 // In the current region a bound variable is accepted only when
-                                // parIndex - tmp <= minPos < parIndex, that is, when the cursor
+                                // parIndex - argsTermCount <= minPos < parIndex, that is, when the cursor
                                 // lies inside the call's own term range.
                                 if (regions.Current == args.CurrentRegion)
                                 {
@@ -654,12 +654,12 @@ namespace TalviMex.Control
                                         continue;
 
                                     // checking, if cursor is entered inside index, to search only above
-                                    if (parIndex - tmp > minPos)
+                                    if (parIndex - argsTermCount > minPos)
                                         continue;
                                 }
 
                                 termCount = 1;
-                                termPost = currentPos;
+                                termPos = currentPos;
                                 guess = regions.Current as RegionEvaluable;
                                 found = true;
                             }
@@ -671,7 +671,7 @@ namespace TalviMex.Control
 
             // termCount is the length of the selection to show. For a plain ":" target it covers
             // the whole left side.
-            this.MakeRegionShownOnScreen(guess, currentTerm, minPos, termPost, termCount, true);
+            this.MakeRegionShownOnScreen(guess, currentTerm, minPos, termPos, termCount, true);
         }
 
         /// <summary>
@@ -762,21 +762,21 @@ namespace TalviMex.Control
                         // The button's text tells the current state. When enabling, the flag is
                         // set before the evaluation request. When disabling, it is cleared only
                         // after the request.
-                        bool currentValue = args.MenuButton.Text != this.SessionProfile.CurrentLanguage.StringsGUI[105];
+                        bool newValue = args.MenuButton.Text != this.SessionProfile.CurrentLanguage.StringsGUI[105];
 
-                        if (currentValue) ((RegionEvaluable)args.CurrentRegion).Evaluable = currentValue;
+                        if (newValue) ((RegionEvaluable)args.CurrentRegion).Evaluable = newValue;
 
                         ((RegionEvaluable)args.CurrentRegion).RequestEvaluation(true);
 
-                        if (!currentValue) ((RegionEvaluable)args.CurrentRegion).Evaluable = currentValue;
+                        if (!newValue) ((RegionEvaluable)args.CurrentRegion).Evaluable = newValue;
                     });
                 MenuButton showDescritionButton = new MenuButton(
                     this.SessionProfile.CurrentLanguage.StringsGUI[545],
                     delegate(MenuButtonArgs args)
                     {
-                        bool currentValue = !args.MenuButton.Checked;
+                        bool newValue = !args.MenuButton.Checked;
 
-                        ((RegionEvaluable)args.CurrentRegion).ShowDescription = currentValue;
+                        ((RegionEvaluable)args.CurrentRegion).ShowDescription = newValue;
 
                         args.CurrentRegion.PrePainter();
                         args.CurrentRegion.Invalidate();
@@ -793,12 +793,12 @@ namespace TalviMex.Control
                 showDescritionButton.Name = "evaluable_show_description";
                 showDescritionButton.Checked = ((RegionEvaluable)regions[0]).ShowDescription;
                 breakpointButton.ShortcutKey = Keys.Control | Keys.F8;
-                var terms = ((RegionEvaluable)regions[0]).GetcurrentTermsContainer() as MathRegion;
+                var termsContainer = ((RegionEvaluable)regions[0]).GetcurrentTermsContainer() as MathRegion;
                 gotoDefinitionButton.Visible = false;
                 // Go to definition shows only for one region with no term selection and a caret on
                 // a definable term.
-                if (terms != null && !terms.Selected && regions.Length == 1 && terms.SelectedTermsIndexes[0] == terms.SelectedTermsIndexes[1] &&
-                    terms.CurrentTermIndexes[0] != -1 && IsTermDefinable(terms.Terms[terms.CurrentTermIndexes[0]]))
+                if (termsContainer != null && !termsContainer.Selected && regions.Length == 1 && termsContainer.SelectedTermsIndexes[0] == termsContainer.SelectedTermsIndexes[1] &&
+                    termsContainer.CurrentTermIndexes[0] != -1 && IsTermDefinable(termsContainer.Terms[termsContainer.CurrentTermIndexes[0]]))
                 {
                     gotoDefinitionButton.Visible = true;
                 }
@@ -826,7 +826,7 @@ namespace TalviMex.Control
             bool ctrl = GlobalProfile.IsCtrlKeyPressed && this.isPickedUp;
             CursorStatus currentCursor = new CursorStatus(-1, CursorType.Arrow);
 
-            if (!this.flag && this.isMouseDown)
+            if (!this.isRectangleSelecting && this.isMouseDown)
                 if (this.isPickedUp || this.IsRegionsSelected())
                     currentCursor.CursorType = ctrl ? CursorType.MovingAdd : CursorType.Moving;
 
@@ -850,7 +850,7 @@ namespace TalviMex.Control
             }
 
             currentCursor.CursorType = CursorType.Arrow;
-            bool newCtrl = false;
+            bool regionHit = false;
 
             // Regions owned remotely or hidden are never hit. Returning true stops the page walk
             // once a region starts below the pointer.
@@ -869,7 +869,7 @@ namespace TalviMex.Control
                     if (this.AcceptScaleFactor(enumerator.Current.Location.Y + offset.Y - enumerator.TopCorrection - this.VerticalOffset) <= e.Y && this.AcceptScaleFactor(enumerator.Current.Bottom + offset.Y - enumerator.TopCorrection - this.VerticalOffset) >= e.Y)
                     {
                         currentCursor.RegionIndex = enumerator.CurrentIndex;
-                        newCtrl = true;
+                        regionHit = true;
 
                         if (enumerator.Current.Focused || enumerator.Current.Selected)
                         {
@@ -878,13 +878,13 @@ namespace TalviMex.Control
                                 this.AcceptScaleFactorReverse(e.Y) + enumerator.TopCorrection + this.VerticalOffset - offset.Y);
 
                             Rectangle innerBounds = enumerator.Current.InnerBounds;
-                            Rectangle rect2 = enumerator.Current.InnerBounds;
+                            Rectangle outerBounds = enumerator.Current.InnerBounds;
                             // With inner bounds at (10, 10, 100, 40), the move band covers x 9..13
                             // and 106..110, and the same at top and bottom.
                             innerBounds.Inflate(-4, -4);
-                            rect2.Inflate(1, 1);
+                            outerBounds.Inflate(1, 1);
 
-                            if (enumerator.Current.Selected || (!innerBounds.Contains(location) && rect2.Contains(location)))
+                            if (enumerator.Current.Selected || (!innerBounds.Contains(location) && outerBounds.Contains(location)))
                                 currentCursor.CursorType = ctrl ? CursorType.MovingAdd : CursorType.Move;
                             else
                                 currentCursor.CursorType = enumerator.Current.GetCursorType(
@@ -902,7 +902,7 @@ namespace TalviMex.Control
 
             spEnumerator.MoveToEnd();
 
-            if (!newCtrl)
+            if (!regionHit)
                 currentCursor.RegionIndex = -1;
 
             return currentCursor;
@@ -1183,7 +1183,7 @@ namespace TalviMex.Control
             watch.Start();
             // The first intermediate refresh comes only after 250 ms, so short inserts repaint
             // only once at the end.
-            long previousTime = watch.ElapsedMilliseconds + 250;
+            long nextRefreshTime = watch.ElapsedMilliseconds + 250;
 
             RegionsEnumerator originalRegions = null;
             // With PreserveOriginal, or on an empty sheet, no snapshot is taken and no region is
@@ -1285,10 +1285,10 @@ namespace TalviMex.Control
 
                             // While a long insert runs, the view is refreshed at most every 250
                             // ms.
-                            if (!GlobalProfile.IsWebApplication && watch.ElapsedMilliseconds > previousTime)
+                            if (!GlobalProfile.IsWebApplication && watch.ElapsedMilliseconds > nextRefreshTime)
                             {
                                 this.PrepareRegionDelayed(createdRegionsEnumerator.Current, createdRegionsEnumerator.Visible);
-                                previousTime = watch.ElapsedMilliseconds + 250;
+                                nextRefreshTime = watch.ElapsedMilliseconds + 250;
                             }
                         }
                     }
@@ -1434,21 +1434,21 @@ namespace TalviMex.Control
         /// yet. Example: lastTopCorrection 60 with 20 handled moves them by 40, and 60 becomes the
         /// handled value.
         /// </summary>
-        void ShiftYForCreate(RegionsEnumerator clonesEnumerator, int lastShiftPoint, int lastTopCorrection, ref int lastHandledShift, ref int lastHandledTopCorrection)
+        void ShiftYForCreate(RegionsEnumerator originalRegions, int lastShiftPoint, int lastTopCorrection, ref int lastHandledShift, ref int lastHandledTopCorrection)
         {
             // Nothing new to apply. This also skips the reset and full scan.
             if (lastTopCorrection <= lastHandledTopCorrection)
                 return;
 
-            ((System.Collections.IEnumerator)clonesEnumerator).Reset();
+            ((System.Collections.IEnumerator)originalRegions).Reset();
             // Hidden regions inside collapsed areas have to move too, or they would overlap once
             // the area expands.
-            clonesEnumerator.FilterInvisible = false;
+            originalRegions.FilterInvisible = false;
 
-            while (clonesEnumerator.MoveNext())
-                if (clonesEnumerator.Current.Location.Y >= lastShiftPoint)
-                    clonesEnumerator.Current.Location = new Point(clonesEnumerator.Current.Location.X,
-                        clonesEnumerator.Current.Location.Y + (lastTopCorrection - lastHandledTopCorrection));
+            while (originalRegions.MoveNext())
+                if (originalRegions.Current.Location.Y >= lastShiftPoint)
+                    originalRegions.Current.Location = new Point(originalRegions.Current.Location.X,
+                        originalRegions.Current.Location.Y + (lastTopCorrection - lastHandledTopCorrection));
 
             lastHandledShift = lastShiftPoint;
             lastHandledTopCorrection = lastTopCorrection;
@@ -1458,15 +1458,15 @@ namespace TalviMex.Control
         /// Moves snapshot regions up by lastTopCorrection, but only those whose Y minus that amount
         /// is still below lastShiftPoint. A region exactly at the point stays put.
         /// </summary>
-        void ShiftYForRemove(RegionsEnumerator clonesEnumerator, int lastShiftPoint, int lastTopCorrection)
+        void ShiftYForRemove(RegionsEnumerator originalRegions, int lastShiftPoint, int lastTopCorrection)
         {
-            ((System.Collections.IEnumerator)clonesEnumerator).Reset();
-            clonesEnumerator.FilterInvisible = false;
+            ((System.Collections.IEnumerator)originalRegions).Reset();
+            originalRegions.FilterInvisible = false;
 
-            while (clonesEnumerator.MoveNext())
-                if (clonesEnumerator.Current.Location.Y - lastTopCorrection > lastShiftPoint)
-                    clonesEnumerator.Current.Location = new Point(clonesEnumerator.Current.Location.X,
-                        clonesEnumerator.Current.Location.Y - lastTopCorrection);
+            while (originalRegions.MoveNext())
+                if (originalRegions.Current.Location.Y - lastTopCorrection > lastShiftPoint)
+                    originalRegions.Current.Location = new Point(originalRegions.Current.Location.X,
+                        originalRegions.Current.Location.Y - lastTopCorrection);
         }
 
         /// <summary>
@@ -1534,30 +1534,30 @@ namespace TalviMex.Control
             if (!this.Focused)
                 return;
 
-            Rectangle point;
+            Rectangle targetBounds;
 
             if (full)
-                point = new Rectangle(Point.Empty, region.Size);
+                targetBounds = new Rectangle(Point.Empty, region.Size);
             else
-                point = region.CurrentCursorLocation;
+                targetBounds = region.CurrentCursorLocation;
 
-            if (point == Rectangle.Empty)
+            if (targetBounds == Rectangle.Empty)
                 return;
 
             int hDelta = 0;
             int vDelta = 0;
 
             var cxt = this.GetLocationContext(region);
-            var x = region.InnerBounds.Left + point.X - this.HorizontalOffset + this.gridSize + cxt.Offset.X;
-            var y = region.InnerBounds.Top + point.Y - this.VerticalOffset + this.gridSize + cxt.Offset.Y - cxt.CollapsedHeight;
+            var x = region.InnerBounds.Left + targetBounds.X - this.HorizontalOffset + this.gridSize + cxt.Offset.X;
+            var y = region.InnerBounds.Top + targetBounds.Y - this.VerticalOffset + this.gridSize + cxt.Offset.Y - cxt.CollapsedHeight;
 
             // With gridSize 10, scale 1 and a width of 800, a caret at x 795 and 20 wide gives
             // hDelta 795 + 20 + 10 - 800 = 25.
-            if (this.AcceptScaleFactor(point.Width) < this.WorksheetSize.Width)
+            if (this.AcceptScaleFactor(targetBounds.Width) < this.WorksheetSize.Width)
             {
-                if (this.AcceptScaleFactor(x + point.Width + this.gridSize) >= this.WorksheetSize.Width)
+                if (this.AcceptScaleFactor(x + targetBounds.Width + this.gridSize) >= this.WorksheetSize.Width)
                 {
-                    hDelta = x + point.Width + this.gridSize - this.AcceptScaleFactorReverse(this.WorksheetSize.Width);
+                    hDelta = x + targetBounds.Width + this.gridSize - this.AcceptScaleFactorReverse(this.WorksheetSize.Width);
                 }
                 else if (this.AcceptScaleFactor(x) < this.gridSize)
                     hDelta = x - this.gridSize;            
@@ -1566,11 +1566,11 @@ namespace TalviMex.Control
                 this.AcceptScaleFactor(region.InnerBounds.Right - this.HorizontalOffset) < 0)
                 hDelta = x - this.gridSize;
                 
-            if (this.AcceptScaleFactor(point.Height) < this.WorksheetSize.Height)
+            if (this.AcceptScaleFactor(targetBounds.Height) < this.WorksheetSize.Height)
             {
-                if (this.AcceptScaleFactor(y + point.Height + this.gridSize) >= this.WorksheetSize.Height)
+                if (this.AcceptScaleFactor(y + targetBounds.Height + this.gridSize) >= this.WorksheetSize.Height)
                 {
-                    vDelta = y + point.Height + this.gridSize - this.AcceptScaleFactorReverse(this.WorksheetSize.Height);
+                    vDelta = y + targetBounds.Height + this.gridSize - this.AcceptScaleFactorReverse(this.WorksheetSize.Height);
                 }
                 else if (this.AcceptScaleFactor(y) < this.gridSize)
                     vDelta = y - this.gridSize;
@@ -2023,7 +2023,7 @@ namespace TalviMex.Control
                                 ((RegionBase)region).Invalidate();
                             }
 
-                        this.IntelliSense.ShowIfNeed((RegionBase)this.CurrentRegion, inCLine);
+                        this.IntelliSense.ShowIfNeed(this.CurrentRegion, inCLine);
                     }
                 }
                 catch (GeneralException e)
@@ -2196,7 +2196,7 @@ namespace TalviMex.Control
                     // The worksheet's own clipboard format takes priority. Otherwise each enabled
                     // custom region plugin is asked in turn, and the first that pastes
                     // successfully supplies the region.
-                    if (Clipboard.Contains("ByteArray", "MemoryStream"))
+                    if (Clipboard.Contains("ByteArray", ClipboardWorker.RegionsFormat))
                     {
                         this.SelectRegions(SelectionType.None);
 
@@ -2208,13 +2208,13 @@ namespace TalviMex.Control
                             if (u.Enabled)
                                 if (Clipboard.Contains(((IPluginCustomRegion)u.Plugin).SupportedClipboardFormats))
                                 {
-                                    var po = ((IPluginCustomRegion)u.Plugin).CreateNew(this.SessionProfile);
-                                    po.Parent = this;
+                                    var pluginRegion = ((IPluginCustomRegion)u.Plugin).CreateNew(this.SessionProfile);
+                                    pluginRegion.Parent = this;
 
-                                    if (po.Paste(Clipboard))
+                                    if (pluginRegion.Paste(Clipboard))
                                     {
-                                        po.Focused = true;
-                                        this.CreateRegions(new[] { po }, false, LocationCorrectionMode.CorrectWithCursor);
+                                        pluginRegion.Focused = true;
+                                        this.CreateRegions(new[] { pluginRegion }, false, LocationCorrectionMode.CorrectWithCursor);
                                         break;
                                     }
                                 }
@@ -2458,7 +2458,7 @@ namespace TalviMex.Control
                     // a preprocessed symbolic form is used instead.
                     try
                     {
-                        parameters = TalviMex.Math.Numeric.Expression.Calculate(parameters, (ActionContext)s).obj.ToTerms();
+                        parameters = TalviMex.Math.Numeric.Expression.Calculate(parameters, s).obj.ToTerms();
                     }
                     catch
                     {
@@ -2515,7 +2515,6 @@ namespace TalviMex.Control
         {
             // Without a current region, the first region at or after the pointer bounds the
             // search, so only definitions above the pointer are returned.
-            List<Definition> list;
             RegionBase what = null;
 
             if (!HasCurrentRegion)
@@ -2536,17 +2535,15 @@ namespace TalviMex.Control
             else
                 what = CurrentRegion;
 
-            var store = GetRegionsEnumeratorInternal();
-            store.FilterNonEvaluable = true;
-            store.AbsoluteDefinitions = AbsoluteDefinitions;
-            while (store.MoveNext())
+            var evaluableRegions = GetRegionsEnumeratorInternal();
+            evaluableRegions.FilterNonEvaluable = true;
+            evaluableRegions.AbsoluteDefinitions = AbsoluteDefinitions;
+            while (evaluableRegions.MoveNext())
             {
-                if (store.Current == what)
+                if (evaluableRegions.Current == what)
                     break;
             }
-            list = store.CreateStore(GetEvaluationContext()).Shared;
-
-            return list;
+            return evaluableRegions.CreateStore(GetEvaluationContext()).Shared;
         }
 
         /// <summary>
@@ -3190,15 +3187,15 @@ namespace TalviMex.Control
                 {
                     if (!PluginsManager.IsPluginInstalled(new Guid("02F1AB51-215B-466E-A74D-5D8B1CF85E8D")))
                     {
-                        var plugin1 = new MathImpl();
-                        ((IPlugin)plugin1).Initialize();
-                        GlobalProfile.Plugins.Insert(0, new PluginInfo(plugin1, new AssemblyInfo("Math Region", "Extends TalviMex Studio with a Math Region. Provides an ability to work with math expressions inside the Worksheet.", "Example Author (http://author.example/)", GlobalProfile.Info.Version, new Guid("02F1AB51-215B-466E-A74D-5D8B1CF85E8D")), ""));
+                        var mathPlugin = new MathImpl();
+                        ((IPlugin)mathPlugin).Initialize();
+                        GlobalProfile.Plugins.Insert(0, new PluginInfo(mathPlugin, new AssemblyInfo("Math Region", "Extends TalviMex Studio with a Math Region. Provides an ability to work with math expressions inside the Worksheet.", "Example Author (http://author.example/)", GlobalProfile.Info.Version, new Guid("02F1AB51-215B-466E-A74D-5D8B1CF85E8D")), ""));
                     }
                     if (!PluginsManager.IsPluginInstalled(new Guid("4974B228-4974-44cf-8274-BF2936B4A766")))
                     {
-                        var plugin = new AreaImpl();
-                        ((IPlugin)plugin).Initialize();
-                        GlobalProfile.Plugins.Add(new PluginInfo(plugin, new AssemblyInfo("Area Region", "Extends TalviMex Studio with an Area Region. Provides an ability to work with collapsed areas inside the Worksheet.", "Example Author (http://author.example/)", GlobalProfile.Info.Version, new Guid("4974B228-4974-44cf-8274-BF2936B4A766")), ""));
+                        var areaPlugin = new AreaImpl();
+                        ((IPlugin)areaPlugin).Initialize();
+                        GlobalProfile.Plugins.Add(new PluginInfo(areaPlugin, new AssemblyInfo("Area Region", "Extends TalviMex Studio with an Area Region. Provides an ability to work with collapsed areas inside the Worksheet.", "Example Author (http://author.example/)", GlobalProfile.Info.Version, new Guid("4974B228-4974-44cf-8274-BF2936B4A766")), ""));
                     }
 
                     customRegionPlugins = new List<PluginInfo>(GlobalProfile.Plugins.Count);
@@ -3240,9 +3237,9 @@ namespace TalviMex.Control
         {
             string result = obj.GetType().ToString().ToLower().Replace("region", "");
 
-            int contId = result.LastIndexOf('.');
-            if (contId != -1)
-                return result.Substring(contId + 1);
+            int lastDotIndex = result.LastIndexOf('.');
+            if (lastDotIndex != -1)
+                return result.Substring(lastDotIndex + 1);
             else
                 return result;
         }
@@ -3298,9 +3295,9 @@ namespace TalviMex.Control
             var context = new FileContext(target.SessionProfile, file);
             context.SuppressUI = true;
             context.ErrorOccured += new TalviMex.Manager.ErrorOccuredEventHandler(
-                (ActionContext ctx2, string errMsg) => { res.AppendLine("Error: Cannot open file."); ctx2.Cancel = true; });
+                (ActionContext ctx, string errMsg) => { res.AppendLine("Error: Cannot open file."); ctx.Cancel = true; });
             context.PluginsRequested += new PluginsRequestEventHandler(
-                (ActionContext ctx2) => { res.AppendLine($"Error: Plug-in requested."); ctx2.Cancel = true; });
+                (ActionContext ctx) => { res.AppendLine($"Error: Plug-in requested."); ctx.Cancel = true; });
 
             if (!DataFiles.OpenFileType(target, context))
             {
@@ -3314,7 +3311,7 @@ namespace TalviMex.Control
             // their copies by position.
             var clonedRegions = new RegionBase[regions.LastIndex + 1];
             while (regions.MoveNext())
-                clonedRegions[regions.CurrentIndex] = (RegionBase)regions.Current.Clone();
+                clonedRegions[regions.CurrentIndex] = regions.Current.Clone();
 
             // Evaluation only starts from the Editable status.
             target.Status = WorksheetEditStatus.Editable;
@@ -3331,7 +3328,7 @@ namespace TalviMex.Control
 
             while (regions.MoveNext())
             {
-                if(regions.Current is MathRegion ma_region)
+                if(regions.Current is MathRegion)
                 {
                     var origin = (RegionEvaluable)clonedRegions[regions.CurrentIndex];
                     var modified = (RegionEvaluable)regions.Current;
@@ -3379,7 +3376,7 @@ namespace TalviMex.Control
                         }
                     }
                 }
-                else if(regions.Current is RegionEvaluable ev_region)
+                else if(regions.Current is RegionEvaluable)
                 {
                     var origin = (RegionEvaluable)clonedRegions[regions.CurrentIndex];
                     var modified = (RegionEvaluable)regions.Current;

@@ -41,7 +41,7 @@ namespace TalviMex.Control
 
         protected bool isMouseDown;
         protected bool isPickedUp;
-        protected bool flag;
+        protected bool isRectangleSelecting;
 
         private Timer select2focusTimer;
         private Timer smartShiftTimer;
@@ -365,7 +365,7 @@ namespace TalviMex.Control
                 OffsetX = 0;
         }
 
-        protected override void OnResize(EventArgs eventg)
+        protected override void OnResize(EventArgs e)
         {
             // A zero or negative client area would make the scroll bar sizes negative, so the
             // layout is skipped until the control has a real size.
@@ -414,7 +414,7 @@ namespace TalviMex.Control
                 WorksheetResizer();
                 UpdateSearchPanelLocation();
             }
-            base.OnResize(eventg);
+            base.OnResize(e);
         }
 
         public void UpdatePageModel(PageModelViewMode mode)
@@ -910,7 +910,7 @@ namespace TalviMex.Control
                     }
                     else if (GlobalProfile.IsShiftKeyPressed)
                     {
-                        flag = true;
+                        isRectangleSelecting = true;
                         mouseCurrent = Pointer.Location;
                         OnMouseMove(e);
                         Invalidate();
@@ -945,7 +945,7 @@ namespace TalviMex.Control
 
                         #endregion
 
-                        flag = true;
+                        isRectangleSelecting = true;
                         WorksheetResizer();
                         // With Ctrl held, the current selection is kept as the base for a rubber
                         // band that toggles selection. Without Ctrl the band starts from an empty
@@ -984,9 +984,9 @@ namespace TalviMex.Control
             // User presses left button on a modifiable area.
             if (isMouseDown && (mouseCurrent.X != e.X + hScrollBar.Value || mouseCurrent.Y != e.Y + vScrollBar.Value))
             {
-                // rc is the rubber band before mouseCurrent moves. It is kept so the union of the
+                // oldBand is the rubber band before mouseCurrent moves. It is kept so the union of the
                 // old and new bands can be repainted further down.
-                Rectangle rc = Worksheet.NormalizeRectangle(Pointer.Center.X, mouseCurrent.X, Pointer.Center.Y, mouseCurrent.Y);
+                Rectangle oldBand = Worksheet.NormalizeRectangle(Pointer.Center.X, mouseCurrent.X, Pointer.Center.Y, mouseCurrent.Y);
                 mouseCurrent = pnt;
 
                 if (isPickedUp && Status == WorksheetEditStatus.Editable)
@@ -1046,7 +1046,7 @@ namespace TalviMex.Control
                         if (GlobalProfile.IsCtrlKeyPressed)
                         {
                             CurrentRegion.Selected = true;
-                            PreSelect(CurrentRegion, new Point(mouseCurrent.X, mouseCurrent.Y));
+                            PreSelect(CurrentRegion, mouseCurrent);
                             isPickedUp = true;
                             Pointer.Invalidate();
                         }
@@ -1055,7 +1055,7 @@ namespace TalviMex.Control
                             CurrentRegion.OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, mouseCurrent.X - CurrentRegion.InnerBounds.Left - 4, mouseCurrent.Y - CurrentRegion.InnerBounds.Top + CurrentContext.CollapsedHeight - 4, 0));
                         }
                     }
-                    else if (flag)
+                    else if (isRectangleSelecting)
                     {
                         // Rubber-band auto scroll measures in scaled screen pixels, while the
                         // pick-up branch above measures in unscaled units. Both trigger within
@@ -1072,13 +1072,13 @@ namespace TalviMex.Control
                             vScrollBar.Value += vScrollBar.SmallChange;
 
 
-                        Rectangle rc2 = Worksheet.NormalizeRectangle(Pointer.Center.X, mouseCurrent.X, Pointer.Center.Y, mouseCurrent.Y);
+                        Rectangle newBand = Worksheet.NormalizeRectangle(Pointer.Center.X, mouseCurrent.X, Pointer.Center.Y, mouseCurrent.Y);
 
                         SelectRegions(SelectionType.ByRectangle);
                         // The repaint rectangle covers the old and new bands together, padded by 2
                         // on each side and 5 in size, so a band that shrinks erases its old edge.
-                        int left = System.Math.Min(rc2.Left, rc.X), top = System.Math.Min(rc2.Top, rc.Y);
-                        int width = System.Math.Max(rc2.Width, rc.Right - left), height = System.Math.Max(rc2.Height, rc.Bottom - top);
+                        int left = System.Math.Min(newBand.Left, oldBand.X), top = System.Math.Min(newBand.Top, oldBand.Y);
+                        int width = System.Math.Max(newBand.Width, oldBand.Right - left), height = System.Math.Max(newBand.Height, oldBand.Bottom - top);
                         Invalidate(
                             left - 2 - hScrollBar.Value + CurrentContext.Offset.X,
                             top - 2 - vScrollBar.Value + CurrentContext.Offset.Y,
@@ -1147,25 +1147,25 @@ namespace TalviMex.Control
             if (!(region is AreaRegion) || !((AreaRegion)region).Top || !((AreaRegion)region).Collapsed)
                 return list;
 
-            bool mode = false;
+            bool afterRegion = false;
             int collapseCount = 0;
-            foreach (RegionBase temp in GetRegionsEnumeratorInternal())
+            foreach (RegionBase other in GetRegionsEnumeratorInternal())
             {
-                if (temp == region)
+                if (other == region)
                 {
-                    mode = true;
+                    afterRegion = true;
                     // collapseCount is a nesting depth. An opening area adds one and a closing
                     // area takes one away. When it returns to 0 at the matching closing area, the
                     // list ends and height is the distance from the opening to that closing area.
                     collapseCount++;
                 }
-                else if (mode)
+                else if (afterRegion)
                 {
-                    list.Add(temp);
-                    if (temp is AreaRegion) collapseCount += ((AreaRegion)temp).Top ? 1 : -1;
+                    list.Add(other);
+                    if (other is AreaRegion) collapseCount += ((AreaRegion)other).Top ? 1 : -1;
                     if (collapseCount == 0)
                     {
-                        height = temp.Location.Y - region.Location.Y;
+                        height = other.Location.Y - region.Location.Y;
                         break;
                     }
                 }
@@ -1228,12 +1228,12 @@ namespace TalviMex.Control
         private Point GetLeftTopOfSelected(List<Rectangle> bounds)
         {
             Point point = new Point(Int32.MaxValue, Int32.MaxValue);
-            foreach (Rectangle bounds2 in bounds)
+            foreach (Rectangle rect in bounds)
             {
-                if (bounds2.X < point.X)
-                    point.X = bounds2.X;
-                if (bounds2.Y < point.Y)
-                    point.Y = bounds2.Y;
+                if (rect.X < point.X)
+                    point.X = rect.X;
+                if (rect.Y < point.Y)
+                    point.Y = rect.Y;
             }
             // An empty list gives Point.Empty rather than a point at MaxValue.
             if (point == new Point(Int32.MaxValue, Int32.MaxValue))
@@ -1295,9 +1295,9 @@ namespace TalviMex.Control
 
                     isPickedUp = false;
                 }
-                else if (flag)
+                else if (isRectangleSelecting)
                 {
-                    flag = false;
+                    isRectangleSelecting = false;
                     Rectangle rc = Worksheet.NormalizeRectangle(Pointer.Center.X, mouseCurrent.X, Pointer.Center.Y, mouseCurrent.Y);
                     Invalidate(rc.Left - 2 - HorizontalOffset + CurrentContext.Offset.X, rc.Top - 2 - VerticalOffset + CurrentContext.Offset.Y, rc.Width + 5, rc.Height + 5, true);
                 }
@@ -1456,7 +1456,7 @@ namespace TalviMex.Control
                     for (int i = 0; i < linesToDraw.Count; i++)
                         e.Graphics.DrawLine(new Pen(linesToDraw[i].color, linesToDraw[i].stroke), linesToDraw[i].x1, linesToDraw[i].y1, linesToDraw[i].x2, linesToDraw[i].y2);
 
-                    if (flag)
+                    if (isRectangleSelecting)
                     {
                         Rectangle r = Worksheet.NormalizeRectangle(Pointer.Center.X, mouseCurrent.X, Pointer.Center.Y, mouseCurrent.Y);
                         r = new Rectangle(r.Left - HorizontalOffset + CurrentContext.Offset.X, r.Top - VerticalOffset + CurrentContext.Offset.Y, r.Width, r.Height);
@@ -1635,8 +1635,8 @@ namespace TalviMex.Control
 
         internal Size WorksheetResizer(bool filterProtected)
         {
-            int max = 0;
-            int mayx = 0;
+            int maxY = 0;
+            int maxX = 0;
             var enumer = new PagesEnumerator(this);
             enumer.MoveToEnd();
 
@@ -1644,8 +1644,8 @@ namespace TalviMex.Control
             // cells. The width is the page width plus the side margins.
             if (PageModel.Mode == PageModelViewMode.CanvasModel)
             {
-                max = enumer.FullHeight + PageModel.Margins.Bottom + GlobalProfile.CanvasGridSize * 2;
-                mayx = PageModel.Size.Width + PageModel.Margins.Left + PageModel.Margins.Right;
+                maxY = enumer.FullHeight + PageModel.Margins.Bottom + GlobalProfile.CanvasGridSize * 2;
+                maxX = PageModel.Size.Width + PageModel.Margins.Left + PageModel.Margins.Right;
             }
             else
             {
@@ -1656,16 +1656,16 @@ namespace TalviMex.Control
                 {
                     // In page mode the extent is the lowest visible bottom plus a 5-unit pad.
                     // Areas are left out of the width because they span the sheet.
-                    if (innerEnumerator.Current.Bottom - innerEnumerator.TopCorrection + 5 > max)
-                        max = innerEnumerator.Current.Bottom - innerEnumerator.TopCorrection + 5;
-                    if (!(innerEnumerator.Current is AreaRegion) && innerEnumerator.Current.Right + 5 > mayx)
-                        mayx = innerEnumerator.Current.Right + 5;
+                    if (innerEnumerator.Current.Bottom - innerEnumerator.TopCorrection + 5 > maxY)
+                        maxY = innerEnumerator.Current.Bottom - innerEnumerator.TopCorrection + 5;
+                    if (!(innerEnumerator.Current is AreaRegion) && innerEnumerator.Current.Right + 5 > maxX)
+                        maxX = innerEnumerator.Current.Right + 5;
                 }
             }
 
             // The returned size is at least 1 by 1 and does not include the pointer or the scroll
             // bar slack added below.
-            Size result = new Size(mayx > 0 ? mayx : 1, max > 0 ? max : 1);
+            Size result = new Size(maxX > 0 ? maxX : 1, maxY > 0 ? maxY : 1);
 
             if (PageModel.Mode != PageModelViewMode.CanvasModel)
             {
@@ -1673,23 +1673,23 @@ namespace TalviMex.Control
                 // can always be scrolled into view.
                 if (!HasCurrentRegion)
                 {
-                    if (Pointer.Location.X > mayx)
-                        mayx = Pointer.Location.X;
+                    if (Pointer.Location.X > maxX)
+                        maxX = Pointer.Location.X;
 
-                    if (Pointer.Location.Y > max)
-                        max = Pointer.Location.Y;
+                    if (Pointer.Location.Y > maxY)
+                        maxY = Pointer.Location.Y;
                 }
 
                 // Editable sheets get one extra bar length of scroll room, converted to unscaled
                 // units, so content can be scrolled past its end. Read-only sheets get none.
-                mayx += Status == WorksheetEditStatus.ReadOnly ? 0 : AcceptScaleFactorReverse(xBarWidth);
-                max += Status == WorksheetEditStatus.ReadOnly ? 0 : AcceptScaleFactorReverse(yBarHeight);
+                maxX += Status == WorksheetEditStatus.ReadOnly ? 0 : AcceptScaleFactorReverse(xBarWidth);
+                maxY += Status == WorksheetEditStatus.ReadOnly ? 0 : AcceptScaleFactorReverse(yBarHeight);
             }
 
             if (Created)
             {
-                DoSetXbarUpdate(mayx);
-                DoSetYbarUpdate(max);
+                DoSetXbarUpdate(maxX);
+                DoSetYbarUpdate(maxY);
                 UpdateScrollBarBookmarks();
             }
 
@@ -1877,7 +1877,7 @@ namespace TalviMex.Control
                     // animation scales from this saved value. A new error that arrives while the
                     // animation runs skips this block, so the saved size is not overwritten with a
                     // partly grown one.
-                    currentErrorSize = new Size(currentError.Size.Width, currentError.Size.Height);
+                    currentErrorSize = currentError.Size;
                     currentError.Size = new Size();
 
                     errorTimerInc = 1;
