@@ -19,9 +19,9 @@ namespace TalviMex.Control
         Term[] terms;
         TermTextManager state;
 
-        public MathEditor(MathPainter cache)
+        public MathEditor(MathPainter painter)
         {
-            this.painter = cache;
+            this.painter = painter;
         }
 
         int GetMemChild(int parent, int child)
@@ -79,9 +79,9 @@ namespace TalviMex.Control
             // side, so a rename touches only that side.
             if (cursorPosition != -1 && terms[index].Type == TermType.OperatorOrArgSep && terms[index].Text == "=" && terms[index].ArgsCount == 2)
             {
-                Term[][] terms = Expression.Split(this.terms, index);
-                if (cursorPosition < terms[0].Length) return terms[0];
-                return terms[1];
+                Term[][] sides = Expression.Split(this.terms, index);
+                if (cursorPosition < sides[0].Length) return sides[0];
+                return sides[1];
             }
             return this.terms;
         }
@@ -198,16 +198,16 @@ namespace TalviMex.Control
                 if (value == "\"" && terms[watch[0]].Text != "#")
                     return;
 
-                Term eiPlacer = new Term("#", TermType.Text, 0);
+                Term placeholder = new Term("#", TermType.Text, 0);
 
-                if (MathEditor_InsertManager_Part1(sessionProfile, ref value, eiPlacer, watch, sel, ref stateChanged, ref showSuggestions))
+                if (HandleCommandKey(sessionProfile, ref value, placeholder, watch, sel, ref stateChanged, ref showSuggestions))
                     return;
 
-                Term ins = MathEditor_InsertManager_Part2(sessionProfile, value, eiPlacer, watch, sel);
+                Term ins = CreateInsertTerm(sessionProfile, value, placeholder, watch, sel);
                 stateChanged = ChangeType.SemanticChange;
 
-                // An Empty result means Part2 either placed the terms itself (powers, the
-                // separator, some matrices) or refused the input. In that case Part3 must not run.
+                // An Empty result means CreateInsertTerm either placed the terms itself (powers, the
+                // separator, some matrices) or refused the input. In that case PlaceInsertTerm must not run.
                 if ((ins.Text == Term.Empty.Text && ins.ArgsCount == Term.Empty.ArgsCount) || watch[0] < 0 || watch[0] >= terms.Length)
                     return;
 
@@ -216,7 +216,7 @@ namespace TalviMex.Control
                 if (state.GetFor(terms[watch[0]], watch[1]).IsText && sel[0] != -1 && sel[1] != -1 && ins.Type != TermType.Text)
                     watch[1] = -1;
 
-                MathEditor_InsertManager_Part3(sessionProfile, value, eiPlacer, ins, watch, sel, ref stateChanged, ref showSuggestions);
+                PlaceInsertTerm(sessionProfile, value, placeholder, ins, watch, sel, ref stateChanged, ref showSuggestions);
             }
             finally
             {
@@ -239,7 +239,7 @@ namespace TalviMex.Control
             }
         }
 
-        private bool MathEditor_InsertManager_Part1(SessionProfile sessionProfile, ref string value, Term eiPlacer, int[] watch, int[] sel, ref ChangeType stateChanged, ref int showSuggestions)
+        private bool HandleCommandKey(SessionProfile sessionProfile, ref string value, Term placeholder, int[] watch, int[] sel, ref ChangeType stateChanged, ref int showSuggestions)
         {
             if (!state.GetFor(terms[watch[0]], watch[1]).IsText && value == "\\")
             {
@@ -464,11 +464,11 @@ namespace TalviMex.Control
                     if (terms[parent].Text == "=" && terms[parent].ArgsCount == 2 &&
                         watch[0] + 1 < parent)
                     {
-                        int abs = painter.GetMemChild(parent, 1);
+                        int at = painter.GetMemChild(parent, 1);
 
-                        if (abs > -1 && terms[abs].Text == "@" && terms[abs].ArgsCount == 2)
+                        if (at > -1 && terms[at].Text == "@" && terms[at].ArgsCount == 2)
                         {
-                            watch[0] = painter.GetMemChild(abs, 1);
+                            watch[0] = painter.GetMemChild(at, 1);
                             watch[1] = -1;
                         }
                     }
@@ -592,7 +592,7 @@ namespace TalviMex.Control
                             listtrm[lsti] = terms[lsti];
                         watch[0] = lsti;
                         watch[1] = 0;
-                        listtrm[lsti++] = new Term(eiPlacer);
+                        listtrm[lsti++] = new Term(placeholder);
                         int lsti2 = sel[1] + 1;
                         while (lsti < listtrm.Length)
                         {
@@ -660,7 +660,7 @@ namespace TalviMex.Control
                             listtrm[lsti] = terms[lsti];
                         watch[0] = lsti;
                         watch[1] = 0;
-                        listtrm[lsti++] = new Term(eiPlacer);
+                        listtrm[lsti++] = new Term(placeholder);
                         int lsti2 = sel[1] + 1;
                         while (lsti < listtrm.Length)
                         {
@@ -724,7 +724,7 @@ namespace TalviMex.Control
                                 string add = (terms[watch[0]].Text != "#" ? terms[watch[0]].Text : "") +
                                     (terms[watch[0] + 1].Text != "#" ? terms[watch[0] + 1].Text : "");
                                 list[j++] = add != "" ?
-                                    new Term(add, TermType.Text, 0) : new Term(eiPlacer);
+                                    new Term(add, TermType.Text, 0) : new Term(placeholder);
                                 watch[1] = state.GetFor(list[j - 1]).Count - 1;
                                 for (; j < list.Length; j++)
                                     list[j] = terms[j + 2];
@@ -850,11 +850,11 @@ namespace TalviMex.Control
                                         else
                                             watch[1] = 0;
                                     }
-                                    int num2 = terms[i - 1].Text != "1" ? 1 : 2;
+                                    int step = terms[i - 1].Text != "1" ? 1 : 2;
                                     // The dimension count for the removed cell is lowered by one.
-                                    // num2 chooses the "1"-paired slot the same way the separator
+                                    // step chooses the "1"-paired slot the same way the separator
                                     // insert does.
-                                    list[i - num2 - 1].Text = (Convert.ToInt32(terms[i - num2].Text) - 1).ToString();
+                                    list[i - step - 1].Text = (Convert.ToInt32(terms[i - step].Text) - 1).ToString();
                                     list[i - 1] = new Term(terms[i].Text,
                                         terms[i].Type, terms[i].ArgsCount - 1);
                                     terms = list;
@@ -922,7 +922,7 @@ namespace TalviMex.Control
             return false;
         }
 
-        private void MathEditor_InsertManager_Part3(SessionProfile sessionProfile, string value, Term eiPlacer, Term ins, int[] watch, int[] sel, ref ChangeType stateChanged, ref int showSuggestions)
+        private void PlaceInsertTerm(SessionProfile sessionProfile, string value, Term placeholder, Term ins, int[] watch, int[] sel, ref ChangeType stateChanged, ref int showSuggestions)
         {
             if (state.GetFor(terms[watch[0]], watch[1]).IsText || ins.Type == TermType.Text)
             {
@@ -960,7 +960,7 @@ namespace TalviMex.Control
                         if (watch[1] != -1)
                         {
                             if ((char.IsDigit(terms[watch[0]].Text[0]) || terms[watch[0]].Text[0] == sessionProfile.DecimalSymbol)
-                                && (!MathMethods.IsNumber(sessionProfile, ins.Text[0].ToString()) || ins.Text[0] == "i".ToCharArray()[0])
+                                && (!MathMethods.IsNumber(sessionProfile, ins.Text[0].ToString()) || ins.Text[0] == 'i')
                                 && ins.Text != sessionProfile.DecimalSymbol.ToString())
                             {
                                 // A digit-led term followed by a non-number or "i" gets an
@@ -1009,7 +1009,7 @@ namespace TalviMex.Control
                                 // Text1""
                                 if (state.GetFor(terms[watch[0]], watch[1]).IsText && MathRegion.IsTextName(ins.Text, 0))
                                 {
-                                    ins.Text = ins.Text.Replace('"'.ToString(), "");
+                                    ins.Text = ins.Text.Replace("\"", "");
                                 }
 
                                 SetTermText(terms, watch[0], state.GetFor(terms[watch[0]]).Insert(watch[1] + 1, ins.Text));
@@ -1025,7 +1025,7 @@ namespace TalviMex.Control
                     {
                         if (MathMethods.IsNumber(sessionProfile, ins.Text[0].ToString()) && !MathMethods.IsNumber(sessionProfile, terms[watch[0]].Text[0].ToString()) && !ins.Text.StartsWith("i"))
                         {
-                            Do1(painter, ins, watch);
+                            InsertNumberBefore(painter, ins, watch);
                             showSuggestions = watch[0];
                             return;
                         }
@@ -1064,7 +1064,7 @@ namespace TalviMex.Control
                     {
                         if (MathMethods.IsNumber(sessionProfile, ins.Text[0].ToString()) && !ins.Text.StartsWith("i"))
                         {
-                            Do1(painter, ins, watch);
+                            InsertNumberBefore(painter, ins, watch);
                         }
                         else
                         {
@@ -1094,26 +1094,26 @@ namespace TalviMex.Control
 
                         Term[] list = new Term[terms.Length + 1 + additional];
                         int j = 0;
-                        int num = 0;
+                        int k = 0;
                         // The new operand goes in front of the unary operator's operand subtree,
                         // and the operator is rewritten as binary. When the next term binds
                         // tighter (priority under 9) and is not a bracket, an extra "(" term keeps
                         // the following operand grouped.
-                        int num2 = painter.FirstElement(GetMemChild(watch[0], 0));
-                        int num3 = num2;
-                        for (num = 0; num < num2; num++)
-                            list[j++] = terms[num];
+                        int source = painter.FirstElement(GetMemChild(watch[0], 0));
+                        int operandStart = source;
+                        for (k = 0; k < source; k++)
+                            list[j++] = terms[k];
                         list[j++] = ins;
                         while (j < watch[0] + 2)
-                            list[j++] = terms[num2++];
+                            list[j++] = terms[source++];
                         list[watch[0] + 1] = new Term(terms[watch[0]].Text, TermType.OperatorOrArgSep, 2);
                         // add multiple from digit.
                         if (additional != 0)
                             list[j++] = new Term("(", TermType.LeftBracket, 1);
                         for (; j < list.Length; j++)
-                            list[j] = terms[num2++];
+                            list[j] = terms[source++];
                         terms = list;
-                        watch[0] = num3;
+                        watch[0] = operandStart;
                         watch[1] = state.GetFor(ins).Count - 1;
                     }
                 }
@@ -1131,18 +1131,18 @@ namespace TalviMex.Control
                     {
                         if (MathMethods.IsNumber(terms[watch[0]].Text))
                         {
-                            Term[] list2 = new Term[terms.Length + 3];
+                            Term[] list = new Term[terms.Length + 3];
                             int j = 0;
                             for (; j <= watch[0]; j++)
-                                list2[j] = terms[j];
+                                list[j] = terms[j];
                             watch[0] = j;
-                            list2[j++] = new Term(eiPlacer);
-                            list2[j++] = new Term("(", TermType.LeftBracket, 1);
-                            list2[j++] = new Term("*", TermType.OperatorOrArgSep, 2);
-                            for (; j < list2.Length; j++)
-                                list2[j] = terms[j - 3];
+                            list[j++] = new Term(placeholder);
+                            list[j++] = new Term("(", TermType.LeftBracket, 1);
+                            list[j++] = new Term("*", TermType.OperatorOrArgSep, 2);
+                            for (; j < list.Length; j++)
+                                list[j] = terms[j - 3];
                             watch[1] = 0;
-                            terms = list2;
+                            terms = list;
                             return;
                         }
                         string insString = terms[watch[0]].Text;
@@ -1159,8 +1159,8 @@ namespace TalviMex.Control
                         int j2 = 0;
                         for (; j2 < watch[0]; j2++)
                             li[j2] = terms[j2];
-                        for (int i2 = 0; i2 < dargs.Length; i2++)
-                            li[j2++] = new Term(dargs[i2]);
+                        for (int i = 0; i < dargs.Length; i++)
+                            li[j2++] = new Term(dargs[i]);
                         // A nested default argument uses up the terms of its own arguments, so the
                         // function may take fewer arguments than dargs has terms.
                         int argsCount = 0;
@@ -1196,7 +1196,7 @@ namespace TalviMex.Control
                         {
                             dargs = new Term[ins.ArgsCount];
                             for (int i = 0; i < ins.ArgsCount; i++)
-                                dargs[i] = new Term(eiPlacer);
+                                dargs[i] = new Term(placeholder);
                         }
                         // add multiple from digit.
                         int additional = 0;
@@ -1207,16 +1207,16 @@ namespace TalviMex.Control
 
                         Term[] list = new Term[terms.Length + ins.ArgsCount + 1 + additional];
                         int j = 0;
-                        int num = 0;
-                        int num2 = painter.FirstElement(GetMemChild(watch[0], 0));
-                        int num3 = num2;
-                        for (num = 0; num < num2; num++)
-                            list[j++] = terms[num];
-                        for (num = 0; num < ins.ArgsCount; num++)
-                            list[j++] = new Term(dargs[num]);
+                        int k = 0;
+                        int source = painter.FirstElement(GetMemChild(watch[0], 0));
+                        int operandStart = source;
+                        for (k = 0; k < source; k++)
+                            list[j++] = terms[k];
+                        for (k = 0; k < ins.ArgsCount; k++)
+                            list[j++] = new Term(dargs[k]);
                         list[j++] = ins;
                         while (j <= watch[0] + 1 + ins.ArgsCount)
-                            list[j++] = terms[num2++];
+                            list[j++] = terms[source++];
                         // The former unary operator is written again at its new index, shifted by
                         // the inserted defaults and function term, as a two-argument operator.
                         list[watch[0] + 1 + ins.ArgsCount] = new Term(terms[watch[0]].Text, TermType.OperatorOrArgSep, 2);
@@ -1225,9 +1225,9 @@ namespace TalviMex.Control
                         if (additional != 0)
                             list[j++] = new Term("(", TermType.LeftBracket, 1);
                         for (; j < list.Length; j++)
-                            list[j] = terms[num2++];
+                            list[j] = terms[source++];
                         terms = list;
-                        watch[0] = num3;
+                        watch[0] = operandStart;
                         watch[1] = 0;
                     }
                     else
@@ -1239,7 +1239,7 @@ namespace TalviMex.Control
                         {
                             args = new Term[ins.ArgsCount];
                             for (int i = 0; i < ins.ArgsCount; i++)
-                                args[i] = new Term(eiPlacer);
+                                args[i] = new Term(placeholder);
                         }
                         else
                         {
@@ -1450,7 +1450,7 @@ namespace TalviMex.Control
                                     for (j = 0; j < watch[0]; j++)
                                         li[j] = terms[j];
                                     li[j++] = terms[watch[0]];
-                                    li[j++] = new Term(eiPlacer);
+                                    li[j++] = new Term(placeholder);
                                     li[j++] = ins;
                                     for (; j < li.Length; j++)
                                         li[j] = terms[j - 2];
@@ -1467,7 +1467,7 @@ namespace TalviMex.Control
                                     int j;
                                     for (j = 0; j < watch[0]; j++)
                                         li[j] = terms[j];
-                                    li[j++] = new Term(eiPlacer);
+                                    li[j++] = new Term(placeholder);
                                     li[j++] = terms[watch[0]];
                                     li[j++] = ins;
                                     for (; j < li.Length; j++)
@@ -1522,7 +1522,7 @@ namespace TalviMex.Control
                                                 li[j] = terms[j];
                                             li[j++] = new Term("(", TermType.LeftBracket, 1);
                                             watch[0] = j;
-                                            li[j++] = new Term(eiPlacer);
+                                            li[j++] = new Term(placeholder);
                                             li[j++] = ins;
                                             for (; j < li.Length; j++)
                                                 li[j] = terms[j - 3];
@@ -1536,7 +1536,7 @@ namespace TalviMex.Control
                                     for (j2 = 0; j2 <= watch[0]; j2++)
                                         li2[j2] = terms[j2];
                                     watch[0] = j2;
-                                    li2[j2++] = new Term(eiPlacer);
+                                    li2[j2++] = new Term(placeholder);
                                     li2[j2++] = ins;
                                     for (; j2 < li2.Length; j2++)
                                         li2[j2] = terms[j2 - 2];
@@ -1557,7 +1557,7 @@ namespace TalviMex.Control
                                         int st = painter.FirstElement(watch[0]);
                                         for (j = 0; j < st; j++)
                                             list[j] = terms[j];
-                                        list[j++] = new Term(eiPlacer);
+                                        list[j++] = new Term(placeholder);
                                         int k = st;
                                         while (k <= watch[0])
                                             list[j++] = terms[k++];
@@ -1578,7 +1578,7 @@ namespace TalviMex.Control
 
                                         for (j = 0; j < st; j++)
                                             li[j] = terms[j];
-                                        li[j++] = new Term(eiPlacer);
+                                        li[j++] = new Term(placeholder);
                                         for (int k = st; k <= watch[0];)
                                             li[j++] = terms[k++];
                                         li[j++] = ins;
@@ -1604,7 +1604,7 @@ namespace TalviMex.Control
         /// list grows by two: the number, then the "*" after the operand. The cursor lands on the
         /// operand's first element with watch[1] = 0.
         /// </summary>
-        private void Do1(MathPainter painter, Term ins, int[] watch)
+        private void InsertNumberBefore(MathPainter painter, Term ins, int[] watch)
         {
             Term[] list = new Term[terms.Length + 2];
 
@@ -1624,7 +1624,7 @@ namespace TalviMex.Control
             terms = list;
         }
 
-        private Term MathEditor_InsertManager_Part2(SessionProfile sessionProfile, string value, Term eiPlacer, int[] watch, int[] sel)
+        private Term CreateInsertTerm(SessionProfile sessionProfile, string value, Term placeholder, int[] watch, int[] sel)
         {
             Term ins = Term.Empty;
             if (value == "(")
@@ -1770,7 +1770,7 @@ namespace TalviMex.Control
                             }
                             watch[0] = j;
                             watch[1] = 0;
-                            list[j++] = new Term(eiPlacer);
+                            list[j++] = new Term(placeholder);
                             for (; j < list.Length; j++)
                                 list[j] = terms[j - 1];
                             // The owning function is rebuilt with one more argument at parent + 1,
@@ -1824,30 +1824,30 @@ namespace TalviMex.Control
                             additional = 1;
                         Term[] list = new Term[terms.Length + rows * cols + 3 + additional];
                         int j = 0;
-                        int num = 0;
-                        int num2 = painter.FirstElement(GetMemChild(watch[0], 0));
-                        int num3 = num2;
-                        for (num = 0; num < num2; num++)
-                            list[j++] = terms[num];
+                        int k = 0;
+                        int source = painter.FirstElement(GetMemChild(watch[0], 0));
+                        int operandStart = source;
+                        for (k = 0; k < source; k++)
+                            list[j++] = terms[k];
                         // This emits rows*cols + 2 placeholders, then overwrites the last two with
                         // the row and column counts, so the matrix arguments are the cells
                         // followed by the two dimension terms. The "+ 3" in the list size covers
                         // those two, the mat term itself, and the operator that becomes binary.
                         for (int i = 0; i < rows * cols + 2; i++)
-                            list[j++] = new Term(eiPlacer);
+                            list[j++] = new Term(placeholder);
                         list[j - 2].Text = rows.ToString();
                         list[j - 1].Text = cols.ToString();
                         list[j++] = new Term(Functions.Mat, TermType.CommonFunction, rows * cols + 2);
                         while (j <= watch[0] + 1 + rows * cols + 2)
-                            list[j++] = terms[num2++];
+                            list[j++] = terms[source++];
                         list[watch[0] + 1 + rows * cols + 2] = new Term(terms[watch[0]].Text, TermType.OperatorOrArgSep, 2);
                         // add multiple from digit.
                         if (additional != 0)
                             list[j++] = new Term("(", TermType.LeftBracket, 1);
                         for (; j < list.Length; j++)
-                            list[j] = terms[num2++];
+                            list[j] = terms[source++];
                         terms = list;
-                        watch[0] = num3;
+                        watch[0] = operandStart;
                         watch[1] = 0;
                     }
                     else
@@ -1864,7 +1864,7 @@ namespace TalviMex.Control
                         // cell, so only rows*cols - 1 new placeholders are added before the two
                         // dimension terms.
                         for (int i = 1; i < rows * cols; i++)
-                            list[j++] = new Term(eiPlacer);
+                            list[j++] = new Term(placeholder);
                         list[j++] = new Term(rows.ToString(), TermType.Text, 0);
                         list[j++] = new Term(cols.ToString(), TermType.Text, 0);
 

@@ -27,8 +27,7 @@ namespace TalviMex.Control
         /// <returns></returns>
         public TermTextState GetFor(Term term, int cursorPos = -1)
         {
-            string text = term.Text;
-            return new TermTextState(profile, text, cursorPos);
+            return new TermTextState(profile, term.Text, cursorPos);
         }
 
         /// <summary>
