@@ -289,12 +289,12 @@ public class AreaRegion : RegionBase
         // left.
         if ((Top || Single) && LabelRegion != null && (!String.IsNullOrEmpty(LabelRegion.ToString()) || Focused))
         {
-            var s1 = new PaintEventArgs(e.Graphics, new Rectangle(
+            var titleArgs = new PaintEventArgs(e.Graphics, new Rectangle(
                 e.ClipRectangle.Left + GlobalProfile.ScreenFactorAccept(20),
                 e.ClipRectangle.Y - GlobalProfile.ScreenFactorAccept(2),
                 LabelRegion.Size.Width - GlobalProfile.ScreenFactorAccept(9),
                 LabelRegion.Size.Height - GlobalProfile.ScreenFactorAccept(5)));
-            LabelRegion.OnPaint(s1);
+            LabelRegion.OnPaint(titleArgs);
 
             e.Graphics.DrawLine(pen[0], e.ClipRectangle.X + GlobalProfile.ScreenFactorAccept(10), e.ClipRectangle.Y + GlobalProfile.ScreenFactorAccept(4), e.ClipRectangle.Left + GlobalProfile.ScreenFactorAccept(20), e.ClipRectangle.Y + GlobalProfile.ScreenFactorAccept(4));
             if ((e.ClipRectangle.X + Size.Width - GlobalProfile.ScreenFactorAccept(10)) > (e.ClipRectangle.Left + GlobalProfile.ScreenFactorAccept(20) + LabelRegion.Size.Width - GlobalProfile.ScreenFactorAccept(8)))
@@ -323,19 +323,19 @@ public class AreaRegion : RegionBase
 
         Parent.SelectRegions(SelectionType.None);
 
-        // Only expanding a locked area asks for the password. Handlers fill oldPass by reference.
+        // Only expanding a locked area asks for the password. Handlers fill enteredPassword by reference.
         // A wrong entry shows an error, and an empty one counts as a silent cancel. Either way the
         // area stays collapsed.
         if (Collapsed && !String.IsNullOrEmpty(Password))
         {
-            string oldPass = String.Empty;
+            string enteredPassword = String.Empty;
 
             if (collapsedChanged != null)
-                collapsedChanged(this, ref oldPass);
+                collapsedChanged(this, ref enteredPassword);
 
-            if (Password != oldPass)
+            if (Password != enteredPassword)
             {
-                if (!String.IsNullOrEmpty(oldPass))
+                if (!String.IsNullOrEmpty(enteredPassword))
                     MessageBox.Show(SessionProfile.CurrentLanguage.StringsErrors[91]);
 
                 return;

@@ -122,14 +122,13 @@ public class MathAnswer
                 MItem symAns = symAnswer;
                 if (symAnswer.Type == TermType.Function && symAnswer.Text == Functions.Mat && symAnswer.ArgsCount > 2)
                 {
-                    MItem symMat = symAnswer;
                     try
                     {
                         // In a symbolic matrix, the last two items are the row and column counts,
                         // and the elements are stored row by row, so element (i, j) is at i*width
                         // + j.
-                        int height = (int) symMat.Items[symMat.Items.Length - 2].ToDouble();
-                        int width = (int) symMat.Items[symMat.Items.Length - 1].ToDouble();
+                        int height = (int) symAnswer.Items[symAnswer.Items.Length - 2].ToDouble();
+                        int width = (int) symAnswer.Items[symAnswer.Items.Length - 1].ToDouble();
 
                         if (height > maxHeight || width > maxWidth)
                         {
@@ -140,7 +139,7 @@ public class MathAnswer
                             MItem[] newItems = new MItem [newHeight*newWidth+2];
                             for (int i = 0; i < newHeight; i++)
                                 for (int j = 0; j < newWidth; j++)
-                                    newItems[i * newWidth + j] = MItem.Create(symMat.Items[i * width + j]);
+                                    newItems[i * newWidth + j] = MItem.Create(symAnswer.Items[i * width + j]);
                             newItems[newItems.Length - 2] = new MItem(newHeight);
                             newItems[newItems.Length - 1] = new MItem(newWidth);
 

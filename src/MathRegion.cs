@@ -24,8 +24,8 @@ namespace TalviMex.Control
 		/// are the row count, the column count and the function term.
 		/// </summary>
 		private Term[] changeDimentionSource;
-		private int X;
-		private int Y;
+		private int mouseDownX;
+		private int mouseDownY;
 		private int LC;
 		/// <summary>
 		/// Index of the function term whose dimensions are being dragged. It is -1 when no drag is
@@ -363,8 +363,8 @@ namespace TalviMex.Control
 			sel[0] = -1;
 			sel[1] = -1;
 
-			X = (int)e.X;
-			Y = (int)e.Y;
+			mouseDownX = e.X;
+			mouseDownY = e.Y;
 			
 			int[] w;
 			bool isArg;
@@ -474,34 +474,34 @@ namespace TalviMex.Control
 						int rowsCurrent = Answer.ClipMatrix.Height == 0 ? Answer.MatrixSizeAuto.Height == 0 ? rowsResult : Answer.MatrixSizeAuto.Height
 							: System.Math.Min(Answer.ClipMatrix.Height, Answer.MatrixSizeOriginal.Height);
 
-						int cols2 = colsCurrent + cols;
-						int rows2 = rowsCurrent + rows;
+						int colsNew = colsCurrent + cols;
+						int rowsNew = rowsCurrent + rows;
 
 						// The visible size is kept between 1 and the real result size in each
 						// direction.
-						if (cols2 > colsResult)
-							cols2 = colsResult;
-						else if (cols2 < 1)
-							cols2 = 1;
-						if (rows2 > rowsResult)
-							rows2 = rowsResult;
-						else if (rows2 < 1)
-							rows2 = 1;
+						if (colsNew > colsResult)
+							colsNew = colsResult;
+						else if (colsNew < 1)
+							colsNew = 1;
+						if (rowsNew > rowsResult)
+							rowsNew = rowsResult;
+						else if (rowsNew < 1)
+							rowsNew = 1;
 
-						if (cols2 == colsCurrent && rows2 == rowsCurrent)
+						if (colsNew == colsCurrent && rowsNew == rowsCurrent)
 							return;
 
 						// The distance from the end is saved because PrePainter rebuilds Terms.
 						// The function term is then found again at the same offset from the end.
 						int indexLength = Terms.Length - changeDimention;
-						Answer.ClipMatrix = new System.Drawing.Rectangle(Answer.ClipMatrix.X, Answer.ClipMatrix.Y, cols2, rows2);
+						Answer.ClipMatrix = new System.Drawing.Rectangle(Answer.ClipMatrix.X, Answer.ClipMatrix.Y, colsNew, rowsNew);
 						Painter.Clear();
 						PrePainter();
 						changeDimention = Terms.Length - indexLength;
 						watch[0] = changeDimention;
 						// Steps are measured from the point of the last applied change, not from
 						// the original press point.
-						lastCheck = new System.Drawing.Point((int)e.X, (int)e.Y);
+						lastCheck = new System.Drawing.Point(e.X, e.Y);
 						Invalidate();
 					}
 						//change input dimension
@@ -598,7 +598,7 @@ namespace TalviMex.Control
 							watch = new[] { changeDimention, watch[1] };
 							// The step point moves only on the axis that actually changed, so the
 							// other axis can still build up movement.
-							lastCheck = new System.Drawing.Point(colsInput != colsResult ? (int)e.X : lastCheck.X, rowsInput != rowsResult ? (int)e.Y : lastCheck.Y);
+							lastCheck = new System.Drawing.Point(colsInput != colsResult ? e.X : lastCheck.X, rowsInput != rowsResult ? e.Y : lastCheck.Y);
 							
 							ActiveStateChanger();
 							Invalidate();
@@ -606,7 +606,7 @@ namespace TalviMex.Control
 					}
 				}
 				//selection
-				else if (e.X < X - 2 || e.X > X + 2 || e.Y < Y - 2 || e.Y > Y + 2)
+				else if (e.X < mouseDownX - 2 || e.X > mouseDownX + 2 || e.Y < mouseDownY - 2 || e.Y > mouseDownY + 2)
 				{
 					if (Painter.MouseMoveHandler(e, sel, watch, GetPaintContext(System.Drawing.Rectangle.Empty)))
 						Invalidate();
@@ -687,7 +687,7 @@ namespace TalviMex.Control
 
 			if (!Answer.ClipMatrix.IsEmpty)
 				writer.WriteAttributeString("matrixOptions",
-					string.Format("{0},{1},{2},{3}", new object[] { Answer.ClipMatrix.Left, Answer.ClipMatrix.Top, Answer.ClipMatrix.Width, Answer.ClipMatrix.Height }));
+					string.Format("{0},{1},{2},{3}", Answer.ClipMatrix.Left, Answer.ClipMatrix.Top, Answer.ClipMatrix.Width, Answer.ClipMatrix.Height));
 			
 			if (Painter.BreakIndex.Count > 0)
 			{
@@ -904,10 +904,10 @@ namespace TalviMex.Control
 				return false;
 			}
 
-			int sh = FontHeight;
-			System.Drawing.Color tc = TextColor;
-			System.Drawing.Color bc = BackColor;
-			bool b = Border;
+			int fontHeight = FontHeight;
+			System.Drawing.Color textColor = TextColor;
+			System.Drawing.Color backColor = BackColor;
+			bool border = Border;
 			// The cursor index is shifted by one past a hidden prefix character. The incoming text
 			// is then inserted after the cursor position in the region's string.
 			if (Terms[0].Text != "#")
@@ -923,10 +923,10 @@ namespace TalviMex.Control
 			Worksheet.TryGetRegionByTagName(SessionProfile, "text", out newRegion);
 			if (newRegion != null)
 			{
-				newRegion.FontHeight = sh;
-				newRegion.TextColor = tc;
-				newRegion.BackColor = bc;
-				newRegion.Border = b;
+				newRegion.FontHeight = fontHeight;
+				newRegion.TextColor = textColor;
+				newRegion.BackColor = backColor;
+				newRegion.Border = border;
 				newRegion.Focused = true;
 				return true;
 			}
@@ -952,30 +952,30 @@ namespace TalviMex.Control
 				// to its result. The setter splits these back into Input, Answer and Units.
 				if (value[value.Length - 1].Text == "@")
 				{
-					Term[][] l = Expression.Split(value, value.Length - 1);
-					if (l[0][l[0].Length - 1].Text == "=")
+					Term[][] parts = Expression.Split(value, value.Length - 1);
+					if (parts[0][parts[0].Length - 1].Text == "=")
 					{
-						Units = l[1];
-						Term[][] l2 = Expression.Split(l[0], l[0].Length - 1);
-						Input = l2[0];
-						Answer.Update(l2[1]);
+						Units = parts[1];
+						Term[][] innerParts = Expression.Split(parts[0], parts[0].Length - 1);
+						Input = innerParts[0];
+						Answer.Update(innerParts[1]);
 					}
 					else
 					{
 						Answer.Clear();
-						Units = l[1];
-						Input = l[0];
+						Units = parts[1];
+						Input = parts[0];
 					}
 				}
 				else if (value[value.Length - 1].Text == "=")
 				{
-					Term[][] l = Expression.Split(value, value.Length - 1);
-					Input = l[0];
-					if (l[1][l[1].Length - 1].Text == "@")
+					Term[][] parts = Expression.Split(value, value.Length - 1);
+					Input = parts[0];
+					if (parts[1][parts[1].Length - 1].Text == "@")
 					{
-						Term[][] l2 = Expression.Split(l[1], l[1].Length - 1);
-						Answer.Update(l2[0]);
-						Units = l2[1];
+						Term[][] innerParts = Expression.Split(parts[1], parts[1].Length - 1);
+						Answer.Update(innerParts[0]);
+						Units = innerParts[1];
 					}
 					else if (IsActivated)
 					{
@@ -983,7 +983,7 @@ namespace TalviMex.Control
 					}
 					else
 					{
-						Answer.Update(l[1]);
+						Answer.Update(parts[1]);
 						Units = new Term[] { new Term("#", TermType.Unidentified, 0) };
 					}
 				}
@@ -1126,7 +1126,7 @@ namespace TalviMex.Control
 					// 4-digit hex code between backslashes. For example, '+' becomes "\002B\".
 					if (IsSpecCharsMode && value != null && value.Length == 1 && value[0] >= ' ' && !char.IsLetterOrDigit(value[0]))
 					{
-						s = string.Format("{0}", string.Format("\\{0}\\", ((int)value[0]).ToString("X").PadLeft(4, '0')));
+						s = string.Format("\\{0}\\", ((int)value[0]).ToString("X").PadLeft(4, '0'));
 					}
 					else
 					{
@@ -1347,18 +1347,18 @@ namespace TalviMex.Control
 					terms.Add(new Term("1", TermType.Unidentified, 0));
 					terms.Add(new Term(Functions.Line, TermType.Function, Values.Count + 2));
 
-					var bin = new MathRegion(SessionProfile);
+					var tooltipRegion = new MathRegion(SessionProfile);
 					var termsArray = terms.ToArray();
 					CheckForMissingParenthesis(ref termsArray);
-					bin.Terms = termsArray;
-					bin.BackColor = System.Drawing.SystemColors.Info;
-					bin.TextColor = System.Drawing.SystemColors.InfoText;
-					bin.FontHeight = 9;
+					tooltipRegion.Terms = termsArray;
+					tooltipRegion.BackColor = System.Drawing.SystemColors.Info;
+					tooltipRegion.TextColor = System.Drawing.SystemColors.InfoText;
+					tooltipRegion.FontHeight = 9;
 
-					bin.Parent = Parent;
+					tooltipRegion.Parent = Parent;
 					
-					bin.PrePainter();
-					bmp = bin.DrawToBitmap();
+					tooltipRegion.PrePainter();
+					bmp = tooltipRegion.DrawToBitmap();
 
 					return true;
 				}
@@ -1491,19 +1491,19 @@ namespace TalviMex.Control
 							}
 
 							var tnew = newU.ToTermsList();
-							var t1 = units.ToTermsList();
+							var unitsTerms = units.ToTermsList();
 							// The first match must shorten the units by more than 2 terms. Later
 							// matches only need to be shorter. A match that reduces the units to
 							// "1" wins immediately.
 							int weight = string.IsNullOrEmpty(unitName) ? 2 : 0;
-							bool conditionStatement = (tnew.Count + weight < t1.Count);
-							bool conditionStatement1 = (tnew.Count == 1 && tnew[0].Type == TermType.Unidentified && tnew[0].Text == "1");
-							if (conditionStatement || conditionStatement1)
+							bool isShorter = (tnew.Count + weight < unitsTerms.Count);
+							bool reducesToOne = (tnew.Count == 1 && tnew[0].Type == TermType.Unidentified && tnew[0].Text == "1");
+							if (isShorter || reducesToOne)
 							{
 								unitName = unit.Text;
 								units = newU;
 								
-								if (conditionStatement1)
+								if (reducesToOne)
 									break;
 							}
 						}
@@ -1628,7 +1628,7 @@ namespace TalviMex.Control
 		{
 			// The previous store is kept so a change in the graph can be detected after
 			// evaluation.
-			Store lastStore = this.lastStore;
+			Store previousStore = this.lastStore;
 			this.lastStore = store;
 			ActualizeInput();
 
@@ -1645,7 +1645,7 @@ namespace TalviMex.Control
 				Definitions(store);
 			}
 
-			if (store.IsGraphChanged(lastStore))
+			if (store.IsGraphChanged(previousStore))
 			{
 				PrePainter();
 				Invalidate();
@@ -1772,14 +1772,14 @@ namespace TalviMex.Control
 
 			public override bool Equals(object obj)
 			{
-				MathRegion.HistoryStepMathRegion region = obj as MathRegion.HistoryStepMathRegion;
-				if (region.TrailingZeros != TrailingZeros ||
-					region.SignificantDigitsMode != SignificantDigitsMode ||
-					region.Rounding != Rounding ||
-					region.DecimalPlaces != DecimalPlaces ||
-					region.ExponentialThreshold != ExponentialThreshold ||
-					region.OutputMatrixOptions != OutputMatrixOptions ||
-					region.BreakIndex.Count != BreakIndex.Count)
+				MathRegion.HistoryStepMathRegion other = obj as MathRegion.HistoryStepMathRegion;
+				if (other.TrailingZeros != TrailingZeros ||
+					other.SignificantDigitsMode != SignificantDigitsMode ||
+					other.Rounding != Rounding ||
+					other.DecimalPlaces != DecimalPlaces ||
+					other.ExponentialThreshold != ExponentialThreshold ||
+					other.OutputMatrixOptions != OutputMatrixOptions ||
+					other.BreakIndex.Count != BreakIndex.Count)
 					return false;
 				return base.Equals(obj);
 			}
