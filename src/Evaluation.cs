@@ -125,7 +125,7 @@ namespace TalviMex.Control
             // A region sets these only in some cases, so they are reset to keep them its own.
             store.Action = null;
             store.FractionsTypeNumeric = FractionsType.Default;
-            store.Optimization = default(OptimizationType);
+            store.Optimization = OptimizationType.Numeric;
             int count = store.Shared.Count;
             try
             {

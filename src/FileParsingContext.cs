@@ -26,7 +26,7 @@ namespace TalviMex.Control {
         {
             // Follows the current session preset only when this option is exactly "CurrentPreset";
             // any other value, including a missing one, gives the fixed defaults below.
-            if (((OptionsCollection)sessionProfile)["NumbersOutputFormatDisambiguation"] == "CurrentPreset")
+            if (sessionProfile["NumbersOutputFormatDisambiguation"] == "CurrentPreset")
             {
                 DecimalPlaces = sessionProfile.DecimalPlaces;
                 ExponentialThreshold = sessionProfile.ExponentialThreshold;

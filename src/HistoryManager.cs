@@ -747,7 +747,7 @@ namespace TalviMex.Control
 			// Leaving an evaluable region while editing requests its evaluation.
 			if(sheet.Status == WorksheetEditStatus.Editable && !sender.Focused && sender is RegionEvaluable && !((RegionEvaluable) sender).InDate)
 				if (((RegionEvaluable) sender).CheckEvaluability())
-					ScheduleUpdate((RegionEvaluable) sender, sender.Location, true, false);
+					ScheduleUpdate(sender, sender.Location, true, false);
 		}
 		private void PrepareStep(RegionBase sender, RegionChangeType type, bool noData)
 		{

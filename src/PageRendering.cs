@@ -51,13 +51,13 @@ namespace TalviMex.Control
 		
 		private Brush errorText = new SolidBrush(Color.Black);
 		private Brush errorBg = new SolidBrush(Color.White);
-		private Brush brush1 = new SolidBrush(Color.FromArgb(60, 0, 120, 200));
-		private Brush brush2 = new SolidBrush(Color.FromArgb(50, Color.Green));
-		private Brush brush3 = new SolidBrush(Color.FromArgb(70, 244, 167, 33));
+		private Brush selectionBrush = new SolidBrush(Color.FromArgb(60, 0, 120, 200));
+		private Brush remoteOwnerBrush = new SolidBrush(Color.FromArgb(50, Color.Green));
+		private Brush foundBrush = new SolidBrush(Color.FromArgb(70, 244, 167, 33));
 		private Brush whiteBrush = new SolidBrush(Color.White);
 		private Brush inactive = new SolidBrush(Color.FromArgb(100, 231, 233, 240));
 		private Brush inactiveBottom = new SolidBrush(Color.FromArgb(25, 50, 50, 50));
-		private Pen errorTextColor = new Pen(Color.Red);
+		private Pen errorPen = new Pen(Color.Red);
 		private Pen selectionColor = new Pen(Color.FromArgb(51, 153, 255));
 		private Pen gridPen = new Pen(Color.Gray) { DashStyle = DashStyle.Solid };
 		private Pen penRedCross = new Pen(Color.Red);
@@ -267,12 +267,12 @@ namespace TalviMex.Control
 		internal static void GridPainting(Graphics g, Rectangle e, Pen penGrid, bool drawFirst, int xBar, int yBar)
 		{
 			// Lines are drawn every two grid cells. Example: cell 10 gives a line every 20 pixels.
-			int diagonal = GlobalProfile.CanvasGridSize * 2;
+			int gridStep = GlobalProfile.CanvasGridSize * 2;
 			// поиск координат ближайшего, покрывающего всю зону, квадрата
-			int maxYc = (int)(e.Height / diagonal + 1) * diagonal;
+			int maxYc = (e.Height / gridStep + 1) * gridStep;
 			// Rounded up to a whole number of steps plus one, so the last line is past the edge.
 			// Example: width 95, step 20 gives 100.
-			int maxXc = (int)(e.Width / diagonal + 1) * diagonal;
+			int maxXc = (e.Width / gridStep + 1) * gridStep;
 			int startY, startX;
 			// не обязательно начинать рисовать координатную сеть с левой верхней точки
 			// startX и startY служат для плавного скроллинга
@@ -282,41 +282,41 @@ namespace TalviMex.Control
 				// Snap down to the two-cell step, then shift by one cell when the scroll offset is
 				// an odd number of cells, so lines stay fixed to the content while scrolling.
 				// Example: e.Y 45, cell 10, yBar 30 gives 40 + 10 = 50.
-				startY = e.Y / diagonal * diagonal + (yBar / GlobalProfile.CanvasGridSize) % 2 * GlobalProfile.CanvasGridSize;
-				startX = e.X / diagonal * diagonal + (xBar / GlobalProfile.CanvasGridSize) % 2 * GlobalProfile.CanvasGridSize;
+				startY = e.Y / gridStep * gridStep + (yBar / GlobalProfile.CanvasGridSize) % 2 * GlobalProfile.CanvasGridSize;
+				startX = e.X / gridStep * gridStep + (xBar / GlobalProfile.CanvasGridSize) % 2 * GlobalProfile.CanvasGridSize;
 			}
 			
 			// по оси игриков:
-			int length = startY;
-			maxYc += length;
-			while (length <= maxYc)
+			int linePos = startY;
+			maxYc += linePos;
+			while (linePos <= maxYc)
 			{
 				// Without drawFirst the line on the rectangle's own top/left edge is skipped; that
 				// edge is already the page outline.
-				if (drawFirst || length != startY)
+				if (drawFirst || linePos != startY)
 				{
 					// Lines above 0 or below the rectangle are skipped, because maxYc overshoots.
-					if (length >= 0 && e.Bottom >= length)
+					if (linePos >= 0 && e.Bottom >= linePos)
 					{
-						g.DrawLine(penGrid, e.X, length, e.Right, length);
+						g.DrawLine(penGrid, e.X, linePos, e.Right, linePos);
 					}
 				}
-				length += diagonal;
+				linePos += gridStep;
 			}
 
 			// по оси иксов:
-			length = startX;
-			maxXc += length;
-			while (length <= maxXc)
+			linePos = startX;
+			maxXc += linePos;
+			while (linePos <= maxXc)
 			{
-				if (drawFirst || length != startX)
+				if (drawFirst || linePos != startX)
 				{
-					if (length >= 0 && e.Right >= length)
+					if (linePos >= 0 && e.Right >= linePos)
 					{
-						g.DrawLine(penGrid, length, e.Y, length, e.Bottom);
+						g.DrawLine(penGrid, linePos, e.Y, linePos, e.Bottom);
 					}
 				}
-				length += diagonal;
+				linePos += gridStep;
 			}
 
 			if (drawFirst)
@@ -376,7 +376,7 @@ namespace TalviMex.Control
 
 		private void LayoutDrawingList(Graphics g, Rectangle e)
 		{
-			List<Rectangle> controlList = new List<Rectangle>();
+			List<Rectangle> bottomList = new List<Rectangle>();
 			List<Rectangle> rightList = new List<Rectangle>();
 			
 			// A separate enumerator with no graphics only lays out page rectangles; it does not
@@ -401,7 +401,7 @@ namespace TalviMex.Control
 				{
 					if (bounds.Bottom >= e.Top && bounds.Bottom <= e.Bottom)
 					{
-						controlList.Add(bounds);
+						bottomList.Add(bounds);
 					}
 					if (bounds.Right <= e.Right)
 					{
@@ -416,7 +416,7 @@ namespace TalviMex.Control
 			}
 
 			// Нижние границы страниц
-			foreach (Rectangle rect in controlList)
+			foreach (Rectangle rect in bottomList)
 			{
 				// Bottom - 1 keeps the line inside the page rectangle.
 				g.DrawLine(gridPen, rect.Left, rect.Bottom - 1, rect.Right, rect.Bottom - 1);
@@ -472,7 +472,7 @@ namespace TalviMex.Control
 							Rectangle selRect = new Rectangle(region.Location.X - xBar + 2 + pages.Offset.X, 
 							                                  region.Location.Y - top + 2 + pages.Offset.Y, 
 							                                  region.Size.Width - 5, region.Size.Height - 5);
-							graphics.FillRectangle(brush2, selRect);
+							graphics.FillRectangle(remoteOwnerBrush, selRect);
 						}
 						else if (region.Selected)
 						{
@@ -483,7 +483,7 @@ namespace TalviMex.Control
 								Rectangle selRect = new Rectangle(region.Location.X - xBar + 2 + pages.Offset.X, 
 								                                  region.Location.Y - top + 2 + pages.Offset.Y, 
 								                                  region.Size.Width - 5, region.Size.Height - 5);
-								graphics.FillRectangle(brush1, selRect);
+								graphics.FillRectangle(selectionBrush, selRect);
 								graphics.DrawRectangle(selectionColor, selRect);
 							}
 						}
@@ -493,7 +493,7 @@ namespace TalviMex.Control
 							Rectangle selRect = new Rectangle(region.Location.X - xBar + 2 + pages.Offset.X, 
 							                                  region.Location.Y - top + 2 + pages.Offset.Y, 
 							                                  region.Size.Width - 5, region.Size.Height - 5);
-							graphics.FillRectangle(brush3, selRect);
+							graphics.FillRectangle(foundBrush, selRect);
 						}
 						// регион изменил свой размер => имеет смысл запустить пересчет скроллинга
 						if (region.Size != rgSz)
@@ -657,10 +657,10 @@ namespace TalviMex.Control
 				{
 					e.Graphics.FillRectangle(errorBg, e.ClipRectangle);
 
-					e.Graphics.DrawRectangle(errorTextColor, e.ClipRectangle);
-					e.Graphics.DrawLine(errorTextColor, e.ClipRectangle.Left, e.ClipRectangle.Top,
+					e.Graphics.DrawRectangle(errorPen, e.ClipRectangle);
+					e.Graphics.DrawLine(errorPen, e.ClipRectangle.Left, e.ClipRectangle.Top,
 					                    e.ClipRectangle.Right - 1, e.ClipRectangle.Bottom - 1);
-					e.Graphics.DrawLine(errorTextColor, e.ClipRectangle.Left, e.ClipRectangle.Bottom,
+					e.Graphics.DrawLine(errorPen, e.ClipRectangle.Left, e.ClipRectangle.Bottom,
 					                    e.ClipRectangle.Right - 1, e.ClipRectangle.Top - 1);
 
 					if (!pages.exportMode && !compatibilityMode)

@@ -233,7 +233,7 @@ namespace TalviMex.Control
 				// The region Y for this page is pushed down by the dead strip left at the end of
 				// the previous page.
 				Point tempOffset = new Point(left, Offset.Y + deltaOffset + deadSpace);
-				int regionBottom = 0, delta = 0, bottomFitting = 0;
+				int regionBottom = 0, inactiveBottom = 0, bottomFitting = 0;
 				bool isNextRegionBig = false;
 
 				while (true)
@@ -264,26 +264,26 @@ namespace TalviMex.Control
 						{
 							// Space between the region top and the page bottom; negative means the
 							// region starts on this page.
-							int delta2 = regions.Current.Location.Y - regions.TopCorrection - pageBottom;
+							int topPastPageBottom = regions.Current.Location.Y - regions.TopCorrection - pageBottom;
 							
 							// ... но можно перетащить часть спилловером на следующую
 							if (!isNextRegionBig && pageModel.Mode == PageModelViewMode.DrawingPages)
 							{
 								// первая точка спилловера попадает на границу вторичной страницы
 								// (страницы в абсолютных координатах, вне рендеринга)
-								if (delta2 + hiddenHeight >= 0)
+								if (topPastPageBottom + hiddenHeight >= 0)
 								{
 									break;
 								}
 								
 								// границу текущей страницы можно отодвинуть для рисования
-								delta = -(delta2 + hiddenHeight);
+								inactiveBottom = -(topPastPageBottom + hiddenHeight);
 								break;
 							}
 							// Outside page mode, or for regions taller than a page, only a region
 							// starting past the boundary breaks the page; others are drawn across
 							// it.
-							if (delta2 > 0)
+							if (topPastPageBottom > 0)
 							{
 								break;
 							}
@@ -370,13 +370,13 @@ namespace TalviMex.Control
 					Rectangle rect = new Rectangle(left, this.pageBottomPrevious + this.allMargins, 
 					                               this.pageModel.CanvasSize.Width, this.pageBottom - this.pageBottomPrevious);
 					// ------
-					if (CheckCancelForRegion(rect.Bottom - this.Offset.Y - delta - 1, this.Offset))
+					if (CheckCancelForRegion(rect.Bottom - this.Offset.Y - inactiveBottom - 1, this.Offset))
 					{
 						return false;
 					}
 					// ------
 					bool isVisible = rect.Bottom >= this.visibleRect.Top && !(rect.Top > this.visibleRect.Bottom);
-					this.Current = new WorksheetPage(this.CurrentIndex, rect, isVisible, isEmpty, delta);
+					this.Current = new WorksheetPage(this.CurrentIndex, rect, isVisible, isEmpty, inactiveBottom);
 
 					this.FullHeight = this.Current.Bounds.Bottom;
 					this.pageBottomPrevious = this.pageBottom;
@@ -388,7 +388,7 @@ namespace TalviMex.Control
 					{
 						this.nextExists = true;
 					}
-					deadSpace = delta;
+					deadSpace = inactiveBottom;
 					if (deadSpace > 0)
 					{
 						hiddenHeight += deadSpace;
@@ -439,9 +439,7 @@ namespace TalviMex.Control
 			
 			// On a hit CurrentIndex is the page of the point; a full run with no hit ends one past
 			// the last page, which is then the point's page.
-			int pageIndex = this.CurrentIndex;
-			
-			return new LocationContext(pageIndex, this.yCorrPartial, this.Offset);
+			return new LocationContext(this.CurrentIndex, this.yCorrPartial, this.Offset);
 		}
 
 		//***********************************************************************

@@ -28,7 +28,7 @@ namespace TalviMex.Control
 		/// operator font at FontSize * 3 / 2.
 		/// </summary>
 		static TalviMex.Manager.Font EllipsisFontStandard = null;
-		TalviMex.Manager.Font ah;
+		TalviMex.Manager.Font ellipsisFont;
 
 		public TalviMex.Manager.Graphics Graphics { get; set; }
 		public System.Drawing.Rectangle ClipRectangle { get; set; }
@@ -39,7 +39,7 @@ namespace TalviMex.Control
 		public System.Drawing.Point BracketPnt1 { get; set; }
 		public System.Drawing.Point BracketPnt2 { get; set; }
 		public System.Drawing.Color TextColor { get; set; }
-		public TalviMex.Manager.Font EllipsisFont { set { ah = value; } }
+		public TalviMex.Manager.Font EllipsisFont { set { ellipsisFont = value; } }
         public TalviMex.Manager.SessionProfile SessionProfile { get; set; }
 
 		public TalviMex.Manager.Font NormalFont {
@@ -222,16 +222,16 @@ namespace TalviMex.Control
 		    if (reviewStore && mem.Text != "#" && !TalviMex.Control.MathRegion.IsTextName(mem.Text) 
                 && !mem.IsAbsolute && !mem.IsUnit && store != null) {
 		        if (mem.Type == TermType.Function) {
-		            Term t1 = mem.ToTerm();
-		            if (store.IsDefined(t1, false, true, false)&&!store.Contains(t1)) mem.Origin = TermOrigin.BuiltIn;
+		            Term term = mem.ToTerm();
+		            if (store.IsDefined(term, false, true, false)&&!store.Contains(term)) mem.Origin = TermOrigin.BuiltIn;
 		            else mem.Origin = TermOrigin.Custom;
 		        }
 		        else if (!MathMethods.IsNumber(SessionProfile, text)) {
-		            Term t2 = mem.ToTerm();
-		            if (store.IsDefined(t2, false, true, false)&&!store.Contains(t2)) mem.Origin = TermOrigin.BuiltIn;
+		            Term term = mem.ToTerm();
+		            if (store.IsDefined(term, false, true, false)&&!store.Contains(term)) mem.Origin = TermOrigin.BuiltIn;
 		            else {
-		                foreach (TalviMex.Manager.SessionProfile.BuiltInVarInfo t3 in SessionProfile.BuiltInSpecialVariables)
-		                    if (t3.Name==t2.Text) {
+		                foreach (TalviMex.Manager.SessionProfile.BuiltInVarInfo builtInVar in SessionProfile.BuiltInSpecialVariables)
+		                    if (builtInVar.Name==term.Text) {
 		                        mem.Origin = TermOrigin.BuiltIn;
 		                        break;
 		                    }

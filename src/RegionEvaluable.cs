@@ -15,11 +15,6 @@ using Drawing = System.Drawing;
 
 namespace TalviMex.Control
 {
-    #region Events
-
-
-    #endregion
-
     public abstract class RegionEvaluable : RegionBase
     {
         #region Private members
@@ -1049,12 +1044,11 @@ namespace TalviMex.Control
                                                     3, 3);
                         }
                     }
-                    var el = new PaintEventArgs(e.Graphics,
-                                                new Rectangle(e.ClipRectangle.Left + realSize.Width + 3,
-                                                              e.ClipRectangle.Top + descTopCorr + 2,
-                                                              this.DescriptionSize.Width - 9,
-                                                              this.DescriptionSize.Height - 5));
-                    this.Description.OnPaint(el);
+                    this.Description.OnPaint(new PaintEventArgs(e.Graphics,
+                                                                new Rectangle(e.ClipRectangle.Left + realSize.Width + 3,
+                                                                              e.ClipRectangle.Top + descTopCorr + 2,
+                                                                              this.DescriptionSize.Width - 9,
+                                                                              this.DescriptionSize.Height - 5)));
                     e = new PaintEventArgs(e.Graphics,
                                           new Rectangle(e.ClipRectangle.Left,
                                                         e.ClipRectangle.Top,
@@ -1080,12 +1074,11 @@ namespace TalviMex.Control
                                                     3, 3);
                         }
                     }
-                    var el = new PaintEventArgs(e.Graphics,
-                                                new Rectangle(e.ClipRectangle.Left - this.DescriptionSize.Width + 3,
-                                                              e.ClipRectangle.Top + descTopCorr + 2,
-                                                              this.DescriptionSize.Width - 9,
-                                                              this.DescriptionSize.Height - 5));
-                    this.Description.OnPaint(el);
+                    this.Description.OnPaint(new PaintEventArgs(e.Graphics,
+                                                                new Rectangle(e.ClipRectangle.Left - this.DescriptionSize.Width + 3,
+                                                                              e.ClipRectangle.Top + descTopCorr + 2,
+                                                                              this.DescriptionSize.Width - 9,
+                                                                              this.DescriptionSize.Height - 5)));
                     e = new PaintEventArgs(e.Graphics,
                                           new Rectangle(e.ClipRectangle.Left,
                                                         e.ClipRectangle.Top,
@@ -1110,12 +1103,11 @@ namespace TalviMex.Control
                                                     3, 3);
                         }
                     }
-                    var el = new PaintEventArgs(e.Graphics,
-                                                new Rectangle(e.ClipRectangle.Left + 3,
-                                                              e.ClipRectangle.Top - this.DescriptionSize.Height + 2,
-                                                              this.DescriptionSize.Width - 9,
-                                                              this.DescriptionSize.Height - 5));
-                    this.Description.OnPaint(el);
+                    this.Description.OnPaint(new PaintEventArgs(e.Graphics,
+                                                                new Rectangle(e.ClipRectangle.Left + 3,
+                                                                              e.ClipRectangle.Top - this.DescriptionSize.Height + 2,
+                                                                              this.DescriptionSize.Width - 9,
+                                                                              this.DescriptionSize.Height - 5)));
                     e = new PaintEventArgs(e.Graphics,
                                           new Rectangle(e.ClipRectangle.Left,
                                                         e.ClipRectangle.Top,

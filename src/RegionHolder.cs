@@ -317,15 +317,15 @@ namespace TalviMex.Control
             // The canvas sits 1 pixel in so the 1-pixel black border drawn in OnPaint around it
             // stays visible.
             canv.Location = new Point(1, 1);
-            canv.DrawCustomLine += new NeedToDrawCustomLineEventHandler(ren_drawCustomLine);
-            canv.EvaluationRequest += new EvaluateActionEventHandler(math_CalculateMe);
-            canv.FocusChanged += new RegionEventHandler(math_onRegionFocusChanged);
+            canv.DrawCustomLine += new NeedToDrawCustomLineEventHandler(canv_drawCustomLine);
+            canv.EvaluationRequest += new EvaluateActionEventHandler(child_EvaluationRequest);
+            canv.FocusChanged += new RegionEventHandler(child_FocusChanged);
             canv.Resized += new RegionEventHandler(canv_ResizeOccured);
             // The input field sits 3 pixels under the canvas; ResizeInternal repeats this rule and
             // both must agree.
             math.Location = new Point(0, canv.Location.Y + canv.Size.Height + 3);
-            math.FocusChanged += new RegionEventHandler(math_onRegionFocusChanged);
-            math.EvaluationRequest += new EvaluateActionEventHandler(math_CalculateMe);
+            math.FocusChanged += new RegionEventHandler(child_FocusChanged);
+            math.EvaluationRequest += new EvaluateActionEventHandler(child_EvaluationRequest);
             math.Resized += new RegionEventHandler(math_OnResize);
             math.EvaluationStateChanged += new RegionEvaluationStateEventHandler(math_SetEvaluationState);
             math.AvailableTermsListShow += new RegionEventHandler(ShowDynamicAssistance);
@@ -344,7 +344,7 @@ namespace TalviMex.Control
         /// Only one child may hold focus: focusing one clears the other, and a gained focus is
         /// passed up to the holder.
         /// </summary>
-        private void math_onRegionFocusChanged(RegionBase sender)
+        private void child_FocusChanged(RegionBase sender)
         {
             if (sender.Focused)
             {
@@ -361,7 +361,7 @@ namespace TalviMex.Control
             return canv;
         }
 
-        private void ren_drawCustomLine(PaintEventArgs e, TalviMex.Manager.Pen pen, int x1, int y1, int x2, int y2)
+        private void canv_drawCustomLine(PaintEventArgs e, TalviMex.Manager.Pen pen, int x1, int y1, int x2, int y2)
         {
             e.Graphics.DrawLine(pen, x1, y1, x2, y2);
         }
@@ -423,7 +423,7 @@ namespace TalviMex.Control
             Resize();
         }
 
-        void math_CalculateMe(RegionEvaluable sender, bool immediate)
+        void child_EvaluationRequest(RegionEvaluable sender, bool immediate)
         {
             RequestEvaluation(immediate);
         }

@@ -128,7 +128,7 @@ namespace TalviMex.Control
             else if (lastSetTranslation != -1)
                 valLang = GlobalProfile.AvailableLanguages[lastSetTranslation].Abbr;
             else if (Translations.Count == 0)
-                valLang = "ENG".ToUpper();
+                valLang = "ENG";
             else
             {
                 var iter = Translations.GetEnumerator();
