@@ -1,12 +1,9 @@
-#region TalviMex
-
 using System;
 using System.Threading;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
 using TalviMex.Manager;
-using TalviMex.Math;
 
 namespace TalviMex.Math
 {
@@ -17,22 +14,21 @@ namespace TalviMex.Math
     public static class WorkingThread
     {
 
-        static int WorkingThreadsCount;
+        static int workingThreadsCount;
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static string Register()
         {
-            WorkingThreadsCount = ((WorkingThreadsCount + 1));
-            if (((WorkingThreadsCount) > (Environment.ProcessorCount)))
+            workingThreadsCount++;
+            if (workingThreadsCount > Environment.ProcessorCount)
             {
-                ProcessThreadCollection threads = System.Diagnostics.Process.GetCurrentProcess().Threads;
                 // A count above the process's own thread count cannot be real, so it is reset to 1
                 // and the thread gets the regular name.
-                if (((WorkingThreadsCount) > (threads.Count)))
+                if (workingThreadsCount > Process.GetCurrentProcess().Threads.Count)
                 {
-                    WorkingThreadsCount = 1;
+                    workingThreadsCount = 1;
                 }
-                else if (true == GlobalProfile.IsWebApplication)
+                else if (GlobalProfile.IsWebApplication)
                 {
                     // Verify compares against this exact text, so both literals must stay
                     // identical.
@@ -46,15 +42,15 @@ namespace TalviMex.Math
         public static void Unregister()
         {
             // Guarded so extra Unregister calls never drive the count below zero.
-            if (WorkingThreadsCount > 0)
-                WorkingThreadsCount--;
+            if (workingThreadsCount > 0)
+                workingThreadsCount--;
         }
 
         public static WorkingThreadState Verify(bool allowException = true)
         {
             // ThreadState is a flag set, so the abort bit is masked out rather than compared
             // directly.
-            if ((System.Threading.ThreadState.AbortRequested == (System.Threading.Thread.CurrentThread.ThreadState & System.Threading.ThreadState.AbortRequested)))
+            if (System.Threading.ThreadState.AbortRequested == (System.Threading.Thread.CurrentThread.ThreadState & System.Threading.ThreadState.AbortRequested))
             {
                 if (!allowException)
                 {
@@ -62,9 +58,9 @@ namespace TalviMex.Math
                 }
                 throw new GeneralException(Errors.ThreadCancel);
             }
-            if (true == GlobalProfile.IsWebApplication &&
+            if (GlobalProfile.IsWebApplication &&
                "LIMITED TalviMex working thread" == System.Threading.Thread.CurrentThread.Name &&
-               WorkingThreadsCount > Environment.ProcessorCount)
+               workingThreadsCount > Environment.ProcessorCount)
             {
                 return WorkingThreadState.LimitedResources;
             }
@@ -72,4 +68,3 @@ namespace TalviMex.Math
         }
     }
 }
-#endregion
