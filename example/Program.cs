@@ -393,14 +393,14 @@ namespace TalviMex.Example
         static void Touch(MotionEventActions action, int x, int y)
         {
             clock += action == MotionEventActions.Down ? 100 : 20;
-            sheet.OnTouchEvent(MotionEvent.Obtain(clock, clock, action, x, y, 0));
+            sheet.OnTouchEvent(MotionEvent.Obtain(clock, clock, action, x, y, MetaKeyStates.None));
         }
 
         static void Key(Keycode code, MetaKeyStates meta)
         {
             // As a keyboard sends them: the modifier keys go down first and come up last.
             var modifiers = new[] { MetaKeyStates.CtrlOn, MetaKeyStates.ShiftOn, MetaKeyStates.AltOn }.Where(m => (meta & m) != 0).ToArray();
-            MetaKeyStates held = 0;
+            MetaKeyStates held = MetaKeyStates.None;
             foreach (MetaKeyStates m in modifiers)
                 Send(true, ModifierKey(m), held |= m);
             Send(true, code, meta);
@@ -430,7 +430,7 @@ namespace TalviMex.Example
             // ACTION_MULTIPLE event carrying the characters.
             Keycode code;
             if (TryGetKey(c.ToString(), out code))
-                Key(code, char.IsUpper(c) ? MetaKeyStates.ShiftOn : 0);
+                Key(code, char.IsUpper(c) ? MetaKeyStates.ShiftOn : MetaKeyStates.None);
             else
             {
                 clock += 50;
@@ -440,7 +440,7 @@ namespace TalviMex.Example
 
         static void PressKey(string name)
         {
-            MetaKeyStates meta = 0;
+            MetaKeyStates meta = MetaKeyStates.None;
             while (true)
             {
                 if (name.StartsWith("Ctrl+", StringComparison.OrdinalIgnoreCase) && name.Length > 5)

@@ -104,7 +104,7 @@ namespace TalviMex.Control.Tests
             // 1 km + 200 m comes out in metres.
             Assert.Equal("1200 'm *", Show(store, "1 'km *,2,o 200 'm *,2,o +,2,o"));
             Assert.Equal("2000 'kg * 'm * 's 2 ^ /", Show(store, "2 'kN *,2,o"));
-            // °C into K; back into °C, requested and best units go through MathRegion (first test).
+            // °C into K; back into °C, requested and best units go through MathRegion (MathRegionsAnswerThroughTheEngine).
             Assert.Equal("293.15", Show(store, "20 '°C *,2,o 'K /,2,o"));
         }
 

@@ -152,8 +152,8 @@ namespace TalviMex.Control.Tests
             sheet.RequestFocus();
             Assert.True(sheet.Focused);
 
-            sheet.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, 57, 43, 0));
-            sheet.OnTouchEvent(MotionEvent.Obtain(0, 10, MotionEventActions.Up, 57, 43, 0));
+            sheet.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, 57, 43, MetaKeyStates.None));
+            sheet.OnTouchEvent(MotionEvent.Obtain(0, 10, MotionEventActions.Up, 57, 43, MetaKeyStates.None));
             Point start = sheet.Pointer.Location;
 
             Key(sheet, Keycode.DpadRight);
